@@ -222,6 +222,7 @@ namespace LetItRide
         // ----- the sounds -----
 
         private const int Rate = 44100;
+        internal const int Reel = 0, Pull = 1, Win = 2, Lose = 3;
         private static AudioSource _source;
         private static AudioClip _tick, _win, _lose, _pull;
 

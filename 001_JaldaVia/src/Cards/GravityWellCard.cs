@@ -4,7 +4,6 @@ using UnboundLib.Cards;
 using UnityEngine;
 using JaldaVia.Core;
 using JaldaVia.Runtime;
-using JaldaVia.Bullets;
 
 namespace JaldaVia.Cards
 {

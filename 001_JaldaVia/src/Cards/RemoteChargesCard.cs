@@ -3,7 +3,6 @@ using UnboundLib;
 using UnboundLib.Cards;
 using JaldaVia.Core;
 using JaldaVia.Runtime;
-using JaldaVia.Bullets;
 
 namespace JaldaVia.Cards
 {

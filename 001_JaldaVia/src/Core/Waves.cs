@@ -21,8 +21,6 @@ public sealed class EnemySpec
     { Brain = brain; Health = health; Damage = damage; Cards = cards; Elite = elite; Build = build; }
 }
 
-public enum Build { Normal, Tiny, Brute }
-
 /// <summary>
 /// Per-build multipliers, with Normal always 1. For example, a wave 7 Brute has (60 + 70) * 2.4 =
 /// 312 health.
@@ -103,8 +101,6 @@ public static class BossRules
         new Boss("THE RAILMASTER", 17, 1200, 1.4, Brain.Marksman, Weapon.Railgun | Weapon.BreakawayArmour | Weapon.DeadMansSwitch, 2, "Steady Shot"),
     });
 }
-
-public enum BeamState { Ready, Firing, Reloading }
 
 /// <summary>
 /// Ready, then Firing, then Reloading, then Ready again, timed by whatever clock the caller passes
@@ -311,7 +307,7 @@ public sealed class MineLifecycle
     public double BulletDamage { get; }
     public bool HasProximityTrigger { get; }
     public bool HasRemoteTrigger { get; }
-    public MineState State { get; private set; } = MineState.Loaded;
+    public MineState State { get; private set; } = MineState.Flying;
     private double armedAt;
 
     public MineLifecycle(double bulletDamage, bool proximity, bool remote)
@@ -320,7 +316,7 @@ public sealed class MineLifecycle
     public double DirectHit()
     {
         // Only a mine still in flight can be hit directly. Landed mines return 0.
-        if (State != MineState.Loaded) return 0;
+        if (State != MineState.Flying) return 0;
         State = MineState.Consumed;
         // For example, 40 bullet damage gives 20.
         return BulletDamage * Rules.MineDirectMultiplier;
@@ -328,7 +324,7 @@ public sealed class MineLifecycle
 
     public bool Land(double now)
     {
-        if (State != MineState.Loaded) return false;
+        if (State != MineState.Flying) return false;
         State = MineState.Arming;
         // The mine cannot detonate until 0.4s after landing.
         armedAt = now + Rules.MineArmDelay;

@@ -151,8 +151,8 @@ namespace JaldaVia.Extras
             // Players with no state deal normal damage.
             if (attacker == null || !States.TryGetValue(attacker.playerID, out State s)) return 1f;
             float scale = 1f;
-            if (s.Level > 0 && Runtime.Loadout.Has(attacker, Weapon.Redline))
-                scale *= 1f + RedlineBonus(s.Level, Stacks.Scale(attacker, Weapon.Redline));
+            if (s.Level > 0 && Runtime.Loadout.Has(attacker, Stacks.Redline))
+                scale *= 1f + RedlineBonus(s.Level, Stacks.Scale(attacker, Stacks.Redline));
             if (s.Rubber > 0f && Time.time < s.RubberUntil)
             {
                 scale *= 1f + s.Rubber;
@@ -177,8 +177,8 @@ namespace JaldaVia.Extras
                 try
                 {
                     Weapon w = Runtime.Loadout.Of(p);
-                    bool revOn = (w & Weapon.Redline) != 0;
-                    bool rubOn = (w & Weapon.RubberSoul) != 0;
+                    bool revOn = (w & Stacks.Redline) != 0;
+                    bool rubOn = (w & Stacks.RubberSoul) != 0;
                     // Without either card the meter is hidden, but its state is kept.
                     if (!revOn && !rubOn) { if (States.TryGetValue(p.playerID, out State old)) Hide(old); continue; }
                     State s = Of(p.playerID);
@@ -231,7 +231,7 @@ namespace JaldaVia.Extras
             // high speed does not count.
             if (into < RubberMinInto) return;
 
-            float copies = Stacks.Scale(p, Weapon.RubberSoul);
+            float copies = Stacks.Scale(p, Stacks.RubberSoul);
             Vector2 bounced = Reflect(v, normal, copies);
             s.BouncedAt = Time.time;
             Slip.Cancel(p);

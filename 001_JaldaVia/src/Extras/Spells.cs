@@ -262,7 +262,7 @@ namespace JaldaVia.Extras
 
             // Child bullets still get the dance wobble but never become spells.
             if (child) return;
-            if ((Loadout.Of(owner) & (Weapon.Monomania | Weapon.Holy_Rage)) == 0) return;
+            if ((Loadout.Of(owner) & (Stacks.Polymorph | Stacks.OttoDance)) == 0) return;
             Gun gun = Util.GunOf(owner);
             // Only the shot that leaves the magazine at zero becomes a spell. A missing gun makes
             // none.
@@ -330,22 +330,22 @@ namespace JaldaVia.Extras
             // Only the firer's machine sends the disco and sheep RPCs, so each is sent once.
             if (own == null || !Util.IsMine(own)) return;
 
-            if (Loadout.Has(own, Weapon.Holy_Rage))
+            if (Loadout.Has(own, Stacks.OttoDance))
             {
                 // Size is 5 × √shots: 1 shot gives 5, 4 give 10, and 9 give 15. RPC_Disco clamps
                 // to 15, so more shots than 9 add nothing.
                 float ballSize = DiscoRadius * Mathf.Sqrt(Stat.Shots(own));
                 // The ball is placed 1.2 above the hit and lasts 4 × stack scale seconds.
                 NetworkingManager.RPC(typeof(Spells), nameof(RPC_Disco),
-                    own.playerID, point.x, point.y + 1.2f, ballSize, 4f * Stacks.Scale(own, Weapon.Holy_Rage));
+                    own.playerID, point.x, point.y + 1.2f, ballSize, 4f * Stacks.Scale(own, Stacks.OttoDance));
             }
 
             // Blocked hits and hits on non-enemies still drop a disco ball but never sheep anyone.
             if (victim == null || blocked || !Util.IsEnemy(own, victim)) return;
 
-            if (Loadout.Has(own, Weapon.Monomania))
+            if (Loadout.Has(own, Stacks.Polymorph))
                 NetworkingManager.RPC(typeof(Spells), nameof(RPC_Sheep),
-                    victim.playerID, SheepTime * Stacks.Scale(own, Weapon.Monomania));
+                    victim.playerID, SheepTime * Stacks.Scale(own, Stacks.Polymorph));
         }
 
         [UnboundRPC]
@@ -501,7 +501,7 @@ namespace JaldaVia.Extras
             }
 
             Weapon mask = Loadout.Of(p);
-            if ((mask & (Weapon.Dimension_Door | Weapon.Animate_Objects | Weapon.Phone_Star)) == 0) return;
+            if ((mask & (Stacks.DimensionDoor | Stacks.AnimateObjects | Stacks.SummonChair)) == 0) return;
             Gun src = Util.GunOf(p);
             Vector2 pos2 = p.transform.position;
             Vector2 aim = src != null ? Util.AimDirection(src) : new Vector2(1f, 0f);
@@ -510,9 +510,9 @@ namespace JaldaVia.Extras
             aim = aim.normalized;
 
             // A player holding several block cards casts all of them on one block.
-            if ((mask & Weapon.Dimension_Door) != 0) OpenDoor(p, pos2, aim);
-            if ((mask & Weapon.Animate_Objects) != 0) Animate(p, pos2, src);
-            if ((mask & Weapon.Phone_Star) != 0) Summon(p, pos2, aim);
+            if ((mask & Stacks.DimensionDoor) != 0) OpenDoor(p, pos2, aim);
+            if ((mask & Stacks.AnimateObjects) != 0) Animate(p, pos2, src);
+            if ((mask & Stacks.SummonChair) != 0) Summon(p, pos2, aim);
         }
 
         // ----------------------------------------------------- dimension door
@@ -522,7 +522,7 @@ namespace JaldaVia.Extras
             if (!Visuals.CanUseDoors()) return;
             // Range is 14 × stack scale × bullet speed clamped to 0.75..2. At scale 1, speed 3
             // gives 28 and speed 0.5 gives 10.5.
-            float range = DoorRange * Stacks.Scale(p, Weapon.Dimension_Door)
+            float range = DoorRange * Stacks.Scale(p, Stacks.DimensionDoor)
                         * Mathf.Clamp(Stat.BulletSpeed(p), 0.75f, 2f);
 
             RaycastHit2D near = Physics2D.Raycast(pos, aim, range, Util.GroundMask);
@@ -711,7 +711,7 @@ namespace JaldaVia.Extras
         {
             // The count is 3 plus one per extra copy of the card, capped at 5. One copy gives 3,
             // three copies give 5, and more still give 5.
-            int count = Math.Min(ObjectMax, ObjectCount + Extra(p, Weapon.Animate_Objects));
+            int count = Math.Min(ObjectMax, ObjectCount + Extra(p, Stacks.AnimateObjects));
 
             // One grab at a time.
             for (int i = 0; i < Things.Count; i++)
@@ -1035,7 +1035,7 @@ namespace JaldaVia.Extras
                     // Damage is bullet damage × 0.6, or × 1.5 on a crit, × stack scale.
                     float dmg = Util.BulletDamage(Util.GunOf(f.Owner))
                               * (f.Crit ? ChairCritDamage : ChairDamage)
-                              * Stacks.Scale(f.Owner, Weapon.Phone_Star);
+                              * Stacks.Scale(f.Owner, Stacks.SummonChair);
                     NetworkingManager.RPC(typeof(Net), nameof(Net.RPCA_BoxFire), new object[]
                     {
                         f.Owner.playerID, id, f.From.x, f.From.y,
@@ -1210,12 +1210,12 @@ namespace JaldaVia.Extras
         {
         }
 
-        static IEnumerator OnDoorBoundary(IGameModeHandler gm)
+        internal static IEnumerator OnDoorBoundary(IGameModeHandler gm)
         {
             return Visuals.EndDoorsHook(gm);
         }
 
-        static IEnumerator OnDoorBattle(IGameModeHandler gm)
+        internal static IEnumerator OnDoorBattle(IGameModeHandler gm)
         {
             return Visuals.BeginDoorsHook(gm);
         }

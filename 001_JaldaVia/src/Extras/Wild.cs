@@ -215,7 +215,7 @@ namespace JaldaVia.Extras
 
         private static int Copies(Player p)
         {
-            return System.Math.Min(MaxCopies, Loadout.Count(p, Weapon.ExtraWildMagic));
+            return System.Math.Min(MaxCopies, Loadout.Count(p, Stacks.WildMagic));
         }
 
         internal static void RollFor(Player p, int copy)
@@ -259,7 +259,7 @@ namespace JaldaVia.Extras
             for (int i = 0; i < players.Count; i++)
             {
                 Player p = players[i];
-                if (p == null || p.data == null || !Loadout.Has(p, Weapon.ExtraWildMagic)) { continue; }
+                if (p == null || p.data == null || !Loadout.Has(p, Stacks.WildMagic)) { continue; }
                 State s = Of(p.playerID); int copies = Copies(p);
                 for (int c = 0; c < copies; c++) { if (!onlyMissing || s.Rolls[c] == 0) { RollFor(p, c); } }
             }
@@ -448,7 +448,7 @@ namespace JaldaVia.Extras
                 try
                 {
                     State s;
-                    bool has = Loadout.Has(p, Weapon.ExtraWildMagic);
+                    bool has = Loadout.Has(p, Stacks.WildMagic);
                     if (!States.TryGetValue(p.playerID, out s))
                     {
                         if (!has) { continue; }

@@ -166,7 +166,7 @@ namespace JaldaVia.Extras
                 if (!live || IsImage(p) || Modes.Enemies.IsEnemy(p) || !JaldaVia.Runtime.Util.IsMine(p)) continue;
                 if (!p.data.isPlaying || !JaldaVia.Runtime.Motion.Simulated(p)) continue;
                 if (!JaldaVia.Runtime.Util.Alive(p)) continue;
-                if (!JaldaVia.Runtime.Loadout.Has(p, Weapon.MirrorImage)) continue;
+                if (!JaldaVia.Runtime.Loadout.Has(p, Stacks.MirrorImage)) continue;
                 // Requested is marked before Spawn runs, so the next Tick does not start a second
                 // spawn while this one is waiting.
                 if (Requested.Contains(p.playerID)) continue;
@@ -308,7 +308,7 @@ namespace JaldaVia.Extras
 
             // The count is one less than the card total, so that only copies beyond the first one
             // raise the image count.
-            int n = CountFor(JaldaVia.Runtime.Loadout.Count(owner, Weapon.MirrorImage) - 1);
+            int n = CountFor(JaldaVia.Runtime.Loadout.Count(owner, Stacks.MirrorImage) - 1);
             int ownerColor = owner.teamID;
             // Falls back to the team ID if the colour lookup throws.
             try { ownerColor = owner.colorID(); } catch { }

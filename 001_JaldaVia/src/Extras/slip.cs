@@ -64,7 +64,7 @@ namespace JaldaVia.Extras
                 catch (System.Exception e) { Guard.Warn("Spell cards", e); }
                 try { Wild.OnBlock(p); }
                 catch (System.Exception e) { Guard.Warn("Wild Magic", e); }
-                if (p == null || !Util.Alive(p) || !Loadout.Has(p, Weapon.Slipstream)) return;
+                if (p == null || !Util.Alive(p) || !Loadout.Has(p, Stacks.Slipstream)) return;
 
                 // Only one dash per player is kept, so blocking again restarts the dash.
                 Cancel(p);
@@ -84,7 +84,7 @@ namespace JaldaVia.Extras
                     Vector2 aim = Util.AimDirection(gun);
                     if (aim.sqrMagnitude < 0.0001f) return;
                     d.Dir = aim.normalized;
-                    d.Speed = SpeedFor(Stacks.Scale(p, Weapon.Slipstream)
+                    d.Speed = SpeedFor(Stacks.Scale(p, Stacks.Slipstream)
                         * Mathf.Clamp(Stat.Speed(p), HitDamage, 2f));
                     Motion.SetVelocity(p, d.Dir * d.Speed);
                     Motion.Grounded(p);

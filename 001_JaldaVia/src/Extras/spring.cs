@@ -35,7 +35,7 @@ namespace JaldaVia.Extras
                 if (p == null) continue;
                 try
                 {
-                    if (!Util.IsMine(p) || !Util.Alive(p) || !Loadout.Has(p, Weapon.SpringLoaded)) continue;
+                    if (!Util.IsMine(p) || !Util.Alive(p) || !Loadout.Has(p, Stacks.SpringLoaded)) continue;
                     // Ground is checked slightly beyond the normal reach, with 0.3 extra.
                     if (!Controls.CrouchHeld(p) || !Movement.Ground(p, Movement.GroundReach(p) + 0.3f)) continue;
 
@@ -85,7 +85,7 @@ namespace JaldaVia.Extras
                 Charge.Remove(owner.playerID);
                 if (charge < 0.05f) return multiplier;
 
-                float copies = Stacks.Scale(owner, Weapon.SpringLoaded);
+                float copies = Stacks.Scale(owner, Stacks.SpringLoaded);
                 Fx.Burst(((Vector2)owner.transform.position) + Vector2.down * 0.6f, 0.8f + charge,
                     new Color(0.75f, 0.9f, 1f, 0.8f));
                 Controls.Trace("Spring Loaded: released " + charge.ToString("0.00") + " for player " + owner.playerID);

@@ -271,7 +271,7 @@ namespace JaldaVia.Modes
             if (p == null || cards == null) return;
             try
             {
-                var all = Cards.all;
+                var all = ModdingUtils.Utils.Cards.all;
                 if (all == null) return;
                 var names = new List<string>();
                 foreach (var c in Rules.Cards)
@@ -282,7 +282,7 @@ namespace JaldaVia.Modes
                     var card = Find(all, n);
                     // Names with no matching card are skipped without a warning.
                     if (card == null) continue;
-                    try { Cards.instance.AddCardToPlayer(p, card, false, string.Empty, 0f, 0f, false); }
+                    try { ModdingUtils.Utils.Cards.instance.AddCardToPlayer(p, card, false, string.Empty, 0f, 0f, false); }
                     catch (Exception e) { Plugin.Warn("Enemy card " + n + ": " + e.Message); }
                 }
             }

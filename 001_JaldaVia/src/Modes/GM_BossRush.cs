@@ -96,7 +96,7 @@ namespace JaldaVia.Modes
             taken.Add(pos);
             var cards = new EnemyCards(boss.Cards, boss.Vanilla);
 
-            StartCoroutine(Enemies.Spawn(boss.Brain, boss.Health, boss.Damage, cards, pos, colorId,
+            StartCoroutine(Enemies.Spawn(boss.Brain, (float)boss.Health, (float)boss.Damage, cards, pos, colorId,
                 true, false, false,
                 p => BossPlayer = p));
 
@@ -132,7 +132,7 @@ namespace JaldaVia.Modes
                         .Select(e => (Vector2)e.Player.transform.position).ToList());
                     StartCoroutine(Enemies.Spawn(Brain.Rusher, 90f, 0.6f,
                         WaveRules.LoadoutFor(1, Index * 31 + _reinforced), p, _minionColor,
-                        false, false, true, build: Build.Tiny));
+                        false, false, true, build: Build.Tiny, done: null));
                     _reinforced++;
                     if (_reinforced == 1) ModeHud.Banner("REINFORCEMENTS", new Color(1f, 0.6f, 0.4f), 1.6f);
                 }

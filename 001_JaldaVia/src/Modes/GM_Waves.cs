@@ -106,8 +106,8 @@ namespace JaldaVia.Modes
             _inFlight++;
             _lastSpawn = UnityEngine.Time.time;
             var cards = Core.WaveRules.LoadoutFor(e.Cards, _seed.Next());
-            yield return Enemies.Spawn(e.Brain, e.Health, e.Damage, cards,
-                SpotFor(), ColorFor(e), false, e.Elite, false, e.Build);
+            yield return Enemies.Spawn(e.Brain, (float)e.Health, (float)e.Damage, cards,
+                SpotFor(), ColorFor(e), false, e.Elite, false, e.Build, null);
             // Clamped because a new wave resets _inFlight to 0 while an older spawn may still be
             // finishing.
             _inFlight = System.Math.Max(0, _inFlight - 1);

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using JaldaVia.Rules;
 using UnboundLib.GameModes;
 using UnityEngine;
 

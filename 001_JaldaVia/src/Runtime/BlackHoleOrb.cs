@@ -245,7 +245,7 @@ namespace JaldaVia.Runtime
                 {
                     _dragged.Add(target.playerID);
                     Perks.Sparks((Vector2)target.transform.position, to.normalized,
-                        new Color(0.85f, 0.65f, 1f, 1f), 50f, 4f, 9f, 6);
+                        new Color(0.85f, 0.65f, 1f, 1f), 50f, 4f, 9f, 6, 0.35f, 0.08f, 0f);
                 }
                 // Refreshed on every client before the ownership check, so Dragging gives the same
                 // answer everywhere.

@@ -110,7 +110,7 @@ namespace JaldaVia.Runtime
 
         private static IEnumerator Trade(Player a, Player b, CardInfo fromA, CardInfo fromB)
         {
-            Cards cards = Cards.instance;
+            ModdingUtils.Utils.Cards cards = ModdingUtils.Utils.Cards.instance;
             // Slots are looked up when the coroutine runs, which may be after the hand changed
             // since the pick.
             int slotA = IndexOf(a, fromA);

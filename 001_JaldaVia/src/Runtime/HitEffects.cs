@@ -1,5 +1,4 @@
 using UnityEngine;
-using JaldaVia.Aiming;
 using JaldaVia.Core;
 
 namespace JaldaVia.Runtime

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JaldaVia.Core;
-using ModdingUtils.Utils.Cards;
 using UnboundLib;
 using UnboundLib.Networking;
 using HarmonyLib;

@@ -200,9 +200,8 @@ namespace JaldaVia.Runtime
                     if (mine)
                     {
                         NetworkingManager.RPC(typeof(Net), "RPCA_BoxLand", OwnerId, Id, rest.x, rest.y);
-                        // Terrain payloads run only for the shooter, with the FrackingRound and
-                        // ReversePinball bits masked out.
-                        Payload.OnRayTerrain(Owner, Loadout.Of(Owner) & ~(Weapon.FrackingRound | Weapon.ReversePinball), hit.point, hit.normal, _vel.normalized, Damage, new RayTimers(), false);
+                        // Terrain payloads run only for the shooter.
+                        Payload.OnRayTerrain(Owner, Loadout.Of(Owner), hit.point, hit.normal, _vel.normalized, Damage, new RayTimers(), false);
                     }
                     else
                     {

@@ -10,6 +10,8 @@ namespace JaldaVia.Runtime
     /// </summary>
     internal sealed class MoveFx : MonoBehaviour
     {
+        internal enum Kind { Glide = 0, Skate = 1, Surface = 2 }
+
         /// <summary>
         /// Every live instance, added in Begin and removed in OnDestroy, so ClearAll can reach
         /// them.

@@ -368,7 +368,7 @@ namespace JaldaVia.Runtime
             foreach (Vector2 m in s.Marks)
             {
                 SpriteRenderer sr = Fx.MakeSprite($"CGC_BridgeMark", Fx.Ring,
-                    new Color(c.r, c.g, c.b, 0.9f), z: 6);
+                    new Color(c.r, c.g, c.b, 0.9f), order: 6);
                 sr.transform.position = m;
                 sr.transform.localScale = Vector3.one * 0.6f;
                 s.MarkSprites.Add(sr.gameObject);
@@ -401,7 +401,7 @@ namespace JaldaVia.Runtime
             while (s.QuillFx.Count < s.Quills)
             {
                 SpriteRenderer q = Fx.MakeSprite("CGC_Quill", Fx.Pixel,
-                    new Color(0.95f, 0.9f, 0.75f, 1f), z: 8);
+                    new Color(0.95f, 0.9f, 0.75f, 1f), order: 8);
                 q.transform.SetParent(p.transform, false);
                 s.QuillFx.Add(q);
             }

@@ -1,4 +1,5 @@
 using System;
+using JaldaVia.Core;
 using UnboundLib;
 using UnityEngine;
 

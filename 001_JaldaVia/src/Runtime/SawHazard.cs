@@ -63,7 +63,7 @@ namespace JaldaVia.Runtime
                 _sound.volume = 0.22f;
                 _sound.Play();
                 JaldaVia.Extras.Quiet.SawStarted(this);
-                JaldaVia.Extras.Quiet.NoGameSound(GameSounds.FromCards("Saw"), transform.position);
+                JaldaVia.Extras.Quiet.NoGameSound(GameSounds.FromCards(new[] { "Saw" }), transform.position);
             }
             catch
             {
