@@ -1,0 +1,446 @@
+// Stand-in for UnityEngine's player loop, coroutines, Time, Debug and Application, so the plug-ins run without the engine.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    // The frame loop that the host and the tests drive (stand-in-only).
+    public static class Engine
+    {
+        internal static readonly List<GameObject> gameObjects = new List<GameObject>();
+        internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        internal static readonly List<Collider2D> colliders = new List<Collider2D>();
+        internal static readonly List<Rigidbody2D> bodies = new List<Rigidbody2D>();
+        internal static readonly List<Camera> cameras = new List<Camera>();
+        internal static readonly List<Coroutine> routines = new List<Coroutine>();
+        internal static readonly List<InvokeCall> invokes = new List<InvokeCall>();
+        static readonly List<(Object obj, float due)> delayed = new List<(Object, float)>();
+        static readonly List<Object> pending = new List<Object>();
+        static readonly Dictionary<(Type, string, int), MethodInfo> methods = new Dictionary<(Type, string, int), MethodInfo>();
+        // Where the loop is: 1 FixedUpdate, 2 after physics, 3 Update, 4 coroutines, 5 LateUpdate, 6 end of frame, 8 outside a frame.
+        internal static int phase = 8;
+        const int Fixed = 1, AfterFixed = 2, Update = 3, Routines = 4, Late = 5, EndOfFrame = 6, Outside = 8;
+
+        public static void Step(float dt)
+        {
+            if (dt < 0f) dt = 0f;
+            Time.Advance(dt);
+            Input.NextFrame();
+            Purge();
+            try
+            {
+                if (Time.timeScale > 0f)
+                {
+                    phase = Fixed; Time.inFixed = true;
+                    Each("FixedUpdate");
+                    Physics2D.Simulate(Time.fixedDeltaTime);
+                    phase = AfterFixed; Resume();
+                    Time.inFixed = false;
+                }
+                phase = Update; Each("Update");
+                phase = Routines; RunInvokes(); Resume();
+                phase = Late; Each("LateUpdate");
+                phase = EndOfFrame; Resume();
+                phase = 7; FlushDestroys(); RunAfterFrame();
+            }
+            finally { phase = Outside; Time.inFixed = false; }
+        }
+
+        public static void Reset()
+        {
+            phase = 7;
+            foreach (var g in gameObjects.ToArray()) if (!g.destroyed && g.transform.par == null) DestroyNow(g);
+            foreach (var g in gameObjects.ToArray()) if (!g.destroyed) DestroyNow(g);
+            gameObjects.Clear(); behaviours.Clear(); colliders.Clear(); bodies.Clear(); cameras.Clear();
+            routines.Clear(); invokes.Clear(); delayed.Clear(); pending.Clear(); after.Clear();
+            Time.Reset(); Input.Reset(); Physics2D.Reset(); SceneManagement.SceneManager.Reset(); Screen.Reset();
+            phase = Outside;
+        }
+
+        static readonly List<Action> after = new List<Action>();
+        internal static void AfterFrame(Action a) => after.Add(a);
+        static void RunAfterFrame()
+        {
+            var list = after.ToArray(); after.Clear();
+            foreach (var a in list) try { a(); } catch (Exception e) { Debug.LogException(e); }
+        }
+
+        internal static void Track(Component c)
+        {
+            if (c is MonoBehaviour mb) behaviours.Add(mb);
+            else if (c is Collider2D col) colliders.Add(col);
+            else if (c is Rigidbody2D rb) bodies.Add(rb);
+            else if (c is Camera cam) cameras.Add(cam);
+        }
+
+        static void Purge()
+        {
+            gameObjects.RemoveAll(g => g.destroyed); behaviours.RemoveAll(b => b.destroyed); colliders.RemoveAll(c => c.destroyed);
+            bodies.RemoveAll(b => b.destroyed); cameras.RemoveAll(c => c.destroyed); routines.RemoveAll(r => r.done);
+        }
+
+        static void Each(string message)
+        {
+            foreach (var mb in behaviours.ToArray())
+            {
+                if (!mb.isActiveAndEnabled) continue;
+                if (!mb.started) { mb.started = true; Call(mb, "Start", true); if (!mb.isActiveAndEnabled) continue; }
+                Call(mb, message, false);
+            }
+        }
+
+        internal static MethodInfo FindMethod(Type t, string name, int args)
+        {
+            if (methods.TryGetValue((t, name, args), out var m)) return m;
+            for (Type c = t; c != null && c != typeof(MonoBehaviour) && c != typeof(object) && m == null; c = c.BaseType)
+                m = c.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                     .FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args && !x.ContainsGenericParameters);
+            return methods[(t, name, args)] = m;
+        }
+
+        static void Call(MonoBehaviour mb, string message, bool routine, object arg = null)
+        {
+            var m = FindMethod(mb.GetType(), message, arg == null ? 0 : 1);
+            if (m == null) return;
+            try
+            {
+                object r = m.Invoke(mb, arg == null ? null : new[] { arg });
+                if (routine && r is IEnumerator e) StartRoutine(mb, e);
+            }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+
+        internal static void Send(List<Component> comps, string method, object value)
+        {
+            foreach (var c in comps) if (c is MonoBehaviour mb && !mb.destroyed)
+                {
+                    var m = FindMethod(mb.GetType(), method, 1) ?? FindMethod(mb.GetType(), method, 0);
+                    if (m == null) continue;
+                    try { m.Invoke(mb, m.GetParameters().Length == 1 ? new[] { value } : null); }
+                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                }
+        }
+
+        internal static void Wake(Component c)
+        {
+            if (c.awoken || c.destroyed) return;
+            c.awoken = true;
+            if (c is MonoBehaviour mb) Call(mb, "Awake", false);
+        }
+        internal static void Enable(Component c)
+        {
+            if (c.destroyed || !c.awoken || (c is Behaviour b && !b.m_Enabled)) return;
+            c.EngineEnable();
+            if (c is MonoBehaviour mb) Call(mb, "OnEnable", false);
+        }
+        internal static void Disable(Component c)
+        {
+            if (!c.awoken || (c is Behaviour b && !b.m_Enabled)) return;
+            c.EngineDisable();
+            if (c is MonoBehaviour mb) Call(mb, "OnDisable", false);
+        }
+
+        // Runs change (activation or re-parenting) and then the OnEnable/OnDisable of every object whose activeInHierarchy flipped.
+        internal static void ChangeActive(GameObject g, Action change)
+        {
+            var sub = g.Descend(true).ToList();
+            var was = sub.Select(x => x.activeInHierarchy).ToList();
+            change();
+            for (int i = 0; i < sub.Count; i++)
+            {
+                var x = sub[i]; bool now = x.activeInHierarchy;
+                if (now == was[i] || x.destroyed) continue;
+                foreach (var c in x.comps.ToArray())
+                {
+                    if (now) { Wake(c); Enable(c); }
+                    else { Disable(c); StopFor(c); }
+                }
+            }
+        }
+        static void StopFor(Component c)
+        {
+            foreach (var r in routines) if (r.mb == c) r.done = true;
+        }
+
+        internal static IEnumerable<Object> Find(Type t, bool includeInactive)
+        {
+            foreach (var g in gameObjects.ToArray())
+            {
+                if (g.destroyed || (!includeInactive && !g.activeInHierarchy)) continue;
+                if (t.IsInstanceOfType(g)) yield return g;
+                foreach (var c in g.comps.ToArray()) if (!c.destroyed && t.IsInstanceOfType(c)) yield return c;
+            }
+        }
+
+        internal static void ScheduleDestroy(Object o, float t)
+        {
+            if (o is Transform) { Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead."); return; }
+            if (t > 0f) delayed.Add((o, Time.time + t));
+            else if (!pending.Contains(o)) pending.Add(o);
+        }
+        static void FlushDestroys()
+        {
+            for (int i = delayed.Count - 1; i >= 0; i--)
+                if (Time.time >= delayed[i].due) { if (!pending.Contains(delayed[i].obj)) pending.Add(delayed[i].obj); delayed.RemoveAt(i); }
+            for (int guard = 0; pending.Count > 0 && guard < 1000; guard++)
+            {
+                var batch = pending.ToArray(); pending.Clear();
+                foreach (var o in batch) DestroyNow(o);
+            }
+        }
+
+        internal static void DestroyNow(Object o)
+        {
+            if (o == null || o.destroyed || o.destroying) return;
+            o.destroying = true;
+            if (o is GameObject g)
+            {
+                var sub = g.Descend(true).ToList();
+                foreach (var x in sub) if (x.activeInHierarchy) foreach (var c in x.comps.ToArray()) if (!c.destroyed) Disable(c);
+                foreach (var x in sub) foreach (var c in x.comps.ToArray()) if (!c.destroyed) Gone(c);
+                foreach (var x in sub) x.destroyed = true;
+                g.transform.par?.kids.Remove(g.transform);
+            }
+            else if (o is Component c)
+            {
+                if (c.go != null && c.go.activeInHierarchy) Disable(c);
+                Gone(c);
+                c.go?.comps.Remove(c);
+            }
+            o.destroyed = true;
+            delayed.RemoveAll(d => ReferenceEquals(d.obj, o));
+        }
+        static void Gone(Component c)
+        {
+            c.destroying = true;
+            if (c.awoken)
+            {
+                c.EngineDestroy();
+                if (c is MonoBehaviour mb) Call(mb, "OnDestroy", false);
+            }
+            StopFor(c);
+            invokes.RemoveAll(i => i.mb == c);
+            c.destroyed = true;
+        }
+
+        // Coroutines: a stack of enumerators per coroutine, so a yielded IEnumerator runs nested.
+        internal static Coroutine StartRoutine(MonoBehaviour mb, IEnumerator e)
+        {
+            if (e == null) { Debug.LogError("StartCoroutine: routine is null"); return null; }
+            if (!Object.Alive(mb) || !mb.gameObject.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + mb?.name + "' is inactive!");
+                return null;
+            }
+            var co = new Coroutine { mb = mb, root = e };
+            co.stack.Push(e);
+            routines.Add(co);
+            Run(co);
+            return co;
+        }
+        internal static void StopRoutine(MonoBehaviour mb, Coroutine c, IEnumerator e, string name)
+        {
+            foreach (var r in routines)
+                if (r.mb == mb && (c == null && e == null && name == null || r == c || (e != null && r.root == e) || (name != null && r.method == name)))
+                    r.done = true;
+        }
+        static void Run(Coroutine co)
+        {
+            while (!co.done)
+            {
+                if (co.stack.Count == 0) { co.done = true; return; }
+                var top = co.stack.Peek();
+                bool more;
+                try { more = top.MoveNext(); }
+                catch (Exception ex) { Debug.LogException(ex); more = false; }
+                if (co.done) return;
+                if (!more) { co.stack.Pop(); continue; }
+                object cur = top.Current;
+                if (cur is IEnumerator inner) { co.stack.Push(inner); continue; }
+                co.wait = cur; co.frame = Time.frameCount; co.phase = phase;
+                if (cur is WaitForSeconds w) co.until = Time.time + w.m_Seconds;
+                return;
+            }
+        }
+        static bool Before(Coroutine co, int p) => co.frame < Time.frameCount || (co.frame == Time.frameCount && co.phase < p);
+        static void Resume()
+        {
+            foreach (var co in routines.ToArray())
+            {
+                if (co.done) continue;
+                if (!Object.Alive(co.mb) || !co.mb.gameObject.activeInHierarchy) { co.done = true; continue; }
+                bool ready;
+                switch (co.wait)
+                {
+                    case WaitForFixedUpdate _: ready = phase == AfterFixed && Before(co, AfterFixed); break;
+                    case WaitForEndOfFrame _: ready = phase == EndOfFrame && Before(co, EndOfFrame); break;
+                    case Coroutine other: ready = phase == Routines && other.done; break;
+                    case WaitForSeconds _: ready = phase == Routines && co.frame < Time.frameCount && Time.time >= co.until; break;
+                    default: ready = phase == Routines && co.frame < Time.frameCount; break;
+                }
+                if (ready) Run(co);
+            }
+        }
+
+        internal static void AddInvoke(MonoBehaviour mb, string method, float time, float repeat)
+        {
+            if (FindMethod(mb.GetType(), method, 0) == null) { Debug.LogError("Trying to Invoke method: " + mb.GetType().Name + "." + method + " couldn't be called."); return; }
+            invokes.Add(new InvokeCall { mb = mb, method = method, due = Time.time + time, repeat = repeat });
+        }
+        static void RunInvokes()
+        {
+            foreach (var i in invokes.ToArray())
+            {
+                if (!Object.Alive(i.mb)) { invokes.Remove(i); continue; }
+                if (Time.time < i.due || !i.mb.gameObject.activeInHierarchy) continue;
+                if (i.repeat > 0f) i.due += i.repeat; else invokes.Remove(i);
+                Call(i.mb, i.method, false);
+            }
+        }
+        internal sealed class InvokeCall { public MonoBehaviour mb; public string method; public float due, repeat; }
+    }
+
+    public class YieldInstruction { }
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal MonoBehaviour mb; internal IEnumerator root; internal string method;
+        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal object wait; internal int frame, phase; internal float until; internal bool done;
+    }
+    public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
+    public sealed class WaitForFixedUpdate : YieldInstruction { }
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current => null;
+        public bool MoveNext() => keepWaiting;
+        public virtual void Reset() { }
+    }
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        public float waitTime; float until = -1f;
+        public WaitForSecondsRealtime(float time) { waitTime = time; }
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (until < 0f) until = Time.realtimeSinceStartup + waitTime;
+                if (Time.realtimeSinceStartup < until) return true;
+                until = -1f; return false;
+            }
+        }
+        public override void Reset() { until = -1f; }
+    }
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        readonly Func<bool> p; public WaitUntil(Func<bool> predicate) { p = predicate; }
+        public override bool keepWaiting => !p();
+    }
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        readonly Func<bool> p; public WaitWhile(Func<bool> predicate) { p = predicate; }
+        public override bool keepWaiting => p();
+    }
+
+    public static class Time
+    {
+        static float t, dt, udt, ut, fdt = 0.02f, scale = 1f, real, levelStart;
+        static int frames;
+        internal static bool inFixed;
+        public static float time => t;
+        public static float deltaTime => inFixed ? fdt : dt;
+        public static float fixedDeltaTime { get => fdt; set => fdt = value; }
+        public static float fixedTime => t;
+        public static float unscaledTime => ut;
+        public static float unscaledDeltaTime => udt;
+        public static float fixedUnscaledDeltaTime => udt;
+        public static float smoothDeltaTime => dt;
+        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        public static float realtimeSinceStartup => real;
+        public static double realtimeSinceStartupAsDouble => real;
+        public static double timeAsDouble => t;
+        public static float timeSinceLevelLoad => t - levelStart;
+        public static int frameCount => frames;
+        public static float timeScale { get => scale; set => scale = value < 0f ? 0f : value; }
+        internal static void Advance(float step)
+        {
+            frames++; udt = step; ut += step; real += step;
+            dt = step * scale; t += dt; fdt = dt;
+        }
+        internal static void LevelLoaded() => levelStart = t;
+        internal static void Reset() { t = dt = udt = ut = real = levelStart = 0f; fdt = 0.02f; scale = 1f; frames = 0; inFixed = false; }
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Debug
+    {
+        static void Write(string level, object m) => Console.WriteLine("[" + level + ": Unity Log] " + m);
+        public static void Log(object message) => Write("Info   ", message);
+        public static void Log(object message, Object context) => Log(message);
+        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
+        public static void LogWarning(object message) => Write("Warning", message);
+        public static void LogWarning(object message, Object context) => LogWarning(message);
+        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
+        public static void LogError(object message) => Write("Error  ", message);
+        public static void LogError(object message, Object context) => LogError(message);
+        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
+        public static void LogException(Exception e) => Write("Error  ", e);
+        public static void LogException(Exception e, Object context) => LogException(e);
+        public static void Assert(bool condition) { if (!condition) Write("Error  ", "Assertion failed"); }
+        public static void Assert(bool condition, object message) { if (!condition) Write("Error  ", message); }
+        public static void DrawLine(Vector3 a, Vector3 b) { }
+        public static void DrawLine(Vector3 a, Vector3 b, Color c, float duration = 0f) { }
+        public static void DrawRay(Vector3 a, Vector3 d) { }
+        public static void DrawRay(Vector3 a, Vector3 d, Color c, float duration = 0f) { }
+        public static bool isDebugBuild => false;
+    }
+
+    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
+
+    public static class Application
+    {
+        public static bool isPlaying => true;
+        public static bool isEditor => false;
+        public static bool isFocused => true;
+        public static bool runInBackground { get; set; } = true;
+        public static int targetFrameRate { get; set; } = -1;
+        public static string productName => "ROUNDS";
+        public static string companyName => "Landfall";
+        public static string version => "1.0";
+        public static string unityVersion => "2019.4";
+        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
+        public static string dataPath => Path.Combine(Environment.CurrentDirectory, "Rounds_Data");
+        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+        public static string persistentDataPath { get { var p = Path.Combine(Environment.CurrentDirectory, "UserData"); Directory.CreateDirectory(p); return p; } }
+        public static string temporaryCachePath => Path.GetTempPath();
+        public static void Quit() { Console.WriteLine("[Info   : Unity Log] Application.Quit"); }
+        public static void OpenURL(string url) { }
+    }
+
+    public static class Screen
+    {
+        static int w = 1920, h = 1080;
+        public static int width => w;
+        public static int height => h;
+        public static bool fullScreen { get; set; }
+        public static float dpi => 96f;
+        public static void SetResolution(int width, int height, bool fullscreen) { w = width; h = height; fullScreen = fullscreen; }
+        internal static void Reset() { w = 1920; h = 1080; }
+    }
+
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.Find(typeof(T), true).Cast<T>().ToArray();
+        public static Object[] FindObjectsOfTypeAll(Type type) => Engine.Find(type, true).ToArray();
+        public static T Load<T>(string path) where T : Object => null;
+        public static Object Load(string path) => null;
+        public static Object Load(string path, Type type) => null;
+    }
+}

@@ -1,0 +1,387 @@
+// Stand-in for UnityEngine's 2D physics (colliders, Rigidbody2D, Physics2D queries), so the plug-ins run without the engine.
+// Every collider is a convex outline (1 to 4 world points) widened by a radius; queries are plain geometry on the live colliders.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum ForceMode2D { Force = 0, Impulse = 1 }
+    public enum RigidbodyType2D { Dynamic = 0, Kinematic = 1, Static = 2 }
+    public enum CapsuleDirection2D { Vertical = 0, Horizontal = 1 }
+    public enum RigidbodyInterpolation2D { None, Interpolate, Extrapolate }
+    public enum CollisionDetectionMode2D { Discrete, Continuous }
+    public enum RigidbodySleepMode2D { NeverSleep, StartAwake, StartAsleep }
+    [Flags] public enum RigidbodyConstraints2D { None = 0, FreezePositionX = 1, FreezePositionY = 2, FreezeRotation = 4, FreezePosition = 3, FreezeAll = 7 }
+
+    public sealed class PhysicsMaterial2D : Object
+    {
+        public float friction = 0.4f, bounciness;
+        public PhysicsMaterial2D() { }
+        public PhysicsMaterial2D(string name) { this.name = name; }
+    }
+
+    public struct RaycastHit2D
+    {
+        internal Vector2 m_Point, m_Normal, m_Centroid; internal float m_Distance, m_Fraction; internal Collider2D m_Collider;
+        public Vector2 point { get => m_Point; set => m_Point = value; }
+        public Vector2 normal { get => m_Normal; set => m_Normal = value; }
+        public Vector2 centroid { get => m_Centroid; set => m_Centroid = value; }
+        public float distance { get => m_Distance; set => m_Distance = value; }
+        public float fraction { get => m_Fraction; set => m_Fraction = value; }
+        public Collider2D collider => m_Collider;
+        public Rigidbody2D rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
+        public Transform transform => m_Collider != null ? m_Collider.transform : null;
+        public static implicit operator bool(RaycastHit2D h) => h.m_Collider != null;
+    }
+
+    public abstract class Collider2D : Behaviour
+    {
+        public bool isTrigger;
+        public Vector2 offset;
+        public PhysicsMaterial2D sharedMaterial;
+        public bool usedByEffector, usedByComposite;
+        public float density = 1f;
+        public Rigidbody2D attachedRigidbody { get { for (var t = transform; t != null; t = t.par) { var rb = t.go.GetComponent<Rigidbody2D>(); if (rb != null) return rb; } return null; } }
+        internal bool Live => isActiveAndEnabled;
+        // The world outline (points) and the radius around it.
+        internal abstract Vector2[] Outline(out float radius);
+        public Bounds bounds
+        {
+            get
+            {
+                var p = Outline(out float r); Vector2 mn = p[0], mx = p[0];
+                foreach (var q in p) { mn = Vector2.Min(mn, q); mx = Vector2.Max(mx, q); }
+                var b = new Bounds(); b.SetMinMax(new Vector3(mn.x - r, mn.y - r, transform.position.z), new Vector3(mx.x + r, mx.y + r, transform.position.z)); return b;
+            }
+        }
+        public Vector2 ClosestPoint(Vector2 position) => Geo.Closest(position, Outline(out float r), r);
+        public bool OverlapPoint(Vector2 point) => Geo.Distance(point, Outline(out float r), r) <= 0f;
+        public bool IsTouching(Collider2D other) => Object.Alive(other) && other.Live && Live && Geo.Overlap(this, other);
+        public bool IsTouchingLayers() => IsTouchingLayers(Physics2D.AllLayers);
+        public bool IsTouchingLayers(int layerMask) => Engine.colliders.Any(c => c != this && c.Live && ((1 << c.gameObject.layer) & layerMask) != 0 && Geo.Overlap(this, c));
+        public RaycastHit2D Raycast(Vector2 direction, float distance) => Physics2D.Raycast(transform.position, direction, distance);
+        internal Vector2 W(Vector2 local) => transform.TransformPoint(local);
+        internal float Scale() { var s = transform.lossyScale; return Math.Max(Math.Abs(s.x), Math.Abs(s.y)); }
+    }
+
+    public class BoxCollider2D : Collider2D
+    {
+        public Vector2 size = Vector2.one;
+        public float edgeRadius;
+        public bool autoTiling;
+        internal override Vector2[] Outline(out float radius)
+        {
+            radius = edgeRadius * Scale(); Vector2 h = size * 0.5f;
+            return new[] { W(offset + new Vector2(-h.x, -h.y)), W(offset + new Vector2(h.x, -h.y)), W(offset + new Vector2(h.x, h.y)), W(offset + new Vector2(-h.x, h.y)) };
+        }
+    }
+
+    public class CircleCollider2D : Collider2D
+    {
+        public float radius = 0.5f;
+        internal override Vector2[] Outline(out float r) { r = radius * Scale(); return new[] { W(offset) }; }
+    }
+
+    public class CapsuleCollider2D : Collider2D
+    {
+        public Vector2 size = new Vector2(0.5f, 1f);
+        public CapsuleDirection2D direction;
+        internal override Vector2[] Outline(out float r)
+        {
+            var s = transform.lossyScale; bool v = direction == CapsuleDirection2D.Vertical;
+            float rl = (v ? size.x : size.y) * 0.5f, half = Math.Max(0f, (v ? size.y : size.x) * 0.5f - rl);
+            r = rl * Math.Abs(v ? s.x : s.y);
+            Vector2 d = v ? new Vector2(0, half) : new Vector2(half, 0);
+            return new[] { W(offset - d), W(offset + d) };
+        }
+    }
+
+    public sealed class Rigidbody2D : Component
+    {
+        public Vector2 velocity;
+        public float angularVelocity;
+        public float mass = 1f, gravityScale = 1f, drag, angularDrag = 0.05f, inertia = 1f;
+        public bool simulated = true, useAutoMass, freezeRotation;
+        public RigidbodyType2D bodyType = RigidbodyType2D.Dynamic;
+        public RigidbodyConstraints2D constraints;
+        public RigidbodyInterpolation2D interpolation;
+        public CollisionDetectionMode2D collisionDetectionMode;
+        public RigidbodySleepMode2D sleepMode = RigidbodySleepMode2D.StartAwake;
+        public PhysicsMaterial2D sharedMaterial;
+        public Vector2 centerOfMass;
+        [NonSerialized] internal Vector2 force; [NonSerialized] internal float torque;
+        [NonSerialized] internal Vector2? moveTo; [NonSerialized] internal float? turnTo; [NonSerialized] bool asleep;
+        public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
+        public Vector2 position { get => transform.position; set => transform.position = new Vector3(value.x, value.y, transform.position.z); }
+        public float rotation { get => transform.eulerAngles.z; set => transform.rotation = Quaternion.Euler(0, 0, value); }
+        public Vector2 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+        public void AddForce(Vector2 f) => AddForce(f, ForceMode2D.Force);
+        public void AddForce(Vector2 f, ForceMode2D mode)
+        {
+            if (bodyType != RigidbodyType2D.Dynamic) return;
+            asleep = false;
+            if (mode == ForceMode2D.Impulse) velocity += f / Math.Max(mass, 0.0001f); else force += f;
+        }
+        public void AddRelativeForce(Vector2 f, ForceMode2D mode = ForceMode2D.Force) => AddForce(transform.TransformDirection(f), mode);
+        public void AddForceAtPosition(Vector2 f, Vector2 at, ForceMode2D mode = ForceMode2D.Force)
+        {
+            AddForce(f, mode);
+            Vector2 r = at - worldCenterOfMass; AddTorque(r.x * f.y - r.y * f.x, mode);
+        }
+        public void AddTorque(float t, ForceMode2D mode = ForceMode2D.Force)
+        {
+            if (bodyType != RigidbodyType2D.Dynamic) return;
+            if (mode == ForceMode2D.Impulse) angularVelocity += t / Math.Max(inertia, 0.0001f) * Mathf.Rad2Deg; else torque += t;
+        }
+        public void MovePosition(Vector2 p) => moveTo = p;
+        public void MoveRotation(float angle) => turnTo = angle;
+        public void MoveRotation(Quaternion q) => turnTo = q.eulerAngles.z;
+        public void Sleep() { asleep = true; velocity = Vector2.zero; angularVelocity = 0f; }
+        public void WakeUp() => asleep = false;
+        public bool IsSleeping() => asleep;
+        public bool IsAwake() => !asleep;
+        public Vector2 GetPoint(Vector2 world) => transform.InverseTransformPoint(world);
+        public Vector2 GetRelativePoint(Vector2 local) => transform.TransformPoint(local);
+        public Vector2 GetPointVelocity(Vector2 world) { Vector2 r = world - worldCenterOfMass; return velocity + angularVelocity * Mathf.Deg2Rad * new Vector2(-r.y, r.x); }
+        public bool OverlapPoint(Vector2 p) => Colliders().Any(c => c.OverlapPoint(p));
+        public int GetAttachedColliders(Collider2D[] results) { var cs = Colliders().ToArray(); int n = Math.Min(cs.Length, results.Length); Array.Copy(cs, results, n); return n; }
+        internal IEnumerable<Collider2D> Colliders() => Engine.colliders.Where(c => c.Live && c.attachedRigidbody == this);
+
+        // One physics step: gravity, forces, drag, then a move that stops at non-trigger colliders that are not dynamic bodies.
+        internal void Tick(float dt, List<Collider2D> solids)
+        {
+            var t = transform;
+            if (moveTo.HasValue) { position = moveTo.Value; moveTo = null; }
+            if (turnTo.HasValue) { rotation = turnTo.Value; turnTo = null; }
+            if (bodyType == RigidbodyType2D.Static || asleep) { force = Vector2.zero; torque = 0f; return; }
+            if (bodyType == RigidbodyType2D.Dynamic)
+            {
+                velocity += (Physics2D.gravity * gravityScale + force / Math.Max(mass, 0.0001f)) * dt;
+                angularVelocity += torque / Math.Max(inertia, 0.0001f) * Mathf.Rad2Deg * dt;
+                velocity *= 1f / (1f + drag * dt); angularVelocity *= 1f / (1f + angularDrag * dt);
+            }
+            force = Vector2.zero; torque = 0f;
+            if ((constraints & RigidbodyConstraints2D.FreezePositionX) != 0) velocity.x = 0f;
+            if ((constraints & RigidbodyConstraints2D.FreezePositionY) != 0) velocity.y = 0f;
+            if (freezeRotation || (constraints & RigidbodyConstraints2D.FreezeRotation) != 0) angularVelocity = 0f;
+            Vector2 delta = velocity * dt;
+            var mine = bodyType == RigidbodyType2D.Dynamic ? Colliders().Where(c => !c.isTrigger).ToList() : new List<Collider2D>();
+            if (mine.Count == 0) t.position += (Vector3)delta;
+            else
+            {
+                var others = solids.Where(s => s.attachedRigidbody != this && mine.Any(m => !Physics2D.Ignored(m, s))).ToList();
+                var inside = new HashSet<Collider2D>(others.Where(s => mine.Any(m => Geo.Overlap(m, s))));
+                others.RemoveAll(inside.Contains);
+                int steps = Math.Min(20, Math.Max(1, (int)Math.Ceiling(delta.magnitude / 0.2f)));
+                bool hitX = false, hitY = false;
+                for (int i = 0; i < steps; i++)
+                {
+                    if (!hitX && delta.x != 0f) hitX = Slide(new Vector2(delta.x / steps, 0f), mine, others);
+                    if (!hitY && delta.y != 0f) hitY = Slide(new Vector2(0f, delta.y / steps), mine, others);
+                }
+                if (hitX) velocity.x = 0f;
+                if (hitY)
+                {
+                    if (velocity.y < 0f) velocity.x = Mathf.MoveTowards(velocity.x, 0f, 0.4f * Math.Abs(Physics2D.gravity.y * gravityScale) * dt);
+                    velocity.y = 0f;
+                }
+            }
+            if (angularVelocity != 0f) t.rotation = Quaternion.Euler(0, 0, t.eulerAngles.z + angularVelocity * dt);
+        }
+        // Moves by d, or as far as possible before touching one of the others; true if it was stopped.
+        bool Slide(Vector2 d, List<Collider2D> mine, List<Collider2D> others)
+        {
+            var t = transform; Vector3 start = t.position;
+            bool Blocked() => others.Any(o => mine.Any(m => Geo.Overlap(m, o)));
+            t.position = start + (Vector3)d;
+            if (!Blocked()) return false;
+            float lo = 0f, hi = 1f;
+            for (int i = 0; i < 6; i++) { float mid = (lo + hi) * 0.5f; t.position = start + (Vector3)(d * mid); if (Blocked()) hi = mid; else lo = mid; }
+            t.position = start + (Vector3)(d * lo);
+            return true;
+        }
+    }
+
+    public static class Physics2D
+    {
+        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public static Vector2 gravity = new Vector2(0f, -20f);
+        public static bool queriesHitTriggers = true, queriesStartInColliders = true, autoSimulation = true;
+        static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
+        static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
+        internal static void Reset() { gravity = new Vector2(0f, -20f); queriesHitTriggers = true; queriesStartInColliders = true; autoSimulation = true; ignoredPairs.Clear(); ignoredLayers.Clear(); }
+
+        public static void IgnoreCollision(Collider2D a, Collider2D b, bool ignore = true) { var k = Key(a.GetInstanceID(), b.GetInstanceID()); if (ignore) ignoredPairs.Add(k); else ignoredPairs.Remove(k); }
+        public static bool GetIgnoreCollision(Collider2D a, Collider2D b) => ignoredPairs.Contains(Key(a.GetInstanceID(), b.GetInstanceID()));
+        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { var k = Key(a, b); if (ignore) ignoredLayers.Add(k); else ignoredLayers.Remove(k); }
+        public static bool GetIgnoreLayerCollision(int a, int b) => ignoredLayers.Contains(Key(a, b));
+        static (int, int) Key(int a, int b) => a < b ? (a, b) : (b, a);
+        internal static bool Ignored(Collider2D a, Collider2D b) => GetIgnoreCollision(a, b) || GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer);
+
+        public static bool Simulate(float step)
+        {
+            if (step <= 0f) return false;
+            var solids = Engine.colliders.Where(c => c.Live && !c.isTrigger && (c.attachedRigidbody == null || c.attachedRigidbody.bodyType != RigidbodyType2D.Dynamic || !c.attachedRigidbody.simulated)).ToList();
+            foreach (var rb in Engine.bodies.ToArray())
+                if (!rb.destroyed && rb.simulated && rb.gameObject.activeInHierarchy) rb.Tick(step, solids);
+            return true;
+        }
+
+        static IEnumerable<Collider2D> Candidates(int mask) => Engine.colliders.ToArray().Where(c => c.Live && ((1 << c.gameObject.layer) & mask) != 0 && (queriesHitTriggers || !c.isTrigger));
+
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction) => Raycast(origin, direction, float.PositiveInfinity, DefaultRaycastLayers);
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance) => Raycast(origin, direction, distance, DefaultRaycastLayers);
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask) => RaycastAll(origin, direction, distance, layerMask).FirstOrDefault();
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask, float minDepth, float maxDepth = float.PositiveInfinity) => Raycast(origin, direction, distance, layerMask);
+        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Cast(origin, direction, distance, layerMask, 0f);
+        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Fill(RaycastAll(origin, direction, distance, layerMask), results);
+        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => LinecastAll(start, end, layerMask).FirstOrDefault();
+        public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => Cast(start, end - start, (end - start).magnitude, layerMask, 0f);
+        public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Cast(origin, direction, distance, layerMask, radius).FirstOrDefault();
+        public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Cast(origin, direction, distance, layerMask, radius);
+
+        // Ray (or a circle of the given radius) swept against every candidate, sorted by distance.
+        static RaycastHit2D[] Cast(Vector2 origin, Vector2 direction, float distance, int mask, float radius)
+        {
+            var hits = new List<RaycastHit2D>();
+            Vector2 dir = direction.normalized;
+            if (dir == Vector2.zero && distance > 0f) return hits.ToArray();
+            foreach (var c in Candidates(mask))
+            {
+                var pts = c.Outline(out float r);
+                if (!Geo.Ray(origin, dir, pts, r + radius, out float t, out Vector2 n)) continue;
+                if (t > distance) continue;
+                if (t == 0f && !queriesStartInColliders) continue;
+                Vector2 centre = origin + dir * t;
+                var h = new RaycastHit2D { m_Collider = c, m_Distance = t, m_Fraction = float.IsInfinity(distance) || distance == 0f ? t : t / distance, m_Normal = n, m_Centroid = centre, m_Point = t == 0f ? (radius > 0f ? c.ClosestPoint(origin) : origin) : centre - n * radius };
+                hits.Add(h);
+            }
+            return hits.OrderBy(h => h.m_Distance).ToArray();
+        }
+        static int Fill<T>(T[] found, T[] results) { int n = Math.Min(found.Length, results.Length); Array.Copy(found, results, n); return n; }
+
+        static Collider2D[] Overlap(Vector2[] pts, float r, int mask) => Candidates(mask).Where(c => { var q = c.Outline(out float cr); return Geo.PolyDistance(pts, q) <= r + cr; }).ToArray();
+        static Vector2[] Box(Vector2 point, Vector2 size, float angle)
+        {
+            var q = Quaternion.Euler(0, 0, angle); Vector2 h = size * 0.5f;
+            return new[] { point + (Vector2)(q * new Vector2(-h.x, -h.y)), point + (Vector2)(q * new Vector2(h.x, -h.y)), point + (Vector2)(q * new Vector2(h.x, h.y)), point + (Vector2)(q * new Vector2(-h.x, h.y)) };
+        }
+        static Vector2[] Capsule(Vector2 point, Vector2 size, CapsuleDirection2D d, float angle, out float r)
+        {
+            bool v = d == CapsuleDirection2D.Vertical; r = (v ? size.x : size.y) * 0.5f;
+            float half = Math.Max(0f, (v ? size.y : size.x) * 0.5f - r);
+            Vector2 a = (Vector2)(Quaternion.Euler(0, 0, angle) * (v ? new Vector3(0, half) : new Vector3(half, 0)));
+            return new[] { point - a, point + a };
+        }
+        public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => OverlapCircleAll(point, radius, layerMask).FirstOrDefault();
+        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => Overlap(new[] { point }, radius, layerMask);
+        public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers) => Fill(OverlapCircleAll(point, radius, layerMask), results);
+        public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => OverlapBoxAll(point, size, angle, layerMask).FirstOrDefault();
+        public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => Overlap(Box(point, size, angle), 0f, layerMask);
+        public static Collider2D OverlapCapsule(Vector2 point, Vector2 size, CapsuleDirection2D direction, float angle, int layerMask = DefaultRaycastLayers) => OverlapCapsuleAll(point, size, direction, angle, layerMask).FirstOrDefault();
+        public static Collider2D[] OverlapCapsuleAll(Vector2 point, Vector2 size, CapsuleDirection2D direction, float angle, int layerMask = DefaultRaycastLayers) { var p = Capsule(point, size, direction, angle, out float r); return Overlap(p, r, layerMask); }
+        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers) => OverlapPointAll(point, layerMask).FirstOrDefault();
+        public static Collider2D[] OverlapPointAll(Vector2 point, int layerMask = DefaultRaycastLayers) => Overlap(new[] { point }, 0f, layerMask);
+        public static Collider2D OverlapArea(Vector2 a, Vector2 b, int layerMask = DefaultRaycastLayers) => OverlapAreaAll(a, b, layerMask).FirstOrDefault();
+        public static Collider2D[] OverlapAreaAll(Vector2 a, Vector2 b, int layerMask = DefaultRaycastLayers) => OverlapBoxAll((a + b) * 0.5f, new Vector2(Math.Abs(a.x - b.x), Math.Abs(a.y - b.y)), 0f, layerMask);
+    }
+
+    // Plain geometry on convex outlines widened by a radius.
+    static class Geo
+    {
+        static float Cross(Vector2 a, Vector2 b) => a.x * b.y - a.y * b.x;
+        internal static Vector2 OnSegment(Vector2 p, Vector2 a, Vector2 b)
+        {
+            Vector2 ab = b - a; float l = ab.sqrMagnitude;
+            return l < 1e-12f ? a : a + ab * Mathf.Clamp01(Vector2.Dot(p - a, ab) / l);
+        }
+        internal static bool Inside(Vector2 p, Vector2[] poly)
+        {
+            if (poly.Length < 3) return false;
+            int sign = 0;
+            for (int i = 0; i < poly.Length; i++)
+            {
+                float c = Cross(poly[(i + 1) % poly.Length] - poly[i], p - poly[i]);
+                if (Math.Abs(c) < 1e-9f) continue;
+                int s = c > 0 ? 1 : -1; if (sign == 0) sign = s; else if (s != sign) return false;
+            }
+            return true;
+        }
+        internal static Vector2 OnOutline(Vector2 p, Vector2[] poly)
+        {
+            if (poly.Length == 1) return poly[0];
+            if (Inside(p, poly)) return p;
+            Vector2 best = poly[0]; float bd = float.MaxValue;
+            for (int i = 0; i < poly.Length; i++)
+            {
+                if (poly.Length == 2 && i == 1) break;
+                var q = OnSegment(p, poly[i], poly[(i + 1) % poly.Length]); float d = (q - p).sqrMagnitude;
+                if (d < bd) { bd = d; best = q; }
+            }
+            return best;
+        }
+        internal static float Distance(Vector2 p, Vector2[] poly, float r) => Math.Max(0f, (OnOutline(p, poly) - p).magnitude - r);
+        internal static Vector2 Closest(Vector2 p, Vector2[] poly, float r)
+        {
+            Vector2 q = OnOutline(p, poly), d = p - q; float m = d.magnitude;
+            return m <= r ? p : q + d / m * r;
+        }
+        static bool SegmentsCross(Vector2 a, Vector2 b, Vector2 c, Vector2 d)
+        {
+            float d1 = Cross(b - a, c - a), d2 = Cross(b - a, d - a), d3 = Cross(d - c, a - c), d4 = Cross(d - c, b - c);
+            return ((d1 > 0 && d2 < 0) || (d1 < 0 && d2 > 0)) && ((d3 > 0 && d4 < 0) || (d3 < 0 && d4 > 0));
+        }
+        static IEnumerable<(Vector2, Vector2)> Edges(Vector2[] p)
+        {
+            if (p.Length == 2) yield return (p[0], p[1]);
+            else if (p.Length > 2) for (int i = 0; i < p.Length; i++) yield return (p[i], p[(i + 1) % p.Length]);
+        }
+        // Distance between two convex outlines (0 when they touch or overlap).
+        internal static float PolyDistance(Vector2[] a, Vector2[] b)
+        {
+            if (Inside(a[0], b) || Inside(b[0], a)) return 0f;
+            foreach (var (p, q) in Edges(a)) foreach (var (r, s) in Edges(b)) if (SegmentsCross(p, q, r, s)) return 0f;
+            float best = float.MaxValue;
+            foreach (var p in a) best = Math.Min(best, (OnOutline(p, b) - p).magnitude);
+            foreach (var p in b) best = Math.Min(best, (OnOutline(p, a) - p).magnitude);
+            return best;
+        }
+        internal static bool Overlap(Collider2D x, Collider2D y)
+        {
+            var a = x.Outline(out float ra); var b = y.Outline(out float rb);
+            return PolyDistance(a, b) <= ra + rb;
+        }
+        // First hit of a ray (unit direction) on an outline widened by r: distance and surface normal.
+        internal static bool Ray(Vector2 o, Vector2 dir, Vector2[] poly, float r, out float t, out Vector2 n)
+        {
+            t = 0f; n = -dir;
+            if ((OnOutline(o, poly) - o).magnitude <= r) return true;
+            float bt = float.MaxValue; Vector2 bn = -dir; bool hit = false;
+            void Seg(Vector2 a, Vector2 b, Vector2 normal)
+            {
+                Vector2 e = b - a; float den = Cross(dir, e);
+                if (Math.Abs(den) < 1e-12f) return;
+                float tt = Cross(a - o, e) / den, s = Cross(a - o, dir) / den;
+                if (tt >= 0f && s >= 0f && s <= 1f && tt < bt) { bt = tt; bn = normal; hit = true; }
+            }
+            void Circle(Vector2 c)
+            {
+                Vector2 m = o - c; float bq = Vector2.Dot(m, dir), cq = m.sqrMagnitude - r * r;
+                if (cq > 0f && bq > 0f) return;
+                float disc = bq * bq - cq; if (disc < 0f) return;
+                float tt = Math.Max(0f, -bq - (float)Math.Sqrt(disc));
+                if (tt < bt) { bt = tt; bn = (o + dir * tt - c).normalized; hit = true; }
+            }
+            foreach (var (a, b) in Edges(poly))
+            {
+                Vector2 e = (b - a).normalized, nn = new Vector2(e.y, -e.x);
+                if (Vector2.Dot(nn, dir) > 0f) nn = -nn;
+                Seg(a + nn * r, b + nn * r, nn);
+            }
+            if (r > 0f) foreach (var c in poly) Circle(c);
+            t = bt; n = bn;
+            return hit;
+        }
+    }
+}
