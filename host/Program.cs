@@ -42,6 +42,27 @@ namespace Host
         {
             for (int i = (int)Math.Round(seconds / Frame); i > 0; i--) Engine.Step(Frame);
         }
+
+        public static Player Player(int id) => PlayerManager.instance.players.First(p => p.playerID == id);
+
+        public static void Give(Player p, string title)
+        {
+            ModdingUtils.Utils.Cards.instance.AddCardToPlayer(p, CardChoice.instance.cards.First(c => c.cardName == title), false, "", 0f, 0f, true);
+        }
+
+        // An action (fire block jump left right up down) of the player, or a key on the keyboard.
+        public static void Press(Player p, string action, bool down)
+        {
+            PlayerActions a = p.data.playerActions;
+            PlayerAction act = action switch
+            {
+                "fire" => a.Fire, "block" => a.Block, "jump" => a.Jump,
+                "left" => a.Left, "right" => a.Right, "up" => a.Up, "down" => a.Down,
+                _ => null
+            };
+            if (act != null) act.IsPressed = down;
+            else Input.SetKey((KeyCode)Enum.Parse(typeof(KeyCode), action, true), down);
+        }
     }
 
     public static class Program
@@ -60,7 +81,7 @@ namespace Host
         }
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
-        static Player P(string s) => PlayerManager.instance.players.First(p => p.playerID == int.Parse(s));
+        static Player P(string s) => Loader.Player(int.Parse(s));
         static string Rest(string[] w, int from) => string.Join(" ", w.Skip(from));
 
         static void Do(string[] w)
@@ -69,10 +90,10 @@ namespace Host
             {
                 case "mode": GameModeManager.SetGameMode(Rest(w, 1)); break;
                 case "join": for (int i = int.Parse(w[1]); i > 0; i--) World.Join(); World.ReadyAll(); Loader.Run(Loader.Frame); break;
-                case "card": ModdingUtils.Utils.Cards.instance.AddCardToPlayer(P(w[1]), CardChoice.instance.cards.First(c => c.cardName == Rest(w, 2)), false, "", 0f, 0f, true); break;
+                case "card": Loader.Give(P(w[1]), Rest(w, 2)); break;
                 case "place": P(w[1]).transform.position = new Vector3(F(w[2]), F(w[3]), 0f); break;
                 case "aim": P(w[1]).data.input.aimDirection = new Vector3(F(w[2]), F(w[3]), 0f); break;
-                case "hold": case "release": Press(P(w[1]), w[2], w.Length > 3 ? w[3] : null, w[0] == "hold"); break;
+                case "hold": case "release": Loader.Press(P(w[1]), w[2] == "key" ? w[3] : w[2], w[0] == "hold"); break;
                 case "run": Loader.Run(F(w[1])); break;
                 case "pick": CardChoice.Picks[int.Parse(w[1])] = Rest(w, 2); break;
                 case "answer": PopUpHandler.Answers.Enqueue(w[1] == "yes"); break;
@@ -81,23 +102,10 @@ namespace Host
             }
         }
 
-        static void Press(Player p, string action, string key, bool down)
-        {
-            if (action == "key") { Input.SetKey((KeyCode)Enum.Parse(typeof(KeyCode), key, true), down); return; }
-            PlayerActions a = p.data.playerActions;
-            PlayerAction act = action switch
-            {
-                "fire" => a.Fire, "block" => a.Block, "jump" => a.Jump,
-                "left" => a.Left, "right" => a.Right, "up" => a.Up, "down" => a.Down,
-                _ => throw new ArgumentException("unknown action " + action)
-            };
-            act.IsPressed = down;
-        }
-
         static string Status(Player p)
         {
             CharacterData d = p.data;
-            GunAmmo ammo = d.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
+            GunAmmo ammo = d.weaponHandler.gun.GetComponentInChildren<GunAmmo>(true);
             return string.Format(CultureInfo.InvariantCulture, "player {0} team {1}: health {2:0.#}/{3:0.#}{4} at ({5:0.##}, {6:0.##}) velocity ({7:0.##}, {8:0.##}) ammo {9}/{10} cards [{11}]",
                 p.playerID, p.teamID, d.health, d.maxHealth, d.dead ? " dead" : "", p.transform.position.x, p.transform.position.y,
                 d.playerVel.velocity.x, d.playerVel.velocity.y, Traverse.Create(ammo).Field("currentAmmo").GetValue<int>(), ammo.maxAmmo,

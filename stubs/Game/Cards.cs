@@ -42,8 +42,6 @@ public enum PickerType { Team, Player }
 /// <summary>Carries a card's stat changes onto a player.</summary>
 public class ApplyCardStats : MonoBehaviour
 {
-    public bool shootToPick;
-
     /// <summary>
     /// Copies this card's modifiers onto the player: the card's Gun (multipliers and additions), its ammo onto the
     /// magazine, CharacterStatModifiers (health scales max health), Block, and the object it adds to the player.

@@ -41,7 +41,6 @@ public class Gun : MonoBehaviour
     public ProjectilesToSpawn[] projectiles = new ProjectilesToSpawn[0];
     public Transform shootPosition;
     public SoundGun soundGun = new SoundGun();
-    public Action<GameObject> ShootPojectileAction;
     GunAmmo _ammo;
 
     GunAmmo Ammo => _ammo != null ? _ammo : (_ammo = GetComponentInChildren<GunAmmo>(true));
@@ -160,7 +159,6 @@ public class Gun : MonoBehaviour
         RayCastTrail trail = bullet.GetComponent<RayCastTrail>();
         if (trail != null) trail.MoveRay();
         if (useAmmo && Ammo != null) Ammo.Shoot(bullet);
-        ShootPojectileAction?.Invoke(bullet);
     }
 }
 
@@ -362,7 +360,6 @@ public class ProjectileHit : MonoBehaviour
     public GameObject ownWeapon;
     public ObjectsToSpawn[] objectsToSpawn = new ObjectsToSpawn[0];
     public List<HealthHandler> playersHit = new List<HealthHandler>();
-    public Action<HitInfo> hitAction;
     bool _done;
 
     public void RemoveOwnPlayerFromPlayersHit()
@@ -399,7 +396,6 @@ public class ProjectileHit : MonoBehaviour
         foreach (ObjectsToSpawn o in objectsToSpawn)
             ObjectsToSpawn.SpawnObject(transform, info, o, health, ownPlayer != null ? ownPlayer.GetTeamColors() : null, damage * dealDamageMultiplierr, sa, wasBlocked);
         UnityEngine.Object.Destroy(sa.gameObject);
-        hitAction?.Invoke(info);
         if (health == null && reflects > 0)
         {
             reflects--;
@@ -423,7 +419,6 @@ public class MoveTransform : MonoBehaviour
     public float drag;
     public float multiplier = 1f;
     public Vector3 velocity;
-    public float distanceTravelled;
     public float maxLife = 8f;
     float _born = -1f;
 
@@ -435,7 +430,6 @@ public class MoveTransform : MonoBehaviour
         if (drag > 0f) velocity *= Mathf.Max(0f, 1f - drag * dt);
         Vector3 step = velocity * dt;
         transform.position += step;
-        distanceTravelled += step.magnitude;
         if (velocity.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(velocity.normalized);
         if (Time.time - _born > maxLife || transform.position.y < -80f) PhotonNetwork.Destroy(gameObject);
     }

@@ -163,6 +163,8 @@ public class PlayerAssigner : MonoBehaviour
     /// <summary>A player joins: a body from the factory, registered, with its lobby seat. The first human is on the keyboard.</summary>
     public Player JoinPlayer(bool human = true)
     {
+        if (!playersCanJoin) throw new InvalidOperationException("players cannot join now");
+        if (CharacterSelectionInstance.Seated >= maxPlayers) throw new InvalidOperationException("the game is full (" + maxPlayers + " players)");
         GameObject go = PhotonNetwork.Instantiate(playerPrefab.name, MapManager.SpawnPoint(players.Count), Quaternion.identity);
         Player p = go.GetComponent<Player>();
         CharacterData d = p.data;
@@ -190,11 +192,9 @@ public class MapManager : MonoBehaviour
 {
     public static MapManager instance;
     public int currentLevelID;
-    public bool isTestingMap;
     /// <summary>Stand-in: the playing field's extent (players beyond it are out of bounds).</summary>
     public static Rect Bounds = new Rect(-35f, -20f, 70f, 45f);
     public GameObject currentMap;
-    public Action<int> LevelLoaded;
 
     void Awake() => instance = this;
 
@@ -224,7 +224,6 @@ public class MapManager : MonoBehaviour
         rb.gravityScale = 2f;
         crate.AddComponent<PhotonView>();
         crate.AddComponent<NetworkPhysicsObject>();
-        LevelLoaded?.Invoke(currentLevelID);
     }
 
     void Box(string name, Vector2 at, Vector2 size)
@@ -349,6 +348,8 @@ public class CharacterSelectionInstance : MonoBehaviour
         return s;
     }
 
+    public static int Seated { get { All.RemoveAll(s => s == null); return All.Count(s => s.currentPlayer != null); } }
+
     public static CharacterSelectionInstance Of(Player p) { All.RemoveAll(s => s == null); return All.FirstOrDefault(s => s.currentPlayer == p); }
 
     public void StartPicking(Player pickingPlayer) { currentPlayer = pickingPlayer; isReady = false; }
@@ -397,7 +398,6 @@ public class NetworkPhysicsObject : MonoBehaviour
 {
     public Rigidbody2D rig;
     public PhotonView view;
-    public float bulletPushMultiplier = 1f;
     public CharacterData owner;
 
     void Awake() { rig = GetComponent<Rigidbody2D>(); view = GetComponent<PhotonView>(); }
@@ -407,6 +407,6 @@ public class NetworkPhysicsObject : MonoBehaviour
     public void BulletPush(Vector2 force, Vector2 worldPos, CharacterData asker)
     {
         if (rig == null) rig = GetComponent<Rigidbody2D>();
-        if (rig != null) rig.AddForceAtPosition(force * bulletPushMultiplier, worldPos, ForceMode2D.Impulse);
+        if (rig != null) rig.AddForceAtPosition(force, worldPos, ForceMode2D.Impulse);
     }
 }

@@ -63,7 +63,6 @@ public class CharacterData : MonoBehaviour
     public PlayerJump jump;
     public List<CardInfo> currentCards = new List<CardInfo>();
     public PhotonView view;
-    public Player lastSourceOfDamage;
     /// <summary>Stand-in: true once SetAI marked this body as driven by a PlayerAI rather than its actions.</summary>
     public bool isAI;
 
@@ -213,7 +212,9 @@ public class PlayerVelocity : MonoBehaviour
         float r = Radius * (_data.stats != null ? Mathf.Max(0.2f, _data.stats.sizeMultiplier) : 1f);
         int mask = LayerMask.GetMask("Default", "IgnorePlayer");
         Vector2 pos = transform.position;
-        if (Mathf.Abs(delta.x) > 0f)
+        PlayerCollision pc = GetComponent<PlayerCollision>();
+        if (pc != null && pc.IgnoringWalls) pos.x += delta.x;
+        else if (Mathf.Abs(delta.x) > 0f)
         {
             Vector2 d = new Vector2(Mathf.Sign(delta.x), 0f);
             RaycastHit2D hit = Cast(pos, d, r + Mathf.Abs(delta.x), mask);
@@ -293,7 +294,6 @@ public class Block : MonoBehaviour
     public float blockWindow = 0.3f;
     public int additionalBlocks;
     public List<GameObject> objectsToSpawn = new List<GameObject>();
-    public Action BlockAction;
     CharacterData _data;
 
     void Awake() => _data = GetComponent<CharacterData>();
@@ -326,16 +326,11 @@ public class Block : MonoBehaviour
         if (!dontSetCD) counter = 0f;
         foreach (GameObject o in objectsToSpawn)
             if (o != null) { GameObject made = UnityEngine.Object.Instantiate(o, transform.position, Quaternion.identity); }
-        BlockAction?.Invoke();
     }
 }
 
 public class HealthHandler : MonoBehaviour
 {
-    public float regeneration;
-    public bool isRespawning;
-    public Action<Vector2, bool> reviveAction;
-    public Action delayedReviveAction;
     public float flyingFor;
     CharacterData _data;
 
@@ -347,7 +342,7 @@ public class HealthHandler : MonoBehaviour
     {
         if (flyingFor > 0f) flyingFor -= Time.deltaTime;
         if (D == null || D.dead || !D.isPlaying) return;
-        float regen = regeneration + (D.stats != null ? D.stats.regen : 0f);
+        float regen = D.stats != null ? D.stats.regen : 0f;
         if (regen > 0f) Heal(regen * Time.deltaTime);
         if (transform.position.y < -60f || Mathf.Abs(transform.position.x) > 120f)
             CallTakeDamage(Vector2.up * (D.maxHealth * 10f + 1000f), transform.position, null, null, true);
@@ -364,7 +359,6 @@ public class HealthHandler : MonoBehaviour
     {
         if (D == null || D.dead || !D.isPlaying) return;
         if (!ignoreBlock && D.block != null && D.block.IsBlocking()) return;
-        if (damagingPlayer != null) D.lastSourceOfDamage = damagingPlayer;
         float amount = damage.magnitude;
         D.health -= amount;
         if (damagingPlayer != null && damagingPlayer.data != null && damagingPlayer.data.stats != null && damagingPlayer.data.stats.lifeSteal > 0f && damagingPlayer != D.player)
@@ -402,7 +396,6 @@ public class HealthHandler : MonoBehaviour
         D.health = isFullRevive ? D.maxHealth : Mathf.Max(1f, D.maxHealth * 0.5f);
         if (D.playerVel != null) D.playerVel.velocity = Vector2.zero;
         if (D.block != null) { D.block.counter = D.block.Cooldown(); D.block.sinceBlock = 10f; }
-        reviveAction?.Invoke(transform.position, isFullRevive);
     }
 
     public void CallTakeForce(Vector2 force, ForceMode2D forceMode = ForceMode2D.Impulse, bool forceIgnoreMass = false, bool ignoreBlock = false, float setFlying = 0f)
@@ -447,7 +440,6 @@ public class WeaponHandler : MonoBehaviour
 public class PlayerJump : MonoBehaviour
 {
     public float upForce = 22f;
-    public Action JumpAction;
     CharacterData _data;
     int _jumpsLeft;
 
@@ -477,7 +469,6 @@ public class PlayerJump : MonoBehaviour
         _data.playerVel.velocity = new Vector2(_data.playerVel.velocity.x, j);
         _data.isGrounded = false;
         _data.sinceGrounded = 0.2f;
-        JumpAction?.Invoke();
     }
 }
 

@@ -1,0 +1,35 @@
+using System.Linq;
+using Host;
+using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace JaldaVia.Tests
+{
+    // Every test starts from a cleared world with both plug-ins loaded the way the host loads them.
+    public abstract class GameTest
+    {
+        protected GameTest() { Loader.Start(); }
+
+        protected static Player P0 => Loader.Player(0);
+        protected static Player P1 => Loader.Player(1);
+
+        // Two players join and ready up; at the versus game's first pick each takes the named card,
+        // then the battle runs. Player 1 is nobody's bot: it does only what the test presses.
+        protected static void Battle(string card0, string card1 = "Last Word")
+        {
+            World.Join(); World.Join();
+            CardChoice.Picks[0] = card0;
+            CardChoice.Picks[1] = card1;
+            World.ReadyAll();
+            for (int i = 0; i < 600 && !GameManager.instance.battleOngoing; i++) Run(Loader.Frame);
+        }
+
+        protected static void Run(float seconds) => Loader.Run(seconds);
+        protected static void Hold(Player p, string action) => Loader.Press(p, action, true);
+        protected static void Release(Player p, string action) => Loader.Press(p, action, false);
+        protected static void Place(Player p, float x, float y) => p.transform.position = new Vector3(x, y, 0f);
+        protected static void Aim(Player p, float x, float y) => p.data.input.aimDirection = new Vector3(x, y, 0f);
+        protected static bool Holds(Player p, string title) => p.data.currentCards.Any(c => c.cardName == title);
+    }
+}
