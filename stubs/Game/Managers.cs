@@ -222,6 +222,7 @@ public class MapManager : MonoBehaviour
         var rb = crate.AddComponent<Rigidbody2D>();
         rb.mass = 20f;
         rb.gravityScale = 2f;
+        rb.freezeRotation = true;
         crate.AddComponent<PhotonView>();
         crate.AddComponent<NetworkPhysicsObject>();
     }

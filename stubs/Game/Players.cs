@@ -396,6 +396,9 @@ public class HealthHandler : MonoBehaviour
         D.health = isFullRevive ? D.maxHealth : Mathf.Max(1f, D.maxHealth * 0.5f);
         if (D.playerVel != null) D.playerVel.velocity = Vector2.zero;
         if (D.block != null) { D.block.counter = D.block.Cooldown(); D.block.sinceBlock = 10f; }
+        Gun gun = D.weaponHandler != null ? D.weaponHandler.gun : null;
+        GunAmmo ammo = gun != null ? gun.GetComponentInChildren<GunAmmo>(true) : null;
+        if (ammo != null) ammo.ReloadAmmo(false);
     }
 
     public void CallTakeForce(Vector2 force, ForceMode2D forceMode = ForceMode2D.Impulse, bool forceIgnoreMass = false, bool ignoreBlock = false, float setFlying = 0f)

@@ -9,7 +9,7 @@ namespace JaldaVia.Tests
     // Every test starts from a cleared world with both plug-ins loaded the way the host loads them.
     public abstract class GameTest
     {
-        protected GameTest() { Loader.Start(); }
+        protected GameTest() { Loader.Start(); UnityEngine.Random.InitState(1); }
 
         protected static Player P0 => Loader.Player(0);
         protected static Player P1 => Loader.Player(1);
