@@ -101,7 +101,19 @@ namespace UnityEngine
     {
         public Vector2 velocity;
         public float angularVelocity;
-        public float mass = 1f, gravityScale = 1f, drag, angularDrag = 0.05f, inertia = 1f;
+        public float mass = 1f, gravityScale = 1f, drag, angularDrag = 0.05f;
+        float? inertiaSet;
+        // Unity derives the rotational inertia from the mass and the collider shapes unless it is set.
+        public float inertia
+        {
+            get
+            {
+                if (inertiaSet.HasValue) return inertiaSet.Value;
+                var c = Colliders().FirstOrDefault(); if (c == null) return mass * 0.1f;
+                var b = c.bounds.size; return c is CircleCollider2D ? mass * b.x * b.x / 8f : mass * (b.x * b.x + b.y * b.y) / 12f;
+            }
+            set => inertiaSet = value;
+        }
         public bool simulated = true, useAutoMass, freezeRotation;
         public RigidbodyType2D bodyType = RigidbodyType2D.Dynamic;
         public RigidbodyConstraints2D constraints;
@@ -171,8 +183,22 @@ namespace UnityEngine
             else
             {
                 var others = solids.Where(s => s.attachedRigidbody != this && mine.Any(m => !Physics2D.Ignored(m, s))).ToList();
+                // Pushed out of whatever it already sinks into (a spinning corner, a body placed inside); what still overlaps is left out of this step.
+                for (int pass = 0; pass < 4; pass++)
+                {
+                    bool pushed = false;
+                    foreach (var o in others) foreach (var m in mine)
+                            if (Geo.Penetration(m, o, out Vector2 n, out float depth) && depth > 1e-4f)
+                            {
+                                t.position += (Vector3)(n * (depth + 1e-3f)); pushed = true;
+                                float vn = Vector2.Dot(velocity, n); if (vn < 0f) velocity -= n * vn;
+                                Rub(n, dt);
+                            }
+                    if (!pushed) break;
+                }
                 var inside = new HashSet<Collider2D>(others.Where(s => mine.Any(m => Geo.Overlap(m, s))));
                 others.RemoveAll(inside.Contains);
+                delta = velocity * dt;
                 int steps = Math.Min(20, Math.Max(1, (int)Math.Ceiling(delta.magnitude / 0.2f)));
                 bool hitX = false, hitY = false;
                 for (int i = 0; i < steps; i++)
@@ -181,13 +207,17 @@ namespace UnityEngine
                     if (!hitY && delta.y != 0f) hitY = Slide(new Vector2(0f, delta.y / steps), mine, others);
                 }
                 if (hitX) velocity.x = 0f;
-                if (hitY)
-                {
-                    if (velocity.y < 0f) velocity.x = Mathf.MoveTowards(velocity.x, 0f, 0.4f * Math.Abs(Physics2D.gravity.y * gravityScale) * dt);
-                    velocity.y = 0f;
-                }
+                if (hitY) { if (velocity.y < 0f) Rub(Vector2.up, dt); velocity.y = 0f; }
             }
             if (angularVelocity != 0f) t.rotation = Quaternion.Euler(0, 0, t.eulerAngles.z + angularVelocity * dt);
+        }
+        // Contact friction on a surface with normal n: slows the sliding and the spin.
+        void Rub(Vector2 n, float dt)
+        {
+            if (n.y <= 0.3f) return;
+            float f = (sharedMaterial != null ? sharedMaterial.friction : 0.4f) * Math.Abs(Physics2D.gravity.y * gravityScale) * dt;
+            velocity.x = Mathf.MoveTowards(velocity.x, 0f, f);
+            angularVelocity *= Math.Max(0f, 1f - 10f * dt);
         }
         // Moves by d, or as far as possible before touching one of the others; true if it was stopped.
         bool Slide(Vector2 d, List<Collider2D> mine, List<Collider2D> others)
@@ -347,6 +377,32 @@ namespace UnityEngine
             foreach (var p in b) best = Math.Min(best, (OnOutline(p, a) - p).magnitude);
             return best;
         }
+        // Separating-axis test on the two outlines widened by their radii: the direction (unit) and depth that push x out of y.
+        internal static bool Penetration(Collider2D x, Collider2D y, out Vector2 dir, out float depth)
+        {
+            var a = x.Outline(out float ra); var b = y.Outline(out float rb);
+            dir = Vector2.up; depth = float.MaxValue;
+            var axes = new List<Vector2>();
+            void Add(Vector2 v) { if (v.sqrMagnitude > 1e-12f) axes.Add(v.normalized); }
+            foreach (var poly in new[] { a, b })
+                foreach (var (p, q) in Edges(poly)) { Vector2 e = q - p; Add(new Vector2(-e.y, e.x)); if (poly.Length == 2) Add(e); }
+            foreach (var p in a) Add(p - OnOutline(p, b));
+            foreach (var p in b) Add(OnOutline(p, a) - p);
+            Vector2 ca = Centre(a), cb = Centre(b); Add(ca - cb);
+            if (axes.Count == 0) axes.Add(Vector2.up);
+            foreach (var n in axes)
+            {
+                float amin = float.MaxValue, amax = float.MinValue, bmin = float.MaxValue, bmax = float.MinValue;
+                foreach (var p in a) { float d = Vector2.Dot(p, n); amin = Math.Min(amin, d); amax = Math.Max(amax, d); }
+                foreach (var p in b) { float d = Vector2.Dot(p, n); bmin = Math.Min(bmin, d); bmax = Math.Max(bmax, d); }
+                amin -= ra; amax += ra; bmin -= rb; bmax += rb;
+                float o = Math.Min(amax - bmin, bmax - amin);
+                if (o <= 0f) { depth = 0f; return false; }
+                if (o < depth) { depth = o; dir = amax - bmin < bmax - amin ? -n : n; }
+            }
+            return true;
+        }
+        static Vector2 Centre(Vector2[] p) { Vector2 c = Vector2.zero; foreach (var q in p) c += q; return c / p.Length; }
         internal static bool Overlap(Collider2D x, Collider2D y)
         {
             var a = x.Outline(out float ra); var b = y.Outline(out float rb);

@@ -21,6 +21,12 @@ namespace JaldaVia.Cards
         protected override CardInfo.Rarity GetRarity() { return CardInfo.Rarity.Rare; }
         protected override string GetDescription()
         { return "Two dice are rolled for you every round. The total decides what you become until the next roll."; }
+        public override void OnRemoveCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats)
+        {
+            // Removing cards resets the player's stats, so the form's stat changes are undone first.
+            Extras.Wild.Unapply(player);
+            base.OnRemoveCard(player, gun, gunAmmo, data, health, gravity, block, characterStats);
+        }
         protected override CardInfoStat[] GetStats()
         {
             // The three shares add up to 100%, and changing one means adjusting the others.

@@ -363,6 +363,17 @@ namespace JaldaVia.Extras
         }
 
         /// <summary>
+        /// Undoes every applied effect before the player's cards come off and its stats are reset;
+        /// Tick applies the effects again if the card is still held.
+        /// </summary>
+        internal static void Unapply(Player p)
+        {
+            State s;
+            if (p == null || !States.TryGetValue(p.playerID, out s)) { return; }
+            for (int e = Boss; e <= Printer; e++) { if (Has(s, e)) { Remove(p, s, e); } }
+        }
+
+        /// <summary>
         /// Multipliers stack. Trolley, Clown and Forklift together give 0.6 × 1.6 × 0.7 = 0.672.
         /// </summary>
         internal static float JumpScale(int applied)

@@ -30,6 +30,11 @@ namespace JaldaVia.Runtime
         /// Last swap per unordered pair, so a lingering overlap does not swap the pair back.
         /// </summary>
         private static readonly Dictionary<long, float> BumpAt = new Dictionary<long, float>();
+        /// <summary>
+        /// Kickflip launch directions waiting for the next tick: the game's jump runs after the
+        /// jump hook and would overwrite a launch set there.
+        /// </summary>
+        private static readonly Dictionary<int, Vector2> Kicks = new Dictionary<int, Vector2>();
 
         internal static void Tick()
         {
@@ -44,6 +49,14 @@ namespace JaldaVia.Runtime
                 if ((w & Weapon.KineticHammer) != 0) Hammer.Ensure(p);
                 if (Katana.Active(p)) Katana.Ensure(p);
                 if ((w & Weapon.ContactSport) != 0 && Util.IsMine(p) && Util.Alive(p)) Contact(p, players);
+                if (Kicks.TryGetValue(p.playerID, out Vector2 side))
+                {
+                    // The jump is kept; the launch tops up the speed across the projectile's path.
+                    Kicks.Remove(p.playerID);
+                    Vector2 v = Motion.Velocity(p);
+                    Motion.SetVelocity(p, v + side * Mathf.Max(0f, KickSpeed - Vector2.Dot(v, side)));
+                    Motion.Grounded(p);
+                }
             }
         }
 
@@ -53,6 +66,7 @@ namespace JaldaVia.Runtime
             Hammer.ClearAll();
             Katana.ClearAll();
             BumpAt.Clear();
+            Kicks.Clear();
         }
 
         // ---- Contact Sport --------------------------------------------------
@@ -154,8 +168,7 @@ namespace JaldaVia.Runtime
                 if (side.y < 0f) side = -side;
             }
             side.Normalize();
-            Motion.SetVelocity(p, side * KickSpeed);
-            Motion.Grounded(p);
+            Kicks[p.playerID] = side;
             // The round is kicked the other way, keeping some of its flight.
             Vector2 dir = (along * 0.5f - side).normalized;
             NetworkingManager.RPC(typeof(Moves), nameof(RPCA_Kickflip), p.playerID, at.x, at.y, dir.x, dir.y);

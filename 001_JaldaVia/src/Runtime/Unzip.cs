@@ -5,8 +5,8 @@ using UnityEngine;
 namespace JaldaVia.Runtime
 {
     /// <summary>
-    /// Emergency Unzip. The lethal hit that Perks.OnDamage swallowed throws the bearer's other half
-    /// away along the hit. Reaching it within the window reforms the bearer at 20% health; running
+    /// Emergency Unzip. The lethal hit that Perks.OnDamage swallowed tears the bearer in two: the
+    /// knock carries the body on, and the other half is left behind, back toward the shot. Reaching it within the window reforms the bearer at 20% health; running
     /// out of time, or the half being shot, kills them. The owner decides and tells every client
     /// through Perks.RPCA_Unzip.
     /// </summary>
@@ -15,7 +15,7 @@ namespace JaldaVia.Runtime
         internal const float Window = 3f;
         internal const float Reach = 1.2f;
         internal const float Reform = 0.2f;
-        // How far the hit throws the other half.
+        // How far back the other half is left.
         internal const float Throw = 3f;
         internal const float HalfRadius = 0.6f;
 
@@ -30,7 +30,7 @@ namespace JaldaVia.Runtime
         {
             if (p == null || (ByPlayer.TryGetValue(p.playerID, out Unzip old) && old != null)) return;
             Vector2 at = p.transform.position;
-            Vector2 dir = damage.sqrMagnitude > 1e-4f ? damage.normalized : Vector2.up;
+            Vector2 dir = damage.sqrMagnitude > 1e-4f ? -damage.normalized : Vector2.up;
             // The half stops short of a wall in its way.
             RaycastHit2D wall = Physics2D.Raycast(at, dir, Throw, Util.GroundMask);
             float far = wall && wall.collider != null && Util.PlayerFromCollider(wall.collider) == null
