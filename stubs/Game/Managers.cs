@@ -218,7 +218,8 @@ public class MapManager : MonoBehaviour
         crate.transform.SetParent(currentMap.transform, false);
         crate.transform.position = new Vector3(8f, -9f, 0f);
         crate.layer = LayerMask.NameToLayer("Default");
-        crate.AddComponent<BoxCollider2D>().size = new Vector2(1.5f, 1.5f);
+        // 1.2 wide: a small box, so one driven into a player (radius 0.6) comes within a ram's reach of its centre (1.3).
+        crate.AddComponent<BoxCollider2D>().size = new Vector2(1.2f, 1.2f);
         var rb = crate.AddComponent<Rigidbody2D>();
         rb.mass = 20f;
         rb.gravityScale = 2f;

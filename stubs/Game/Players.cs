@@ -202,7 +202,7 @@ public class PlayerVelocity : MonoBehaviour
         float speed = 10f * (st != null ? st.movementSpeed : 1f);
         float want = _data.input != null ? Mathf.Clamp(_data.input.direction.x, -1f, 1f) * speed : 0f;
         float accel = _data.isGrounded ? 90f : 45f;
-        velocity.x = Mathf.MoveTowards(velocity.x, want, accel * dt * (Mathf.Abs(velocity.x) > speed && Mathf.Sign(velocity.x) == Mathf.Sign(want) ? 0.2f : 1f));
+        velocity.x = Mathf.MoveTowards(velocity.x, want, accel * dt * (Mathf.Abs(velocity.x) > speed && want != 0f && Mathf.Sign(velocity.x) == Mathf.Sign(want) ? 0.2f : 1f));
         Move(velocity * dt);
     }
 

@@ -17,7 +17,6 @@ namespace UnityEngine
         internal static readonly List<Rigidbody2D> bodies = new List<Rigidbody2D>();
         internal static readonly List<Camera> cameras = new List<Camera>();
         internal static readonly List<Coroutine> routines = new List<Coroutine>();
-        internal static readonly List<InvokeCall> invokes = new List<InvokeCall>();
         static readonly List<(Object obj, float due)> delayed = new List<(Object, float)>();
         static readonly List<Object> pending = new List<Object>();
         static readonly Dictionary<(Type, string, int), MethodInfo> methods = new Dictionary<(Type, string, int), MethodInfo>();
@@ -42,7 +41,7 @@ namespace UnityEngine
                     Time.inFixed = false;
                 }
                 phase = Update; Each("Update");
-                phase = Routines; RunInvokes(); Resume();
+                phase = Routines; Resume();
                 phase = Late; Each("LateUpdate");
                 phase = EndOfFrame; Resume();
                 phase = 7; FlushDestroys(); RunAfterFrame();
@@ -56,8 +55,8 @@ namespace UnityEngine
             foreach (var g in gameObjects.ToArray()) if (!g.destroyed && g.transform.par == null) DestroyNow(g);
             foreach (var g in gameObjects.ToArray()) if (!g.destroyed) DestroyNow(g);
             gameObjects.Clear(); behaviours.Clear(); colliders.Clear(); bodies.Clear(); cameras.Clear();
-            routines.Clear(); invokes.Clear(); delayed.Clear(); pending.Clear(); after.Clear();
-            Time.Reset(); Input.Reset(); Physics2D.Reset(); SceneManagement.SceneManager.Reset(); Screen.Reset();
+            routines.Clear(); delayed.Clear(); pending.Clear(); after.Clear();
+            Time.Reset(); Input.Reset(); Physics2D.Reset(); SceneManagement.SceneManager.Reset();
             phase = Outside;
         }
 
@@ -113,17 +112,6 @@ namespace UnityEngine
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             catch (Exception e) { Debug.LogException(e); }
-        }
-
-        internal static void Send(List<Component> comps, string method, object value)
-        {
-            foreach (var c in comps) if (c is MonoBehaviour mb && !mb.destroyed)
-                {
-                    var m = FindMethod(mb.GetType(), method, 1) ?? FindMethod(mb.GetType(), method, 0);
-                    if (m == null) continue;
-                    try { m.Invoke(mb, m.GetParameters().Length == 1 ? new[] { value } : null); }
-                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-                }
         }
 
         internal static void Wake(Component c)
@@ -224,7 +212,6 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb) Call(mb, "OnDestroy", false);
             }
             StopFor(c);
-            invokes.RemoveAll(i => i.mb == c);
             c.destroyed = true;
         }
 
@@ -243,10 +230,10 @@ namespace UnityEngine
             Run(co);
             return co;
         }
-        internal static void StopRoutine(MonoBehaviour mb, Coroutine c, IEnumerator e, string name)
+        internal static void StopRoutine(MonoBehaviour mb, Coroutine c, IEnumerator e)
         {
             foreach (var r in routines)
-                if (r.mb == mb && (c == null && e == null && name == null || r == c || (e != null && r.root == e) || (name != null && r.method == name)))
+                if (r.mb == mb && (c == null && e == null || r == c || (e != null && r.root == e)))
                     r.done = true;
         }
         static void Run(Coroutine co)
@@ -287,28 +274,12 @@ namespace UnityEngine
             }
         }
 
-        internal static void AddInvoke(MonoBehaviour mb, string method, float time, float repeat)
-        {
-            if (FindMethod(mb.GetType(), method, 0) == null) { Debug.LogError("Trying to Invoke method: " + mb.GetType().Name + "." + method + " couldn't be called."); return; }
-            invokes.Add(new InvokeCall { mb = mb, method = method, due = Time.time + time, repeat = repeat });
-        }
-        static void RunInvokes()
-        {
-            foreach (var i in invokes.ToArray())
-            {
-                if (!Object.Alive(i.mb)) { invokes.Remove(i); continue; }
-                if (Time.time < i.due || !i.mb.gameObject.activeInHierarchy) continue;
-                if (i.repeat > 0f) i.due += i.repeat; else invokes.Remove(i);
-                Call(i.mb, i.method, false);
-            }
-        }
-        internal sealed class InvokeCall { public MonoBehaviour mb; public string method; public float due, repeat; }
     }
 
     public class YieldInstruction { }
     public sealed class Coroutine : YieldInstruction
     {
-        internal MonoBehaviour mb; internal IEnumerator root; internal string method;
+        internal MonoBehaviour mb; internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object wait; internal int frame, phase; internal float until; internal bool done;
     }
@@ -337,35 +308,18 @@ namespace UnityEngine
         }
         public override void Reset() { until = -1f; }
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> p; public WaitUntil(Func<bool> predicate) { p = predicate; }
-        public override bool keepWaiting => !p();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> p; public WaitWhile(Func<bool> predicate) { p = predicate; }
-        public override bool keepWaiting => p();
-    }
 
     public static class Time
     {
-        static float t, dt, udt, ut, fdt = 0.02f, scale = 1f, real, levelStart;
+        static float t, dt, udt, ut, fdt = 0.02f, scale = 1f, real;
         static int frames;
         internal static bool inFixed;
         public static float time => t;
         public static float deltaTime => inFixed ? fdt : dt;
         public static float fixedDeltaTime { get => fdt; set => fdt = value; }
-        public static float fixedTime => t;
         public static float unscaledTime => ut;
         public static float unscaledDeltaTime => udt;
-        public static float fixedUnscaledDeltaTime => udt;
-        public static float smoothDeltaTime => dt;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float realtimeSinceStartup => real;
-        public static double realtimeSinceStartupAsDouble => real;
-        public static double timeAsDouble => t;
-        public static float timeSinceLevelLoad => t - levelStart;
         public static int frameCount => frames;
         public static float timeScale { get => scale; set => scale = value < 0f ? 0f : value; }
         internal static void Advance(float step)
@@ -373,74 +327,37 @@ namespace UnityEngine
             frames++; udt = step; ut += step; real += step;
             dt = step * scale; t += dt; fdt = dt;
         }
-        internal static void LevelLoaded() => levelStart = t;
-        internal static void Reset() { t = dt = udt = ut = real = levelStart = 0f; fdt = 0.02f; scale = 1f; frames = 0; inFixed = false; }
+        internal static void Reset() { t = dt = udt = ut = real = 0f; fdt = 0.02f; scale = 1f; frames = 0; inFixed = false; }
     }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
         static void Write(string level, object m) => Console.WriteLine("[" + level + ": Unity Log] " + m);
         public static void Log(object message) => Write("Info   ", message);
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Write("Warning", message);
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Write("Error  ", message);
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception e) => Write("Error  ", e);
         public static void LogException(Exception e, Object context) => LogException(e);
-        public static void Assert(bool condition) { if (!condition) Write("Error  ", "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write("Error  ", message); }
-        public static void DrawLine(Vector3 a, Vector3 b) { }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float duration = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 d) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c, float duration = 0f) { }
-        public static bool isDebugBuild => false;
     }
-
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
 
     public static class Application
     {
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
-        public static string productName => "ROUNDS";
-        public static string companyName => "Landfall";
-        public static string version => "1.0";
-        public static string unityVersion => "2019.4";
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-        public static string dataPath => Path.Combine(Environment.CurrentDirectory, "Rounds_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
         public static string persistentDataPath { get { var p = Path.Combine(Environment.CurrentDirectory, "UserData"); Directory.CreateDirectory(p); return p; } }
-        public static string temporaryCachePath => Path.GetTempPath();
-        public static void Quit() { Console.WriteLine("[Info   : Unity Log] Application.Quit"); }
-        public static void OpenURL(string url) { }
     }
 
     public static class Screen
     {
-        static int w = 1920, h = 1080;
-        public static int width => w;
-        public static int height => h;
-        public static bool fullScreen { get; set; }
-        public static float dpi => 96f;
-        public static void SetResolution(int width, int height, bool fullscreen) { w = width; h = height; fullScreen = fullscreen; }
-        internal static void Reset() { w = 1920; h = 1080; }
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.Find(typeof(T), true).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Engine.Find(type, true).ToArray();
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
-        public static Object Load(string path, Type type) => null;
     }
 }

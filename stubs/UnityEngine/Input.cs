@@ -33,26 +33,12 @@ namespace UnityEngine
         public static void SetKey(KeyCode key, bool pressed) { if (pressed) held.Add(key); else held.Remove(key); }
         public static void SetMouseButton(int button, bool pressed) => SetKey(KeyCode.Mouse0 + button, pressed);
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
-        public static float GetAxisRaw(string axis)
-        {
-            switch (axis)
-            {
-                case "Horizontal": return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f);
-                case "Vertical": return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f);
-                case "Mouse ScrollWheel": return mouseScrollDelta.y;
-                default: return 0f;
-            }
-        }
-        public static float GetAxis(string axis) => GetAxisRaw(axis);
         internal static void NextFrame()
         {
             down.Clear(); up.Clear();
@@ -60,6 +46,6 @@ namespace UnityEngine
             foreach (var k in last) if (!held.Contains(k)) up.Add(k);
             last.Clear(); last.UnionWith(held);
         }
-        internal static void Reset() { held.Clear(); last.Clear(); down.Clear(); up.Clear(); mousePosition = Vector3.zero; mouseScrollDelta = Vector2.zero; }
+        internal static void Reset() { held.Clear(); last.Clear(); down.Clear(); up.Clear(); mousePosition = Vector3.zero; }
     }
 }

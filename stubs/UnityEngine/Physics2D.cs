@@ -9,26 +9,13 @@ namespace UnityEngine
     public enum ForceMode2D { Force = 0, Impulse = 1 }
     public enum RigidbodyType2D { Dynamic = 0, Kinematic = 1, Static = 2 }
     public enum CapsuleDirection2D { Vertical = 0, Horizontal = 1 }
-    public enum RigidbodyInterpolation2D { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode2D { Discrete, Continuous }
-    public enum RigidbodySleepMode2D { NeverSleep, StartAwake, StartAsleep }
-    [Flags] public enum RigidbodyConstraints2D { None = 0, FreezePositionX = 1, FreezePositionY = 2, FreezeRotation = 4, FreezePosition = 3, FreezeAll = 7 }
-
-    public sealed class PhysicsMaterial2D : Object
-    {
-        public float friction = 0.4f, bounciness;
-        public PhysicsMaterial2D() { }
-        public PhysicsMaterial2D(string name) { this.name = name; }
-    }
 
     public struct RaycastHit2D
     {
-        internal Vector2 m_Point, m_Normal, m_Centroid; internal float m_Distance, m_Fraction; internal Collider2D m_Collider;
-        public Vector2 point { get => m_Point; set => m_Point = value; }
-        public Vector2 normal { get => m_Normal; set => m_Normal = value; }
-        public Vector2 centroid { get => m_Centroid; set => m_Centroid = value; }
-        public float distance { get => m_Distance; set => m_Distance = value; }
-        public float fraction { get => m_Fraction; set => m_Fraction = value; }
+        internal Vector2 m_Point, m_Normal; internal float m_Distance; internal Collider2D m_Collider;
+        public Vector2 point => m_Point;
+        public Vector2 normal => m_Normal;
+        public float distance => m_Distance;
         public Collider2D collider => m_Collider;
         public Rigidbody2D rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
@@ -39,9 +26,6 @@ namespace UnityEngine
     {
         public bool isTrigger;
         public Vector2 offset;
-        public PhysicsMaterial2D sharedMaterial;
-        public bool usedByEffector, usedByComposite;
-        public float density = 1f;
         public Rigidbody2D attachedRigidbody { get { for (var t = transform; t != null; t = t.par) { var rb = t.go.GetComponent<Rigidbody2D>(); if (rb != null) return rb; } return null; } }
         internal bool Live => isActiveAndEnabled;
         // The world outline (points) and the radius around it.
@@ -57,10 +41,6 @@ namespace UnityEngine
         }
         public Vector2 ClosestPoint(Vector2 position) => Geo.Closest(position, Outline(out float r), r);
         public bool OverlapPoint(Vector2 point) => Geo.Distance(point, Outline(out float r), r) <= 0f;
-        public bool IsTouching(Collider2D other) => Object.Alive(other) && other.Live && Live && Geo.Overlap(this, other);
-        public bool IsTouchingLayers() => IsTouchingLayers(Physics2D.AllLayers);
-        public bool IsTouchingLayers(int layerMask) => Engine.colliders.Any(c => c != this && c.Live && ((1 << c.gameObject.layer) & layerMask) != 0 && Geo.Overlap(this, c));
-        public RaycastHit2D Raycast(Vector2 direction, float distance) => Physics2D.Raycast(transform.position, direction, distance);
         internal Vector2 W(Vector2 local) => transform.TransformPoint(local);
         internal float Scale() { var s = transform.lossyScale; return Math.Max(Math.Abs(s.x), Math.Abs(s.y)); }
     }
@@ -68,11 +48,9 @@ namespace UnityEngine
     public class BoxCollider2D : Collider2D
     {
         public Vector2 size = Vector2.one;
-        public float edgeRadius;
-        public bool autoTiling;
-        internal override Vector2[] Outline(out float radius)
+                internal override Vector2[] Outline(out float radius)
         {
-            radius = edgeRadius * Scale(); Vector2 h = size * 0.5f;
+            radius = 0f; Vector2 h = size * 0.5f;
             return new[] { W(offset + new Vector2(-h.x, -h.y)), W(offset + new Vector2(h.x, -h.y)), W(offset + new Vector2(h.x, h.y)), W(offset + new Vector2(-h.x, h.y)) };
         }
     }
@@ -114,32 +92,24 @@ namespace UnityEngine
             }
             set => inertiaSet = value;
         }
-        public bool simulated = true, useAutoMass, freezeRotation;
+        public bool simulated = true, freezeRotation;
         public RigidbodyType2D bodyType = RigidbodyType2D.Dynamic;
-        public RigidbodyConstraints2D constraints;
-        public RigidbodyInterpolation2D interpolation;
-        public CollisionDetectionMode2D collisionDetectionMode;
-        public RigidbodySleepMode2D sleepMode = RigidbodySleepMode2D.StartAwake;
-        public PhysicsMaterial2D sharedMaterial;
-        public Vector2 centerOfMass;
         [NonSerialized] internal Vector2 force; [NonSerialized] internal float torque;
-        [NonSerialized] internal Vector2? moveTo; [NonSerialized] internal float? turnTo; [NonSerialized] bool asleep;
+        [NonSerialized] internal Vector2? moveTo;
         public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
         public Vector2 position { get => transform.position; set => transform.position = new Vector3(value.x, value.y, transform.position.z); }
         public float rotation { get => transform.eulerAngles.z; set => transform.rotation = Quaternion.Euler(0, 0, value); }
-        public Vector2 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+        
         public void AddForce(Vector2 f) => AddForce(f, ForceMode2D.Force);
         public void AddForce(Vector2 f, ForceMode2D mode)
         {
             if (bodyType != RigidbodyType2D.Dynamic) return;
-            asleep = false;
             if (mode == ForceMode2D.Impulse) velocity += f / Math.Max(mass, 0.0001f); else force += f;
         }
-        public void AddRelativeForce(Vector2 f, ForceMode2D mode = ForceMode2D.Force) => AddForce(transform.TransformDirection(f), mode);
         public void AddForceAtPosition(Vector2 f, Vector2 at, ForceMode2D mode = ForceMode2D.Force)
         {
             AddForce(f, mode);
-            Vector2 r = at - worldCenterOfMass; AddTorque(r.x * f.y - r.y * f.x, mode);
+            Vector2 r = at - position; AddTorque(r.x * f.y - r.y * f.x, mode);
         }
         public void AddTorque(float t, ForceMode2D mode = ForceMode2D.Force)
         {
@@ -147,17 +117,6 @@ namespace UnityEngine
             if (mode == ForceMode2D.Impulse) angularVelocity += t / Math.Max(inertia, 0.0001f) * Mathf.Rad2Deg; else torque += t;
         }
         public void MovePosition(Vector2 p) => moveTo = p;
-        public void MoveRotation(float angle) => turnTo = angle;
-        public void MoveRotation(Quaternion q) => turnTo = q.eulerAngles.z;
-        public void Sleep() { asleep = true; velocity = Vector2.zero; angularVelocity = 0f; }
-        public void WakeUp() => asleep = false;
-        public bool IsSleeping() => asleep;
-        public bool IsAwake() => !asleep;
-        public Vector2 GetPoint(Vector2 world) => transform.InverseTransformPoint(world);
-        public Vector2 GetRelativePoint(Vector2 local) => transform.TransformPoint(local);
-        public Vector2 GetPointVelocity(Vector2 world) { Vector2 r = world - worldCenterOfMass; return velocity + angularVelocity * Mathf.Deg2Rad * new Vector2(-r.y, r.x); }
-        public bool OverlapPoint(Vector2 p) => Colliders().Any(c => c.OverlapPoint(p));
-        public int GetAttachedColliders(Collider2D[] results) { var cs = Colliders().ToArray(); int n = Math.Min(cs.Length, results.Length); Array.Copy(cs, results, n); return n; }
         internal IEnumerable<Collider2D> Colliders() => Engine.colliders.Where(c => c.Live && c.attachedRigidbody == this);
 
         // One physics step: gravity, forces, drag, then a move that stops at non-trigger colliders that are not dynamic bodies.
@@ -165,8 +124,7 @@ namespace UnityEngine
         {
             var t = transform;
             if (moveTo.HasValue) { position = moveTo.Value; moveTo = null; }
-            if (turnTo.HasValue) { rotation = turnTo.Value; turnTo = null; }
-            if (bodyType == RigidbodyType2D.Static || asleep) { force = Vector2.zero; torque = 0f; return; }
+            if (bodyType == RigidbodyType2D.Static) { force = Vector2.zero; torque = 0f; return; }
             if (bodyType == RigidbodyType2D.Dynamic)
             {
                 velocity += (Physics2D.gravity * gravityScale + force / Math.Max(mass, 0.0001f)) * dt;
@@ -174,16 +132,15 @@ namespace UnityEngine
                 velocity *= 1f / (1f + drag * dt); angularVelocity *= 1f / (1f + angularDrag * dt);
             }
             force = Vector2.zero; torque = 0f;
-            if ((constraints & RigidbodyConstraints2D.FreezePositionX) != 0) velocity.x = 0f;
-            if ((constraints & RigidbodyConstraints2D.FreezePositionY) != 0) velocity.y = 0f;
-            if (freezeRotation || (constraints & RigidbodyConstraints2D.FreezeRotation) != 0) angularVelocity = 0f;
+            if (freezeRotation) angularVelocity = 0f;
             Vector2 delta = velocity * dt;
             var mine = bodyType == RigidbodyType2D.Dynamic ? Colliders().Where(c => !c.isTrigger).ToList() : new List<Collider2D>();
             if (mine.Count == 0) t.position += (Vector3)delta;
             else
             {
-                var others = solids.Where(s => s.attachedRigidbody != this && mine.Any(m => !Physics2D.Ignored(m, s))).ToList();
+                var others = solids.Where(s => s.attachedRigidbody != this && true).ToList();
                 // Pushed out of whatever it already sinks into (a spinning corner, a body placed inside); what still overlaps is left out of this step.
+                bool ground = false;
                 for (int pass = 0; pass < 4; pass++)
                 {
                     bool pushed = false;
@@ -192,7 +149,7 @@ namespace UnityEngine
                             {
                                 t.position += (Vector3)(n * (depth + 1e-3f)); pushed = true;
                                 float vn = Vector2.Dot(velocity, n); if (vn < 0f) velocity -= n * vn;
-                                Rub(n, dt);
+                                Rub(n, dt); ground |= n.y > 0.3f;
                             }
                     if (!pushed) break;
                 }
@@ -207,7 +164,14 @@ namespace UnityEngine
                     if (!hitY && delta.y != 0f) hitY = Slide(new Vector2(0f, delta.y / steps), mine, others);
                 }
                 if (hitX) velocity.x = 0f;
-                if (hitY) { if (velocity.y < 0f) Rub(Vector2.up, dt); velocity.y = 0f; }
+                if (hitY) { if (velocity.y < 0f) { Rub(Vector2.up, dt); ground = true; } velocity.y = 0f; }
+                // Resting on a corner: gravity tips the body over that corner until it lies flat.
+                if (ground && !freezeRotation)
+                {
+                    var pts = mine.SelectMany(m => m.Outline(out float _)).ToList(); float low = pts.Min(p => p.y);
+                    float sx = pts.Where(p => p.y < low + 0.02f).Average(p => p.x), cx = pts.Average(p => p.x);
+                    angularVelocity -= (cx - sx) * Math.Abs(Physics2D.gravity.y * gravityScale) * mass / Math.Max(inertia, 0.0001f) * Mathf.Rad2Deg * dt;
+                }
             }
             if (angularVelocity != 0f) t.rotation = Quaternion.Euler(0, 0, t.eulerAngles.z + angularVelocity * dt);
         }
@@ -215,7 +179,7 @@ namespace UnityEngine
         void Rub(Vector2 n, float dt)
         {
             if (n.y <= 0.3f) return;
-            float f = (sharedMaterial != null ? sharedMaterial.friction : 0.4f) * Math.Abs(Physics2D.gravity.y * gravityScale) * dt;
+            float f = 0.4f * Math.Abs(Physics2D.gravity.y * gravityScale) * dt;
             velocity.x = Mathf.MoveTowards(velocity.x, 0f, f);
             angularVelocity *= Math.Max(0f, 1f - 10f * dt);
         }
@@ -235,19 +199,13 @@ namespace UnityEngine
 
     public static class Physics2D
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5;
         public static Vector2 gravity = new Vector2(0f, -20f);
-        public static bool queriesHitTriggers = true, queriesStartInColliders = true, autoSimulation = true;
+        public static bool queriesHitTriggers = true;
         static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
         static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
-        internal static void Reset() { gravity = new Vector2(0f, -20f); queriesHitTriggers = true; queriesStartInColliders = true; autoSimulation = true; ignoredPairs.Clear(); ignoredLayers.Clear(); }
+        internal static void Reset() { gravity = new Vector2(0f, -20f); queriesHitTriggers = true; }
 
-        public static void IgnoreCollision(Collider2D a, Collider2D b, bool ignore = true) { var k = Key(a.GetInstanceID(), b.GetInstanceID()); if (ignore) ignoredPairs.Add(k); else ignoredPairs.Remove(k); }
-        public static bool GetIgnoreCollision(Collider2D a, Collider2D b) => ignoredPairs.Contains(Key(a.GetInstanceID(), b.GetInstanceID()));
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { var k = Key(a, b); if (ignore) ignoredLayers.Add(k); else ignoredLayers.Remove(k); }
-        public static bool GetIgnoreLayerCollision(int a, int b) => ignoredLayers.Contains(Key(a, b));
-        static (int, int) Key(int a, int b) => a < b ? (a, b) : (b, a);
-        internal static bool Ignored(Collider2D a, Collider2D b) => GetIgnoreCollision(a, b) || GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer);
 
         public static bool Simulate(float step)
         {
@@ -264,15 +222,12 @@ namespace UnityEngine
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance) => Raycast(origin, direction, distance, DefaultRaycastLayers);
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask) => RaycastAll(origin, direction, distance, layerMask).FirstOrDefault();
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask, float minDepth, float maxDepth = float.PositiveInfinity) => Raycast(origin, direction, distance, layerMask);
-        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Cast(origin, direction, distance, layerMask, 0f);
-        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Fill(RaycastAll(origin, direction, distance, layerMask), results);
+        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Cast(origin, direction, distance, layerMask);
         public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => LinecastAll(start, end, layerMask).FirstOrDefault();
-        public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => Cast(start, end - start, (end - start).magnitude, layerMask, 0f);
-        public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Cast(origin, direction, distance, layerMask, radius).FirstOrDefault();
-        public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Cast(origin, direction, distance, layerMask, radius);
+        public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => Cast(start, end - start, (end - start).magnitude, layerMask);
 
-        // Ray (or a circle of the given radius) swept against every candidate, sorted by distance.
-        static RaycastHit2D[] Cast(Vector2 origin, Vector2 direction, float distance, int mask, float radius)
+        // A ray against every candidate, sorted by distance; a ray that starts inside a collider hits it at distance 0.
+        static RaycastHit2D[] Cast(Vector2 origin, Vector2 direction, float distance, int mask)
         {
             var hits = new List<RaycastHit2D>();
             Vector2 dir = direction.normalized;
@@ -280,16 +235,12 @@ namespace UnityEngine
             foreach (var c in Candidates(mask))
             {
                 var pts = c.Outline(out float r);
-                if (!Geo.Ray(origin, dir, pts, r + radius, out float t, out Vector2 n)) continue;
+                if (!Geo.Ray(origin, dir, pts, r, out float t, out Vector2 n)) continue;
                 if (t > distance) continue;
-                if (t == 0f && !queriesStartInColliders) continue;
-                Vector2 centre = origin + dir * t;
-                var h = new RaycastHit2D { m_Collider = c, m_Distance = t, m_Fraction = float.IsInfinity(distance) || distance == 0f ? t : t / distance, m_Normal = n, m_Centroid = centre, m_Point = t == 0f ? (radius > 0f ? c.ClosestPoint(origin) : origin) : centre - n * radius };
-                hits.Add(h);
+                hits.Add(new RaycastHit2D { m_Collider = c, m_Distance = t, m_Normal = n, m_Point = origin + dir * t });
             }
             return hits.OrderBy(h => h.m_Distance).ToArray();
         }
-        static int Fill<T>(T[] found, T[] results) { int n = Math.Min(found.Length, results.Length); Array.Copy(found, results, n); return n; }
 
         static Collider2D[] Overlap(Vector2[] pts, float r, int mask) => Candidates(mask).Where(c => { var q = c.Outline(out float cr); return Geo.PolyDistance(pts, q) <= r + cr; }).ToArray();
         static Vector2[] Box(Vector2 point, Vector2 size, float angle)
@@ -301,20 +252,15 @@ namespace UnityEngine
         {
             bool v = d == CapsuleDirection2D.Vertical; r = (v ? size.x : size.y) * 0.5f;
             float half = Math.Max(0f, (v ? size.y : size.x) * 0.5f - r);
-            Vector2 a = (Vector2)(Quaternion.Euler(0, 0, angle) * (v ? new Vector3(0, half) : new Vector3(half, 0)));
+            Vector2 a = (Vector2)(Quaternion.Euler(0, 0, angle) * (v ? new Vector3(0, half, 0) : new Vector3(half, 0, 0)));
             return new[] { point - a, point + a };
         }
+        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers) => Overlap(new[] { point }, 0f, layerMask).FirstOrDefault();
         public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => OverlapCircleAll(point, radius, layerMask).FirstOrDefault();
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => Overlap(new[] { point }, radius, layerMask);
-        public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers) => Fill(OverlapCircleAll(point, radius, layerMask), results);
         public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => OverlapBoxAll(point, size, angle, layerMask).FirstOrDefault();
         public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => Overlap(Box(point, size, angle), 0f, layerMask);
-        public static Collider2D OverlapCapsule(Vector2 point, Vector2 size, CapsuleDirection2D direction, float angle, int layerMask = DefaultRaycastLayers) => OverlapCapsuleAll(point, size, direction, angle, layerMask).FirstOrDefault();
         public static Collider2D[] OverlapCapsuleAll(Vector2 point, Vector2 size, CapsuleDirection2D direction, float angle, int layerMask = DefaultRaycastLayers) { var p = Capsule(point, size, direction, angle, out float r); return Overlap(p, r, layerMask); }
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers) => OverlapPointAll(point, layerMask).FirstOrDefault();
-        public static Collider2D[] OverlapPointAll(Vector2 point, int layerMask = DefaultRaycastLayers) => Overlap(new[] { point }, 0f, layerMask);
-        public static Collider2D OverlapArea(Vector2 a, Vector2 b, int layerMask = DefaultRaycastLayers) => OverlapAreaAll(a, b, layerMask).FirstOrDefault();
-        public static Collider2D[] OverlapAreaAll(Vector2 a, Vector2 b, int layerMask = DefaultRaycastLayers) => OverlapBoxAll((a + b) * 0.5f, new Vector2(Math.Abs(a.x - b.x), Math.Abs(a.y - b.y)), 0f, layerMask);
     }
 
     // Plain geometry on convex outlines widened by a radius.

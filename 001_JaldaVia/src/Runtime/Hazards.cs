@@ -75,13 +75,13 @@ namespace JaldaVia.Runtime
             for (int i = 0; i <= mine.Count - limit; i++) mine[i].Remove();
         }
 
-        /// <summary>An explosion: everyone the owner's hazards can hurt within the radius, the owner included.</summary>
+        /// <summary>An explosion: every enemy of the owner within the radius.</summary>
         internal static void BlastDamage(Player owner, Vector2 centre, float radius, float damage, bool knock)
         {
             if (!Util.IsAuthority() || PlayerManager.instance == null) return;
             foreach (Player p in PlayerManager.instance.players)
             {
-                if (!Util.Alive(p) || !Util.CanHurt(owner, p)) continue;
+                if (!Util.Alive(p) || !Util.IsEnemy(owner, p)) continue;
                 Vector2 d = (Vector2)p.transform.position - centre;
                 if (d.magnitude > radius) continue;
                 Util.Damage(p, damage, centre, owner);
