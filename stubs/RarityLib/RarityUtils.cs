@@ -17,9 +17,9 @@ namespace RarityLib.Utils
         /// <summary>Every rarity by its enum value: the game's three, then the added ones (new enum values beyond the game's).</summary>
         public static readonly Dictionary<int, Rarity> Rarities = new Dictionary<int, Rarity>
         {
-            [0] = new Rarity { name = "Common", relativeRarity = 1f, color = new Color(0.0978f, 0.1088f, 0.1321f, 1f), colorOff = new Color(0.0978f, 0.1088f, 0.1321f, 1f), value = CardInfo.Rarity.Common },
-            [1] = new Rarity { name = "Uncommon", relativeRarity = 0.4f, color = new Color(0.1745f, 0.6782f, 1f, 1f), colorOff = new Color(0.1934f, 0.3915f, 0.5189f, 1f), value = CardInfo.Rarity.Uncommon },
-            [2] = new Rarity { name = "Rare", relativeRarity = 0.1f, color = new Color(1f, 0.1765f, 0.7567f, 1f), colorOff = new Color(0.5283f, 0.1969f, 0.4321f, 1f), value = CardInfo.Rarity.Rare },
+            [0] = new Rarity { name = "Common", relativeRarity = 1f, value = CardInfo.Rarity.Common },
+            [1] = new Rarity { name = "Uncommon", relativeRarity = 0.4f, value = CardInfo.Rarity.Uncommon },
+            [2] = new Rarity { name = "Rare", relativeRarity = 0.1f, value = CardInfo.Rarity.Rare },
         };
 
         /// <summary>Registers a rarity (or returns the one of that name) and gives its enum value.</summary>
