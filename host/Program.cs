@@ -92,7 +92,7 @@ namespace Host
                 case "join": for (int i = int.Parse(w[1]); i > 0; i--) World.Join(); World.ReadyAll(); Loader.Run(Loader.Frame); break;
                 case "card": Loader.Give(P(w[1]), Rest(w, 2)); break;
                 case "place": P(w[1]).transform.position = new Vector3(F(w[2]), F(w[3]), 0f); break;
-                case "aim": P(w[1]).data.input.aimDirection = new Vector3(F(w[2]), F(w[3]), 0f); break;
+                case "aim": P(w[1]).data.playerActions.Aim = new Vector2(F(w[2]), F(w[3])); break;
                 case "hold": case "release": Loader.Press(P(w[1]), w[2] == "key" ? w[3] : w[2], w[0] == "hold"); break;
                 case "run": Loader.Run(F(w[1])); break;
                 case "pick": CardChoice.Picks[int.Parse(w[1])] = Rest(w, 2); break;

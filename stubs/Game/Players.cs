@@ -119,6 +119,7 @@ public class GeneralInput : MonoBehaviour
         shootWasPressed = shootIsPressed && !was;
         shootWasReleased = !shootIsPressed && was;
         shieldWasPressed = a.Block.WasPressed;
+        if (a.Aim.sqrMagnitude > 0.0001f) aimDirection = a.Aim;
         if (aimDirection.sqrMagnitude > 0.0001f) lastAimDirection = aimDirection.normalized;
         else aimDirection = lastAimDirection;
     }
@@ -144,6 +145,8 @@ public class PlayerActions
         Down = new PlayerAction("Down"), Jump = new PlayerAction("Jump"), Fire = new PlayerAction("Fire"),
         Block = new PlayerAction("Block"), Reload = new PlayerAction("Reload");
     public TwoAxisInputControl Move;
+    /// <summary>The aim stick or mouse direction (stand-in: set by the host); every body reading these actions aims along it.</summary>
+    public Vector2 Aim;
     public InputDevice Device { get; set; }
     int _frame = -1;
 

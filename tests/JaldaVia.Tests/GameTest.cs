@@ -29,7 +29,7 @@ namespace JaldaVia.Tests
         protected static void Hold(Player p, string action) => Loader.Press(p, action, true);
         protected static void Release(Player p, string action) => Loader.Press(p, action, false);
         protected static void Place(Player p, float x, float y) => p.transform.position = new Vector3(x, y, 0f);
-        protected static void Aim(Player p, float x, float y) => p.data.input.aimDirection = new Vector3(x, y, 0f);
+        protected static void Aim(Player p, float x, float y) => p.data.playerActions.Aim = new Vector2(x, y);
         protected static bool Holds(Player p, string title) => p.data.currentCards.Any(c => c.cardName == title);
     }
 }
