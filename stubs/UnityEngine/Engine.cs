@@ -327,7 +327,8 @@ namespace UnityEngine
             frames++; udt = step; ut += step; real += step;
             dt = step * scale; t += dt; fdt = dt;
         }
-        internal static void Reset() { t = dt = udt = ut = real = 0f; fdt = 0.02f; scale = 1f; frames = 0; inFixed = false; }
+        // The clock runs on across a cleared world, as it does through one game session.
+        internal static void Reset() { dt = udt = 0f; fdt = 0.02f; scale = 1f; inFixed = false; }
     }
 
     public static class Debug

@@ -26,9 +26,10 @@ namespace JaldaVia.Runtime
                 return;
             }
             // Placed before Init, which finds the charge's support and sets off the shockwave's
-            // blast from here.
+            // blast from here. A wave starts on the spot itself: rays and blades set it off on a
+            // player's centre, which it throws up rather than down into the floor.
             GameObject go = new GameObject("CGC_" + kind);
-            go.transform.position = at + normal * (kind == HazardKind.Charge ? ChargeHazard.Radius : 0.35f);
+            go.transform.position = at + normal * (kind == HazardKind.Charge ? ChargeHazard.Radius : kind == HazardKind.Shockwave ? 0f : 0.35f);
             switch (kind)
             {
                 case HazardKind.Charge:
