@@ -1,4 +1,5 @@
 using System.Linq;
+using HarmonyLib;
 using Host;
 using UnityEngine;
 
@@ -9,7 +10,16 @@ namespace JaldaVia.Tests
     // Every test starts from a cleared world with both plug-ins loaded the way the host loads them.
     public abstract class GameTest
     {
-        protected GameTest() { Loader.Start(); UnityEngine.Random.InitState(1); }
+        protected GameTest()
+        {
+            // The plug-ins' statics outlive a cleared world, whose hooks and card filters are new:
+            // their register-once guards are reset so each load registers them again.
+            Traverse.Create(AccessTools.TypeByName("JaldaVia.Extras.Images")).Field("_hooked").SetValue(false);
+            Traverse.Create(AccessTools.TypeByName("JaldaVia.Runtime.Bipolar")).Field("_hooked").SetValue(false);
+            Traverse.Create(AccessTools.TypeByName("JaldaVia.Runtime.HammerFilter")).Field("_registered").SetValue(false);
+            Loader.Start();
+            UnityEngine.Random.InitState(1);
+        }
 
         protected static Player P0 => Loader.Player(0);
         protected static Player P1 => Loader.Player(1);

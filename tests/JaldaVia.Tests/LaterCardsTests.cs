@@ -165,10 +165,6 @@ namespace JaldaVia.Tests
         [Fact]
         public void MirrorImageCopiesFightHarmlesslyAndLeaveAtPointEnd()
         {
-            // Each test loads the plug-ins into a fresh world, but Images' register-once guard outlives the
-            // load that registered its point-end hooks: register them with this world as a first load does.
-            Traverse.Create(typeof(JaldaVia.Extras.Images)).Field("_hooked").SetValue(false);
-            Traverse.Create(typeof(JaldaVia.Extras.Images)).Method("RegisterHooks").GetValue();
             Battle("Mirror Image");
             Run(1f);
             var images = PlayerManager.instance.players.Where(p => p != P0 && p != P1).ToList();

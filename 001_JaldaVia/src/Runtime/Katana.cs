@@ -565,7 +565,9 @@ namespace JaldaVia.Runtime
                 mt.velocity = (Vector3)(dir * speed);
                 ph.transform.position = (Vector3)((Vector2)ph.transform.position + dir * 0.4f);
                 // Taking ownership means later hits credit this player. The ownPlayer == _p check
-                // also skips this round on every following frame.
+                // also skips this round on every following frame. The shooter, listed as already
+                // hit since it fired, is taken off the list so the round can hit them.
+                ph.RemoveOwnPlayerFromPlayersHit();
                 ph.ownPlayer = _p;
                 // Every client turns the round around locally. Only the owner announces it, so the
                 // parry effect plays once per round.
