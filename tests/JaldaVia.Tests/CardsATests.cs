@@ -9,27 +9,8 @@ namespace JaldaVia.Tests
     // The first movement, perk and weapon cards, each through the plug-in on the stand-in game.
     public class CardsATests : GameTest
     {
-        const float Frame = Loader.Frame;
-
-        // A fresh world whose battle runs with player 0 holding the card (for comparisons within one test).
-        static void Fresh(string card0, string card1 = "Last Word")
-        {
-            Loader.Start(); UnityEngine.Random.InitState(1);
-            Battle(card0, card1);
-        }
-
-        static void Tap(Player p, string action) { Hold(p, action); Run(Frame); Release(p, action); Run(Frame); }
-        static void Shoot(Player p, float x, float y) { Aim(p, x, y); Tap(p, "fire"); }
-        static int Ammo(Player p) => p.data.weaponHandler.gun.GetComponentInChildren<GunAmmo>(true).CurrentAmmo;
         static float Speed(Player p) => p.data.playerVel.velocity.magnitude;
         static int Count(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name == name);
-
-        // Steps frame by frame until the condition holds (true) or the time runs out (false).
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (int i = (int)(seconds / Frame); i > 0; i--) { if (done()) return true; Run(Frame); }
-            return done();
-        }
 
         [Fact]
         public void BlackHoleRoundSwallowsBulletsDragsAndSlams()

@@ -12,27 +12,9 @@ namespace JaldaVia.Tests
     // The movement, perk and weapon cards of issue #10 (second half), each through the plug-in on the stand-in game.
     public class CardsBTests : GameTest
     {
-        const float Frame = Loader.Frame;
-
-        // A fresh world whose battle runs with player 0 holding the card (for comparisons within one test).
-        static void Fresh(string card0, string card1 = "Last Word")
-        {
-            Loader.Start(); UnityEngine.Random.InitState(1);
-            Battle(card0, card1);
-        }
-
-        static void Tap(Player p, string action) { Hold(p, action); Run(Frame); Release(p, action); Run(Frame); }
-        static void Shoot(Player p, float x, float y) { Aim(p, x, y); Tap(p, "fire"); }
         static Vector2 Vel(Player p) => p.data.playerVel.velocity;
         static Vector2 Pos(Player p) => p.transform.position;
         static Transform Crate => GameObject.Find("Crate").transform;
-
-        // Steps frame by frame until the condition holds (true) or the time runs out (false).
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (int i = (int)(seconds / Frame); i > 0; i--) { if (done()) return true; Run(Frame); }
-            return done();
-        }
 
         [Fact]
         public void FeatherfallJumpHeldInTheAirGlidesSteersWithDAndSDrops()

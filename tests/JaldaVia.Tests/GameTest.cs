@@ -10,7 +10,11 @@ namespace JaldaVia.Tests
     // Every test starts from a cleared world with both plug-ins loaded the way the host loads them.
     public abstract class GameTest
     {
-        protected GameTest()
+        protected const float Frame = Loader.Frame;
+
+        protected GameTest() { NewWorld(); }
+
+        protected static void NewWorld()
         {
             // The plug-ins' statics outlive a cleared world, whose hooks and card filters are new:
             // their register-once guards are reset so each load registers them again.
@@ -32,10 +36,24 @@ namespace JaldaVia.Tests
             CardChoice.Picks[0] = card0;
             CardChoice.Picks[1] = card1;
             World.ReadyAll();
-            for (int i = 0; i < 600 && !GameManager.instance.battleOngoing; i++) Run(Loader.Frame);
+            Until(() => GameManager.instance.battleOngoing, 10f);
         }
 
+        // A new world whose battle runs with player 0 holding the card (for comparisons within one test).
+        protected static void Fresh(string card0, string card1 = "Last Word") { NewWorld(); Battle(card0, card1); }
+
         protected static void Run(float seconds) => Loader.Run(seconds);
+
+        // Steps frame by frame until the condition holds (true) or the time runs out (false).
+        protected static bool Until(System.Func<bool> done, float seconds)
+        {
+            for (int i = (int)(seconds / Frame); i > 0; i--) { if (done()) return true; Run(Frame); }
+            return done();
+        }
+
+        protected static void Tap(Player p, string action) { Hold(p, action); Run(Frame); Release(p, action); Run(Frame); }
+        protected static void Shoot(Player p, float x, float y) { Aim(p, x, y); Tap(p, "fire"); }
+        protected static int Ammo(Player p) => p.data.weaponHandler.gun.GetComponentInChildren<GunAmmo>(true).CurrentAmmo;
         protected static void Hold(Player p, string action) => Loader.Press(p, action, true);
         protected static void Release(Player p, string action) => Loader.Press(p, action, false);
         protected static void Place(Player p, float x, float y) => p.transform.position = new Vector3(x, y, 0f);

@@ -10,8 +10,6 @@ namespace JaldaVia.Tests
     // A bullet does 55; the arena's crate sits at x = 8.
     public class LaterCardsTests : GameTest
     {
-        const float Frame = Host.Loader.Frame;
-
         // The highest upward speed the player reaches while the game runs for the given time.
         static float PeakRise(Player p, float seconds)
         {

@@ -50,12 +50,6 @@ namespace JaldaVia.Tests
         static bool Seen(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().Any(t => t.name == name);
         static string Prompt => UIHandler.instance.loopText;
 
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (int i = (int)(seconds / Host.Loader.Frame); i > 0; i--) { if (done()) return true; Run(Host.Loader.Frame); }
-            return done();
-        }
-
         // A hit through the game's health path, as a bullet of `from` would deal it.
         static void Hit(Player p, float amount, Player from) =>
             p.data.healthHandler.CallTakeDamage(Vector2.up * amount, p.transform.position, null, from);

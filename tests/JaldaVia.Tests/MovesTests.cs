@@ -10,10 +10,6 @@ namespace JaldaVia.Tests
     // and what the damage patch hands on (perks, bonuses, Plunge), through the plug-ins on the stand-in game.
     public class MovesTests : GameTest
     {
-        const float Frame = Loader.Frame;
-
-        static void Tap(Player p, string action) { Hold(p, action); Run(Frame); Release(p, action); Run(Frame); }
-        static void Shoot(Player p, float x, float y) { Aim(p, x, y); Tap(p, "fire"); }
         static Vector2 Vel(Player p) => p.data.playerVel.velocity;
         static MoveTransform[] Rounds(Player owner) =>
             UnityEngine.Object.FindObjectsOfType<MoveTransform>().Where(m => m.GetComponent<ProjectileHit>()?.ownPlayer == owner).ToArray();
@@ -24,12 +20,6 @@ namespace JaldaVia.Tests
         // A hit on the victim credited to a player, as the game's bullets, blasts and blades land it.
         static void Hit(Player victim, Player from, float damage, Vector2 dir) =>
             victim.data.healthHandler.CallTakeDamage(dir.normalized * damage, victim.transform.position, null, from);
-
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (int i = (int)(seconds / Frame); i > 0; i--) { if (done()) return true; Run(Frame); }
-            return done();
-        }
 
         [Fact]
         public void BulletRiderRidesTheFirstBulletAndDismountsWithItsMomentum()
@@ -221,7 +211,7 @@ namespace JaldaVia.Tests
             // A lethal hit from player 1 on the right splits player 0.
             void Split()
             {
-                Loader.Start(); UnityEngine.Random.InitState(1);
+                NewWorld();
                 Battle("Emergency Unzip");
                 Place(P0, 0, -9); Place(P1, 6, -9); Run(0.3f);
                 Hit(P0, P1, 150f, Vector2.left);

@@ -149,7 +149,7 @@ namespace JaldaVia.Tests
             try
             {
                 File.WriteAllText(file, cfg.Replace("Volume = 0.5", "Volume = 0.25"));
-                Loader.Start(); ClearRenderedCues();
+                NewWorld(); ClearRenderedCues();
                 Battle("Dimension Door");
                 Place(P0, -6, -9); Aim(P0, 1, 0); Run(0.3f);
                 Hold(P0, "block"); Run(0.1f); Release(P0, "block"); Run(0.1f);

@@ -17,7 +17,7 @@ namespace JaldaVia.Tests
             TextWriter console = Console.Out;
             StringWriter log = new StringWriter();
             Console.SetOut(log);
-            try { Loader.Start(); }
+            try { NewWorld(); }
             finally { Console.SetOut(console); }
             return log.ToString();
         }

@@ -10,23 +10,13 @@ namespace JaldaVia.Tests
     // The floor's top is y = -10 (players stand at -9.45); the movable crate sits at x = 8, so the tests stay left of it.
     public class WeaponsTests : GameTest
     {
-        const float Frame = Loader.Frame;
         const float Bullet = Gun.BaseDamage;        // a plain shot: 55 x damage 1 x multiplier 1
         const float Tick = 100f / 3f * 0.1f;        // the laser's catalogue rate (Rules.LaserBaseDps) a tenth of a second
 
-        static void Tap(Player p, string action) { Hold(p, action); Run(Frame); Release(p, action); Run(Frame); }
-        static void Shoot(Player p, float x, float y) { Aim(p, x, y); Tap(p, "fire"); }
-        static int Ammo(Player p) => p.data.weaponHandler.gun.GetComponentInChildren<GunAmmo>(true).CurrentAmmo;
         static float Lost(Player p) => p.data.maxHealth - p.data.health;
         static void Tough(Player p, float health) { p.data.maxHealth = p.data.health = health; }
         static Transform[] Named(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == name).ToArray();
         static MoveTransform[] Bullets(Player owner) => UnityEngine.Object.FindObjectsOfType<MoveTransform>().Where(m => m.GetComponent<ProjectileHit>().ownPlayer == owner).ToArray();
-
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (int i = (int)(seconds / Frame); i > 0; i--) { if (done()) return true; Run(Frame); }
-            return done();
-        }
 
         // As GameTest.Battle, with a third player (its own team, no card of ours) for the cards that reach a second enemy.
         static Player Battle3(string card0)
