@@ -32,9 +32,6 @@ public class CardInfoStat
 public class CardThemeColor
 {
     public enum CardThemeColorType { DestructiveRed, FirepowerYellow, DefensiveBlue, TechWhite, EvilPurple, PoisonGreen, NatureBrown, ColdBlue, MagicPink }
-    public CardThemeColorType themeType;
-    public Color targetColor;
-    public Color bgColor;
 }
 
 public enum PickerType { Team, Player }

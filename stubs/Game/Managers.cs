@@ -28,7 +28,6 @@ public class PlayerManager : MonoBehaviour
     void Awake() => instance = this;
 
     public Player GetPlayerWithID(int playerID) => players.FirstOrDefault(p => p != null && p.playerID == playerID);
-    public Player GetOtherPlayer(Player asker) => players.Where(p => p != null && p != asker && p.teamID != asker.teamID && p.data != null && !p.data.dead).OrderBy(p => (p.transform.position - asker.transform.position).sqrMagnitude).FirstOrDefault();
 
     /// <summary>How many teams still have a living player.</summary>
     public int TeamsAlive() => players.Where(p => p != null && p.data != null && !p.data.dead).Select(p => p.teamID).Distinct().Count();

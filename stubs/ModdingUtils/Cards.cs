@@ -40,11 +40,6 @@ namespace ModdingUtils.Utils
             if (addToCardBar && CardBarHandler.instance != null) CardBarHandler.instance.AddCard(player.playerID, card);
         }
 
-        public void AddCardsToPlayer(Player player, CardInfo[] cards, bool reassign = false, string[] twoLetterCodes = null, float[] forceDisplays = null, float[] forceDisplayDelays = null, bool addToCardBar = true)
-        {
-            foreach (var c in cards) AddCardToPlayer(player, c, reassign, "", 0f, 0f, addToCardBar);
-        }
-
         static void Apply(Player player, CardInfo card)
         {
             var stats = card.GetComponent<ApplyCardStats>();
@@ -69,7 +64,6 @@ namespace ModdingUtils.Utils
             return Rebuild(player, idx, newCard, editCardBar);
         }
 
-        public IEnumerator RemoveAllCardsFromPlayer(Player player, bool clearBar = true) => Rebuild(player, -1, null, clearBar);
 
         static void Check(Player player, int idx)
         {

@@ -30,11 +30,8 @@ namespace Photon.Pun
         public static readonly Photon.Realtime.Player LocalPlayer = new Photon.Realtime.Player(1, "Player");
         public static bool OfflineMode { get; set; } = true;
         public static bool IsMasterClient => true;
-        public static bool IsConnected => true;
-        public static bool InRoom => true;
         public static Photon.Realtime.Player MasterClient => LocalPlayer;
         public static Photon.Realtime.Player[] PlayerList => new[] { LocalPlayer };
-        public static Photon.Realtime.Player[] PlayerListOthers => new Photon.Realtime.Player[0];
 
         /// <summary>
         /// Stand-in: prefab name → factory making a live object at (position, rotation). The game registers
@@ -57,9 +54,6 @@ namespace Photon.Pun
             return go;
         }
 
-        public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
-            => Instantiate(prefabName, position, rotation, group, data);
-
         public static void Destroy(GameObject go) { if (go != null) UnityEngine.Object.Destroy(go); }
         public static void Destroy(PhotonView view) { if (view != null) UnityEngine.Object.Destroy(view.gameObject); }
         public static PhotonView GetPhotonView(int viewID) => PhotonView.Find(viewID);
@@ -81,9 +75,7 @@ namespace Photon.Pun
         public object[] InstantiationData;
         public Photon.Realtime.Player Owner { get; set; } = PhotonNetwork.LocalPlayer;
         public Photon.Realtime.Player Controller => Owner;
-        public int OwnerActorNr => Owner?.ActorNumber ?? 0;
         public bool IsMine => Owner == null || Owner.IsLocal;
-        public bool AmOwner => IsMine;
 
         public int ViewID
         {

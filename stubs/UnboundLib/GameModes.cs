@@ -170,7 +170,6 @@ namespace UnboundLib.GameModes
             _handlers[id] = handler;
         }
 
-        public static IGameModeHandler GetHandler(string id) { Defaults(); return _handlers.TryGetValue(id, out var h) ? h : null; }
 
         /// <summary>Makes the mode of that id current: the previous mode's component is deactivated, this one's activated.</summary>
         public static void SetGameMode(string id)
@@ -189,11 +188,6 @@ namespace UnboundLib.GameModes
             if (action == null) return;
             if (!Hooks.TryGetValue(key, out var list)) Hooks[key] = list = new List<Func<IGameModeHandler, IEnumerator>>();
             list.Add(action);
-        }
-
-        public static void RemoveHook(string key, Func<IGameModeHandler, IEnumerator> action)
-        {
-            if (Hooks.TryGetValue(key, out var list)) list.Remove(action);
         }
 
         /// <summary>Runs the hooks of that key one after another, as one coroutine; a hook that throws is logged and skipped.</summary>

@@ -347,7 +347,6 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isPlaying => true;
-        public static string persistentDataPath { get { var p = Path.Combine(Environment.CurrentDirectory, "UserData"); Directory.CreateDirectory(p); return p; } }
     }
 
     public static class Screen

@@ -96,28 +96,14 @@ namespace UnityEngine
     {
         public Sprite sprite;
         public Color color = Color.white;
-        public bool flipX;
     }
 
     public sealed class Camera : Behaviour
     {
         public bool orthographic = true;
-        public float orthographicSize = 5f, fieldOfView = 60f;
+        public float orthographicSize = 5f;
         public float aspect => (float)Screen.width / Screen.height;
         // The first enabled camera tagged "MainCamera", as in Unity.
         public static Camera main { get { foreach (var c in Engine.cameras) if (c.isActiveAndEnabled && c.CompareTag("MainCamera")) return c; return null; } }
-        float HalfHeight(float z) => orthographic ? orthographicSize : Math.Abs(z) * (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-        public Vector3 ScreenToWorldPoint(Vector3 p)
-        {
-            float hh = HalfHeight(p.z), hw = hh * aspect;
-            Vector3 local = new Vector3((p.x / Screen.width * 2f - 1f) * hw, (p.y / Screen.height * 2f - 1f) * hh, p.z);
-            return transform.position + transform.rotation * local;
-        }
-        public Vector3 WorldToScreenPoint(Vector3 p)
-        {
-            Vector3 local = Quaternion.Inverse(transform.rotation) * (p - transform.position);
-            float hh = HalfHeight(local.z), hw = hh * aspect;
-            return new Vector3((local.x / hw + 1f) * 0.5f * Screen.width, (local.y / hh + 1f) * 0.5f * Screen.height, local.z);
-        }
     }
 }

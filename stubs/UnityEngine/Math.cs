@@ -250,7 +250,6 @@ namespace UnityEngine
         public int value { get => m; set => m = value; }
         public static implicit operator int(LayerMask l) => l.m;
         public static implicit operator LayerMask(int v) => new LayerMask { m = v };
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
         public static int NameToLayer(string name) { if (string.IsNullOrEmpty(name)) return -1; return Array.IndexOf(Names, name); }
         public static int GetMask(params string[] names) { int r = 0; foreach (var n in names) { int l = NameToLayer(n); if (l >= 0) r |= 1 << l; } return r; }
     }

@@ -39,7 +39,6 @@ namespace UnityEngine
                 var b = new Bounds(); b.SetMinMax(new Vector3(mn.x - r, mn.y - r, transform.position.z), new Vector3(mx.x + r, mx.y + r, transform.position.z)); return b;
             }
         }
-        public Vector2 ClosestPoint(Vector2 position) => Geo.Closest(position, Outline(out float r), r);
         public bool OverlapPoint(Vector2 point) => Geo.Distance(point, Outline(out float r), r) <= 0f;
         internal Vector2 W(Vector2 local) => transform.TransformPoint(local);
         internal float Scale() { var s = transform.lossyScale; return Math.Max(Math.Abs(s.x), Math.Abs(s.y)); }
@@ -95,8 +94,6 @@ namespace UnityEngine
         public bool simulated = true, freezeRotation;
         public RigidbodyType2D bodyType = RigidbodyType2D.Dynamic;
         [NonSerialized] internal Vector2 force; [NonSerialized] internal float torque;
-        [NonSerialized] internal Vector2? moveTo;
-        public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
         public Vector2 position { get => transform.position; set => transform.position = new Vector3(value.x, value.y, transform.position.z); }
         public float rotation { get => transform.eulerAngles.z; set => transform.rotation = Quaternion.Euler(0, 0, value); }
         
@@ -116,14 +113,12 @@ namespace UnityEngine
             if (bodyType != RigidbodyType2D.Dynamic) return;
             if (mode == ForceMode2D.Impulse) angularVelocity += t / Math.Max(inertia, 0.0001f) * Mathf.Rad2Deg; else torque += t;
         }
-        public void MovePosition(Vector2 p) => moveTo = p;
         internal IEnumerable<Collider2D> Colliders() => Engine.colliders.Where(c => c.Live && c.attachedRigidbody == this);
 
         // One physics step: gravity, forces, drag, then a move that stops at non-trigger colliders that are not dynamic bodies.
         internal void Tick(float dt, List<Collider2D> solids)
         {
             var t = transform;
-            if (moveTo.HasValue) { position = moveTo.Value; moveTo = null; }
             if (bodyType == RigidbodyType2D.Static) { force = Vector2.zero; torque = 0f; return; }
             if (bodyType == RigidbodyType2D.Dynamic)
             {
@@ -223,8 +218,6 @@ namespace UnityEngine
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask) => RaycastAll(origin, direction, distance, layerMask).FirstOrDefault();
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask, float minDepth, float maxDepth = float.PositiveInfinity) => Raycast(origin, direction, distance, layerMask);
         public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Cast(origin, direction, distance, layerMask);
-        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => LinecastAll(start, end, layerMask).FirstOrDefault();
-        public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => Cast(start, end - start, (end - start).magnitude, layerMask);
 
         // A ray against every candidate, sorted by distance; a ray that starts inside a collider hits it at distance 0.
         static RaycastHit2D[] Cast(Vector2 origin, Vector2 direction, float distance, int mask)
@@ -243,11 +236,6 @@ namespace UnityEngine
         }
 
         static Collider2D[] Overlap(Vector2[] pts, float r, int mask) => Candidates(mask).Where(c => { var q = c.Outline(out float cr); return Geo.PolyDistance(pts, q) <= r + cr; }).ToArray();
-        static Vector2[] Box(Vector2 point, Vector2 size, float angle)
-        {
-            var q = Quaternion.Euler(0, 0, angle); Vector2 h = size * 0.5f;
-            return new[] { point + (Vector2)(q * new Vector2(-h.x, -h.y)), point + (Vector2)(q * new Vector2(h.x, -h.y)), point + (Vector2)(q * new Vector2(h.x, h.y)), point + (Vector2)(q * new Vector2(-h.x, h.y)) };
-        }
         static Vector2[] Capsule(Vector2 point, Vector2 size, CapsuleDirection2D d, float angle, out float r)
         {
             bool v = d == CapsuleDirection2D.Vertical; r = (v ? size.x : size.y) * 0.5f;
@@ -258,8 +246,6 @@ namespace UnityEngine
         public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers) => Overlap(new[] { point }, 0f, layerMask).FirstOrDefault();
         public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => OverlapCircleAll(point, radius, layerMask).FirstOrDefault();
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => Overlap(new[] { point }, radius, layerMask);
-        public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => OverlapBoxAll(point, size, angle, layerMask).FirstOrDefault();
-        public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => Overlap(Box(point, size, angle), 0f, layerMask);
         public static Collider2D[] OverlapCapsuleAll(Vector2 point, Vector2 size, CapsuleDirection2D direction, float angle, int layerMask = DefaultRaycastLayers) { var p = Capsule(point, size, direction, angle, out float r); return Overlap(p, r, layerMask); }
     }
 
