@@ -197,8 +197,6 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
         public static Vector2 gravity = new Vector2(0f, -20f);
         public static bool queriesHitTriggers = true;
-        static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
-        static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
         internal static void Reset() { gravity = new Vector2(0f, -20f); queriesHitTriggers = true; }
 
 
