@@ -54,7 +54,6 @@ namespace InControl
     public class InputDevice
     {
         public string Name { get; }
-        public OneAxisInputControl RightStickButton = new OneAxisInputControl();
         public InputDevice(string name) { Name = name; }
     }
 }

@@ -143,7 +143,7 @@ public class PlayerActions
 {
     public PlayerAction Left = new PlayerAction("Left"), Right = new PlayerAction("Right"), Up = new PlayerAction("Up"),
         Down = new PlayerAction("Down"), Jump = new PlayerAction("Jump"), Fire = new PlayerAction("Fire"),
-        Block = new PlayerAction("Block"), Reload = new PlayerAction("Reload");
+        Block = new PlayerAction("Block");
     public TwoAxisInputControl Move;
     /// <summary>The aim stick or mouse direction (stand-in: set by the host); every body reading these actions aims along it.</summary>
     public Vector2 Aim;
@@ -152,7 +152,7 @@ public class PlayerActions
 
     public PlayerActions() { Move = new TwoAxisInputControl(this); }
 
-    public IEnumerable<PlayerAction> All() { yield return Left; yield return Right; yield return Up; yield return Down; yield return Jump; yield return Fire; yield return Block; yield return Reload; }
+    public IEnumerable<PlayerAction> All() { yield return Left; yield return Right; yield return Up; yield return Down; yield return Jump; yield return Fire; yield return Block; }
 
     /// <summary>Binds the keyboard seat's default keys (WASD, space, mouse buttons).</summary>
     public static PlayerActions CreateWithKeyboardBindings()
@@ -163,7 +163,6 @@ public class PlayerActions
         a.Up.Keys.Add(KeyCode.W); a.Up.Keys.Add(KeyCode.UpArrow);
         a.Down.Keys.Add(KeyCode.S); a.Down.Keys.Add(KeyCode.DownArrow);
         a.Jump.Keys.Add(KeyCode.Space);
-        a.Reload.Keys.Add(KeyCode.R);
         a.Fire.Mouse = 0; a.Block.Mouse = 1;
         return a;
     }
