@@ -24,30 +24,25 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public string ProcessName { get; }
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public IEnumerable<BepInDependency> Dependencies { get; internal set; }
         public override string ToString() => Metadata == null ? "?" : Metadata.Name + " " + Metadata.Version;
 
         /// <summary>Stand-in: the host makes the info of a loaded plug-in with this.</summary>
         public static PluginInfo Of(BaseUnityPlugin plugin)
         {
-            Type t = plugin.GetType();
-            return new PluginInfo { Instance = plugin, Metadata = BaseUnityPlugin.MetadataOf(t), Dependencies = t.GetCustomAttributes(typeof(BepInDependency), true).Cast<BepInDependency>().ToArray() };
+            return new PluginInfo { Instance = plugin, Metadata = BaseUnityPlugin.MetadataOf(plugin.GetType()) };
         }
     }
 
@@ -134,7 +129,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T _value;
-        public event EventHandler SettingChanged;
         internal ConfigEntry(ConfigFile file, ConfigDefinition def, T dflt, ConfigDescription desc) : base(file, def, typeof(T), dflt, desc) { _value = dflt; }
         public T Value
         {
@@ -143,7 +137,6 @@ namespace BepInEx.Configuration
             {
                 if (Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }
@@ -175,11 +168,6 @@ namespace BepInEx.Configuration
             if (_orphans.TryGetValue(def, out var text)) { _orphans.Remove(def); bool s = SaveOnConfigSet; SaveOnConfigSet = false; entry.SetSerializedValue(text); SaveOnConfigSet = s; }
             Save();
             return entry;
-        }
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            entry = _entries.TryGetValue(new ConfigDefinition(section, key), out var e) ? e as ConfigEntry<T> : null;
-            return entry != null;
         }
 
         public void Reload()

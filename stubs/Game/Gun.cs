@@ -165,43 +165,25 @@ public class Gun : MonoBehaviour
 public class ProjectilesToSpawn
 {
     public GameObject objectToSpawn;
-    public int numberOfSpawns = 1;
 }
 
 /// <summary>An on-hit effect a gun carries (spawned where its bullets hit).</summary>
 public class ObjectsToSpawn
 {
-    public enum SpawnOn { all, player, notPlayer }
     public GameObject effect;
-    public SpawnOn spawnOn;
-    public bool normalOffset;
-    public bool stickToAllTargets;
-    public bool scaleFromDamage;
-    public int numberOfSpawns = 1;
 
     /// <summary>Spawns the effect at the hit; the spawned copy is told its spawner.</summary>
     public static GameObject[] SpawnObject(Transform spawnerTransform, HitInfo hit, ObjectsToSpawn objectToSpawn, HealthHandler playerHealth, PlayerSkin playerSkins, float damage = 55f, SpawnedAttack spawnedAttack = null, bool wasBlocked = false)
     {
-        var made = new List<GameObject>();
-        if (objectToSpawn == null || objectToSpawn.effect == null) return made.ToArray();
-        bool onPlayer = playerHealth != null;
-        if (objectToSpawn.spawnOn == SpawnOn.player && !onPlayer) return made.ToArray();
-        if (objectToSpawn.spawnOn == SpawnOn.notPlayer && onPlayer) return made.ToArray();
-        for (int i = 0; i < Mathf.Max(1, objectToSpawn.numberOfSpawns); i++)
+        if (objectToSpawn == null || objectToSpawn.effect == null) return new GameObject[0];
+        GameObject go = UnityEngine.Object.Instantiate(objectToSpawn.effect, (Vector3)hit.point, Quaternion.LookRotation(hit.normal == Vector2.zero ? Vector3.up : (Vector3)hit.normal));
+        go.SetActive(true);
+        if (spawnedAttack != null)
         {
-            Vector3 at = hit.point + (objectToSpawn.normalOffset ? hit.normal * 0.1f : Vector2.zero);
-            GameObject go = UnityEngine.Object.Instantiate(objectToSpawn.effect, at, Quaternion.LookRotation(hit.normal == Vector2.zero ? Vector3.up : (Vector3)hit.normal));
-            go.SetActive(true);
-            if (objectToSpawn.scaleFromDamage) go.transform.localScale *= Mathf.Max(0.2f, damage / 55f);
-            if (spawnedAttack != null)
-            {
-                var copy = go.GetComponent<SpawnedAttack>() ?? go.AddComponent<SpawnedAttack>();
-                copy.spawner = spawnedAttack.spawner;
-            }
-            if (objectToSpawn.stickToAllTargets && hit.transform != null) go.transform.SetParent(hit.transform, true);
-            made.Add(go);
+            var copy = go.GetComponent<SpawnedAttack>() ?? go.AddComponent<SpawnedAttack>();
+            copy.spawner = spawnedAttack.spawner;
         }
-        return made.ToArray();
+        return new[] { go };
     }
 }
 

@@ -33,7 +33,6 @@ public static class World
         var cam = new GameObject("MainCamera");
         cam.transform.position = new Vector3(0f, 2f, -10f);
         var c = cam.AddComponent<Camera>();
-        c.orthographic = true;
         c.orthographicSize = 20f;
         cam.tag = "MainCamera";
         cam.AddComponent<MainCam>();

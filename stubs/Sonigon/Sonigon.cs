@@ -34,8 +34,6 @@ namespace Sonigon
             if (soundEvent != null) Played.Add((soundEvent, position));
         }
 
-        public void Stop(SoundEvent soundEvent, Transform owner) { }
-
         /// <summary>Stand-in: a fresh manager for a fresh world.</summary>
         public static void Reset() { _instance = new SoundManager(); }
     }

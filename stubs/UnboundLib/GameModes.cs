@@ -34,8 +34,8 @@ namespace UnboundLib.GameModes
 
     public class UISettings
     {
-        public string description, videoURL;
-        public UISettings(string description, string videoURL = null) { this.description = description; this.videoURL = videoURL; }
+        public string description;
+        public UISettings(string description) { this.description = description; }
     }
 
     public interface IGameModeHandler
@@ -51,7 +51,6 @@ namespace UnboundLib.GameModes
         void PlayerLeft(Player leftPlayer);
         TeamScore GetTeamScore(int teamID);
         void SetTeamScore(int teamID, TeamScore score);
-        void ChangeSetting(string name, object value);
         void StartGame();
         void ResetGame();
     }
@@ -89,7 +88,6 @@ namespace UnboundLib.GameModes
         public abstract GameSettings Settings { get; protected set; }
 
         public virtual void SetActive(bool active) => GameMode.gameObject.SetActive(active);
-        public virtual void ChangeSetting(string name, object value) { Settings[name] = value; }
         public abstract void PlayerJoined(Player player);
         public abstract void PlayerDied(Player killedPlayer, int playersAlive);
         public virtual void PlayerLeft(Player leftPlayer) { }
@@ -124,7 +122,6 @@ namespace UnboundLib.GameModes
             GameMode.roundsToWinGame = Convert.ToInt32(Settings["roundsToWinGame"]);
         }
 
-        public override void ChangeSetting(string name, object value) { base.ChangeSetting(name, value); Apply(); }
         public override void PlayerJoined(Player player) => GameMode.PlayerJoined(player);
         public override void PlayerDied(Player killedPlayer, int playersAlive) => GameMode.PlayerDied(killedPlayer, playersAlive);
         public override TeamScore GetTeamScore(int teamID) => teamID == 0 ? new TeamScore(GameMode.p1Points, GameMode.p1Rounds) : new TeamScore(GameMode.p2Points, GameMode.p2Rounds);
@@ -145,7 +142,6 @@ namespace UnboundLib.GameModes
         static readonly Dictionary<string, List<Func<IGameModeHandler, IEnumerator>>> Hooks = new Dictionary<string, List<Func<IGameModeHandler, IEnumerator>>>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string, IGameModeHandler> _handlers = new Dictionary<string, IGameModeHandler>();
 
-        public static event Action<IGameModeHandler> OnGameModeChanged;
         public static IReadOnlyDictionary<string, IGameModeHandler> handlers { get { Defaults(); return _handlers; } }
         public static string CurrentHandlerID { get; private set; }
 
@@ -180,7 +176,6 @@ namespace UnboundLib.GameModes
             if (CurrentHandlerID != null && CurrentHandlerID != key && _handlers.TryGetValue(CurrentHandlerID, out var old)) old.SetActive(false);
             CurrentHandlerID = key;
             _handlers[key].SetActive(true);
-            OnGameModeChanged?.Invoke(_handlers[key]);
         }
 
         public static void AddHook(string key, Func<IGameModeHandler, IEnumerator> action)

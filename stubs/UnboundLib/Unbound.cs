@@ -12,10 +12,7 @@ namespace UnboundLib.Networking
 {
     /// <summary>Marks a public static method that NetworkingManager.RPC may call by name.</summary>
     [AttributeUsage(AttributeTargets.Method)]
-    public class UnboundRPC : Attribute
-    {
-        public string EventID { get; set; }
-    }
+    public class UnboundRPC : Attribute { }
 }
 
 namespace UnboundLib
@@ -74,7 +71,7 @@ namespace UnboundLib
             {
                 if (!m.IsStatic) continue;
                 var attr = m.GetCustomAttribute<UnboundRPC>();
-                if (attr == null || (attr.EventID ?? m.Name) != methodName) continue;
+                if (attr == null || m.Name != methodName) continue;
                 if (m.GetParameters().Length == data.Length) return m;
                 best ??= m;
             }

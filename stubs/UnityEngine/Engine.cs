@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's player loop, coroutines, Time, Debug and Application, so the plug-ins run without the engine.
+// Stand-in for UnityEngine's player loop, coroutines, Time and Debug, so the plug-ins run without the engine.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,44 +20,36 @@ namespace UnityEngine
         static readonly List<(Object obj, float due)> delayed = new List<(Object, float)>();
         static readonly List<Object> pending = new List<Object>();
         static readonly Dictionary<(Type, string, int), MethodInfo> methods = new Dictionary<(Type, string, int), MethodInfo>();
-        // Where the loop is: 1 FixedUpdate, 2 after physics, 3 Update, 4 coroutines, 5 LateUpdate, 6 end of frame, 8 outside a frame.
-        internal static int phase = 8;
-        const int Fixed = 1, AfterFixed = 2, Update = 3, Routines = 4, Late = 5, EndOfFrame = 6, Outside = 8;
 
         public static void Step(float dt)
         {
             if (dt < 0f) dt = 0f;
             Time.Advance(dt);
-            Input.NextFrame();
             Purge();
             try
             {
                 if (Time.timeScale > 0f)
                 {
-                    phase = Fixed; Time.inFixed = true;
+                    Time.inFixed = true;
                     Each("FixedUpdate");
                     Physics2D.Simulate(Time.fixedDeltaTime);
-                    phase = AfterFixed; Resume();
                     Time.inFixed = false;
                 }
-                phase = Update; Each("Update");
-                phase = Routines; Resume();
-                phase = Late; Each("LateUpdate");
-                phase = EndOfFrame; Resume();
-                phase = 7; FlushDestroys(); RunAfterFrame();
+                Each("Update");
+                Resume();
+                Each("LateUpdate");
+                FlushDestroys(); RunAfterFrame();
             }
-            finally { phase = Outside; Time.inFixed = false; }
+            finally { Time.inFixed = false; }
         }
 
         public static void Reset()
         {
-            phase = 7;
             foreach (var g in gameObjects.ToArray()) if (!g.destroyed && g.transform.par == null) DestroyNow(g);
             foreach (var g in gameObjects.ToArray()) if (!g.destroyed) DestroyNow(g);
             gameObjects.Clear(); behaviours.Clear(); colliders.Clear(); bodies.Clear(); cameras.Clear();
             routines.Clear(); delayed.Clear(); pending.Clear(); after.Clear();
             Time.Reset(); Input.Reset(); Physics2D.Reset(); SceneManagement.SceneManager.Reset();
-            phase = Outside;
         }
 
         static readonly List<Action> after = new List<Action>();
@@ -224,17 +216,16 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + mb?.name + "' is inactive!");
                 return null;
             }
-            var co = new Coroutine { mb = mb, root = e };
+            var co = new Coroutine { mb = mb };
             co.stack.Push(e);
             routines.Add(co);
             Run(co);
             return co;
         }
-        internal static void StopRoutine(MonoBehaviour mb, Coroutine c, IEnumerator e)
+        internal static void StopRoutines(MonoBehaviour mb)
         {
             foreach (var r in routines)
-                if (r.mb == mb && (c == null && e == null || r == c || (e != null && r.root == e)))
-                    r.done = true;
+                if (r.mb == mb) r.done = true;
         }
         static void Run(Coroutine co)
         {
@@ -249,12 +240,11 @@ namespace UnityEngine
                 if (!more) { co.stack.Pop(); continue; }
                 object cur = top.Current;
                 if (cur is IEnumerator inner) { co.stack.Push(inner); continue; }
-                co.wait = cur; co.frame = Time.frameCount; co.phase = phase;
+                co.wait = cur; co.frame = Time.frameCount;
                 if (cur is WaitForSeconds w) co.until = Time.time + w.m_Seconds;
                 return;
             }
         }
-        static bool Before(Coroutine co, int p) => co.frame < Time.frameCount || (co.frame == Time.frameCount && co.phase < p);
         static void Resume()
         {
             foreach (var co in routines.ToArray())
@@ -264,11 +254,9 @@ namespace UnityEngine
                 bool ready;
                 switch (co.wait)
                 {
-                    case WaitForFixedUpdate _: ready = phase == AfterFixed && Before(co, AfterFixed); break;
-                    case WaitForEndOfFrame _: ready = phase == EndOfFrame && Before(co, EndOfFrame); break;
-                    case Coroutine other: ready = phase == Routines && other.done; break;
-                    case WaitForSeconds _: ready = phase == Routines && co.frame < Time.frameCount && Time.time >= co.until; break;
-                    default: ready = phase == Routines && co.frame < Time.frameCount; break;
+                    case Coroutine other: ready = other.done; break;
+                    case WaitForSeconds _: ready = co.frame < Time.frameCount && Time.time >= co.until; break;
+                    default: ready = co.frame < Time.frameCount; break;
                 }
                 if (ready) Run(co);
             }
@@ -279,13 +267,11 @@ namespace UnityEngine
     public class YieldInstruction { }
     public sealed class Coroutine : YieldInstruction
     {
-        internal MonoBehaviour mb; internal IEnumerator root;
+        internal MonoBehaviour mb;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal object wait; internal int frame, phase; internal float until; internal bool done;
+        internal object wait; internal int frame; internal float until; internal bool done;
     }
     public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -335,18 +321,9 @@ namespace UnityEngine
     {
         static void Write(string level, object m) => Console.WriteLine("[" + level + ": Unity Log] " + m);
         public static void Log(object message) => Write("Info   ", message);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Write("Warning", message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Write("Error  ", message);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) => Write("Error  ", e);
-        public static void LogException(Exception e, Object context) => LogException(e);
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
     }
 
     public static class Screen

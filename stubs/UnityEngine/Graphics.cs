@@ -5,7 +5,6 @@ namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
 
     public class Texture : Object
     {
@@ -13,32 +12,17 @@ namespace UnityEngine
         public virtual int width { get => w; set => w = value; }
         public virtual int height { get => h; set => h = value; }
         public FilterMode filterMode = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
     }
 
     public sealed class Texture2D : Texture
     {
         Color[] px;
-        public TextureFormat format { get; private set; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { format = textureFormat; Size(width, height); }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Size(width, height); }
         internal override void AfterClone() { px = (Color[])px.Clone(); }
         void Size(int width, int height) { w = Math.Max(1, width); h = Math.Max(1, height); px = new Color[w * h]; }
-        int Index(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % w) + w) % w; y = ((y % h) + h) % h; }
-            else { x = Mathf.Clamp(x, 0, w - 1); y = Mathf.Clamp(y, 0, h - 1); }
-            return y * w + x;
-        }
+        int Index(int x, int y) => Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1);
         public void SetPixel(int x, int y, Color color) => px[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => px[Index(x, y)];
-        public Color[] GetPixels() => (Color[])px.Clone();
-        public Color[] GetPixels(int x, int y, int bw, int bh)
-        {
-            var r = new Color[bw * bh];
-            for (int j = 0; j < bh; j++) for (int i = 0; i < bw; i++) r[j * bw + i] = GetPixel(x + i, y + j);
-            return r;
-        }
         public void SetPixels(Color[] colors) { if (colors.Length < px.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(colors, px, px.Length); }
         public void SetPixels(int x, int y, int bw, int bh, Color[] colors)
         {
@@ -58,7 +42,7 @@ namespace UnityEngine
             int BE(int o) => (data[o] << 24) | (data[o + 1] << 16) | (data[o + 2] << 8) | data[o + 3];
             int width = BE(16), height = BE(20);
             if (width <= 0 || height <= 0) return false;
-            Size(width, height); format = TextureFormat.RGBA32;
+            Size(width, height);
             return true;
         }
     }
@@ -89,7 +73,6 @@ namespace UnityEngine
         internal bool m_RendererEnabled = true;
         public bool enabled { get => m_RendererEnabled; set => m_RendererEnabled = value; }
         public int sortingOrder;
-        public string sortingLayerName = "Default";
     }
 
     public sealed class SpriteRenderer : Renderer
@@ -100,7 +83,6 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public bool orthographic = true;
         public float orthographicSize = 5f;
         public float aspect => (float)Screen.width / Screen.height;
         // The first enabled camera tagged "MainCamera", as in Unity.

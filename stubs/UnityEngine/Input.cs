@@ -28,21 +28,11 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), last = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
-        // Stand-in-only: the host or a test presses (true) or releases (false) a key; GetKeyDown/GetKeyUp see it for the next frame.
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        // Stand-in-only: the host or a test presses (true) or releases (false) a key.
         public static void SetKey(KeyCode key, bool pressed) { if (pressed) held.Add(key); else held.Remove(key); }
-        public static Vector3 mousePosition { get; set; }
         public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
-        internal static void NextFrame()
-        {
-            down.Clear(); up.Clear();
-            foreach (var k in held) if (!last.Contains(k)) down.Add(k);
-            foreach (var k in last) if (!held.Contains(k)) up.Add(k);
-            last.Clear(); last.UnionWith(held);
-        }
-        internal static void Reset() { held.Clear(); last.Clear(); down.Clear(); up.Clear(); mousePosition = Vector3.zero; }
+        internal static void Reset() { held.Clear(); }
     }
 }

@@ -8,10 +8,6 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-
     public class Object
     {
         static int nextId;
@@ -42,9 +38,6 @@ namespace UnityEngine
             GameObject g = target as GameObject ?? (target as Component)?.gameObject;
             if (g != null) g.transform.root.gameObject.keep = true;
         }
-        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Engine.Find(typeof(T), includeInactive).FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => Engine.Find(type, false).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => Engine.Find(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Engine.Find(typeof(T), includeInactive).Cast<T>().ToArray();
         public static Object[] FindObjectsOfType(Type type) => Engine.Find(type, false).ToArray();
@@ -94,7 +87,6 @@ namespace UnityEngine
         {
             if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract) { Debug.LogError("AddComponent: invalid type " + type); return null; }
             if (typeof(Transform).IsAssignableFrom(type)) return type.IsInstanceOfType(tr) ? tr : null;
-            if (type.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(type) != null) return null;
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             if (activeInHierarchy) { Engine.Wake(c); Engine.Enable(c); }
@@ -177,9 +169,7 @@ namespace UnityEngine
     {
         [NonSerialized] internal bool started;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartRoutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) Engine.StopRoutine(this, routine, null); }
-        public void StopCoroutine(IEnumerator routine) { if (routine != null) Engine.StopRoutine(this, null, routine); }
-        public void StopAllCoroutines() => Engine.StopRoutine(this, null, null);
+        public void StopAllCoroutines() => Engine.StopRoutines(this);
     }
 
     public class Transform : Component, IEnumerable

@@ -39,7 +39,6 @@ namespace UnityEngine
                 var b = new Bounds(); b.SetMinMax(new Vector3(mn.x - r, mn.y - r, transform.position.z), new Vector3(mx.x + r, mx.y + r, transform.position.z)); return b;
             }
         }
-        public bool OverlapPoint(Vector2 point) => Geo.Distance(point, Outline(out float r), r) <= 0f;
         internal Vector2 W(Vector2 local) => transform.TransformPoint(local);
         internal float Scale() { var s = transform.lossyScale; return Math.Max(Math.Abs(s.x), Math.Abs(s.y)); }
     }
@@ -47,7 +46,7 @@ namespace UnityEngine
     public class BoxCollider2D : Collider2D
     {
         public Vector2 size = Vector2.one;
-                internal override Vector2[] Outline(out float radius)
+        internal override Vector2[] Outline(out float radius)
         {
             radius = 0f; Vector2 h = size * 0.5f;
             return new[] { W(offset + new Vector2(-h.x, -h.y)), W(offset + new Vector2(h.x, -h.y)), W(offset + new Vector2(h.x, h.y)), W(offset + new Vector2(-h.x, h.y)) };
@@ -58,20 +57,6 @@ namespace UnityEngine
     {
         public float radius = 0.5f;
         internal override Vector2[] Outline(out float r) { r = radius * Scale(); return new[] { W(offset) }; }
-    }
-
-    public class CapsuleCollider2D : Collider2D
-    {
-        public Vector2 size = new Vector2(0.5f, 1f);
-        public CapsuleDirection2D direction;
-        internal override Vector2[] Outline(out float r)
-        {
-            var s = transform.lossyScale; bool v = direction == CapsuleDirection2D.Vertical;
-            float rl = (v ? size.x : size.y) * 0.5f, half = Math.Max(0f, (v ? size.y : size.x) * 0.5f - rl);
-            r = rl * Math.Abs(v ? s.x : s.y);
-            Vector2 d = v ? new Vector2(0, half) : new Vector2(half, 0);
-            return new[] { W(offset - d), W(offset + d) };
-        }
     }
 
     public sealed class Rigidbody2D : Component
@@ -196,8 +181,7 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
         public static Vector2 gravity = new Vector2(0f, -20f);
-        public static bool queriesHitTriggers = true;
-        internal static void Reset() { gravity = new Vector2(0f, -20f); queriesHitTriggers = true; }
+        internal static void Reset() { gravity = new Vector2(0f, -20f); }
 
 
         public static bool Simulate(float step)
@@ -209,7 +193,7 @@ namespace UnityEngine
             return true;
         }
 
-        static IEnumerable<Collider2D> Candidates(int mask) => Engine.colliders.ToArray().Where(c => c.Live && ((1 << c.gameObject.layer) & mask) != 0 && (queriesHitTriggers || !c.isTrigger));
+        static IEnumerable<Collider2D> Candidates(int mask) => Engine.colliders.ToArray().Where(c => c.Live && ((1 << c.gameObject.layer) & mask) != 0);
 
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction) => Raycast(origin, direction, float.PositiveInfinity, DefaultRaycastLayers);
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance) => Raycast(origin, direction, distance, DefaultRaycastLayers);
@@ -241,7 +225,6 @@ namespace UnityEngine
             Vector2 a = (Vector2)(Quaternion.Euler(0, 0, angle) * (v ? new Vector3(0, half, 0) : new Vector3(half, 0, 0)));
             return new[] { point - a, point + a };
         }
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers) => Overlap(new[] { point }, 0f, layerMask).FirstOrDefault();
         public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => OverlapCircleAll(point, radius, layerMask).FirstOrDefault();
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => Overlap(new[] { point }, radius, layerMask);
         public static Collider2D[] OverlapCapsuleAll(Vector2 point, Vector2 size, CapsuleDirection2D direction, float angle, int layerMask = DefaultRaycastLayers) { var p = Capsule(point, size, direction, angle, out float r); return Overlap(p, r, layerMask); }
@@ -280,12 +263,6 @@ namespace UnityEngine
                 if (d < bd) { bd = d; best = q; }
             }
             return best;
-        }
-        internal static float Distance(Vector2 p, Vector2[] poly, float r) => Math.Max(0f, (OnOutline(p, poly) - p).magnitude - r);
-        internal static Vector2 Closest(Vector2 p, Vector2[] poly, float r)
-        {
-            Vector2 q = OnOutline(p, poly), d = p - q; float m = d.magnitude;
-            return m <= r ? p : q + d / m * r;
         }
         static bool SegmentsCross(Vector2 a, Vector2 b, Vector2 c, Vector2 d)
         {

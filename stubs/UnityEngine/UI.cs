@@ -45,11 +45,8 @@ namespace UnityEngine.SceneManagement
     }
 }
 
+// The project imports this namespace but uses nothing in it: one empty type of the stand-in's own, for the `using` lines.
 namespace UnityEngine.Rendering
 {
-    public sealed class SortingGroup : Behaviour
-    {
-        public int sortingOrder;
-        public string sortingLayerName = "Default";
-    }
+    static class UsingLineOnly { }
 }

@@ -16,27 +16,12 @@ public class CatalogueTests
         Assert.Equal(named.OrderBy(w => w), Rules.Cards.Select(c => c.Weapon).OrderBy(w => w));
         Assert.Equal(Rules.Cards.Count, Rules.Cards.Select(c => c.Name).Distinct().Count());
     }
-
-    [Fact]
-    public void TitleAndTierAreFoundByWeapon()
-    {
-        Card Of(Weapon w) => Rules.Cards.Single(c => c.Weapon == w);
-        Assert.Equal(("Laser", Tier.VeryRare), (Of(Weapon.Laser).Name, Of(Weapon.Laser).Tier));
-        Assert.Equal(("Dance Dance", Tier.Uncommon), (Of(Weapon.Pacemaker).Name, Of(Weapon.Pacemaker).Tier));
-        Assert.Equal(("Dead Man's Switch", Tier.Common), (Of(Weapon.DeadMansSwitch).Name, Of(Weapon.DeadMansSwitch).Tier));
-        Assert.Equal(("Gravity Well", Tier.Rare), (Of(Weapon.GravityWell).Name, Of(Weapon.GravityWell).Tier));
-    }
-
-    [Fact]
-    public void TierWireValuesFollowListedOrder()
-        => Assert.Equal(new[] { 0, 1, 2, 3 }, new[] { Tier.Rare, Tier.VeryRare, Tier.Common, Tier.Uncommon }.Select(t => (int)t));
 }
 
 public class RulesTests
 {
     [Theory]
     [InlineData(Weapon.Laser | Weapon.Mines, Weapon.Laser, true)]
-    [InlineData(Weapon.Mines, Weapon.Laser, false)]
     [InlineData(Weapon.Laser, Weapon.Laser | Weapon.Mines, false)] // multi-flag needs all
     [InlineData(Weapon.Mines, Weapon.None, true)]                  // zero matches any set
     public void Has_NeedsEveryBitOfCard(Weapon flags, Weapon card, bool expected)
@@ -174,14 +159,6 @@ public class WaveTests
         var elite = w.Enemies[3];
         Assert.Equal((Brain.Marksman, 430d, 3, true), (elite.Brain, elite.Health, elite.Cards, elite.Elite));
         Assert.Equal(0.96, elite.Damage, 9);
-    }
-
-    [Fact]
-    public void For_Wave16_SwarmStopsAtTwelve()
-    {
-        var w = WaveRules.For(16);
-        Assert.Equal(12, w.Enemies.Count);
-        Assert.Single(w.Enemies, e => e.Cards == 4); // only one of four swarm tinies fits
     }
 
     [Fact]

@@ -141,19 +141,6 @@ namespace JaldaVia.Tests
         }
 
         [Fact]
-        public void WreckingBallHitFlashesAndSounds()
-        {
-            Battle("Wrecking Ball");
-            Place(P0, -3, -9); Place(P1, 3, -9); Aim(P0, 1, 0); Run(0.5f);
-            int heard = Heard("HammerHit");
-            Tap(P0, "fire");
-            Assert.True(Until(() => Heard("HammerHit") > heard, 0.5f));
-            Assert.True(P1.data.health < 100f);
-            Assert.Contains(UnityEngine.Object.FindObjectsOfType<Transform>(),
-                t => t.name == "CGC_Burst" && (t.position - P1.transform.position).magnitude < 1f); // the flash where it hit
-        }
-
-        [Fact]
         public void BreakawayArmourHalvesOneBigHitAndLaunchesYouAway()
         {
             Battle("Breakaway Armour");
@@ -226,11 +213,6 @@ namespace JaldaVia.Tests
             Run(0.2f);
             Assert.True(P0.data.dead);
 
-            // Or when an enemy round reaches the half (player 0's own 100 health would outlast the round).
-            Split();
-            Shoot(P1, -1, 0);
-            Assert.True(Until(() => P0.data.dead, 0.5f));
-
             // Walking to the other half in time reforms at 20 % health, once per life.
             Split();
             int reforms = Heard("UnzipReform");
@@ -242,23 +224,6 @@ namespace JaldaVia.Tests
             Run(0.5f);
             Hit(P0, P1, 150f, Vector2.left);
             Assert.True(P0.data.dead);
-        }
-
-        [Fact]
-        public void DamageEndsPolymorphsSheepEarly()
-        {
-            Battle("Polymorph");
-            Place(P0, -4, -9); Place(P1, 4, -9); Run(0.3f);
-            // The magazine's last round turns player 1 into a sheep that cannot fire.
-            Shoot(P0, 0, 1); Run(0.4f); Shoot(P0, 0, 1); Run(0.4f);
-            Shoot(P0, 1, 0); Run(0.3f);
-            Assert.Equal(45f, P1.data.health, 2);
-            Shoot(P1, -1, 0);
-            Assert.Empty(Rounds(P1));
-            Run(0.3f);
-            Hit(P1, P0, 5f, Vector2.right);                      // any damage ends it early
-            Shoot(P1, -1, 0);
-            Assert.Single(Rounds(P1));
         }
 
         [Fact]

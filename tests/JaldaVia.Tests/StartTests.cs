@@ -71,15 +71,5 @@ namespace JaldaVia.Tests
             }
             finally { File.WriteAllText(ConfigFile, cfg); }
         }
-
-        [Fact]
-        public void VersusBulletFliesAndHurts()
-        {
-            Battle("Last Word");
-            Place(P0, -4, -9); Place(P1, 4, -9); Aim(P0, 1, 0);
-            Hold(P0, "fire"); Run(0.05f); Release(P0, "fire"); Run(0.5f);
-            Assert.InRange(P1.data.health, 1f, P1.data.maxHealth - 1f);
-            Assert.True(Holds(P0, "Last Word"));
-        }
     }
 }

@@ -86,7 +86,8 @@ namespace JaldaVia.Runtime
                 Vector2 d = (Vector2)p.transform.position - centre;
                 if (d.magnitude > radius) continue;
                 Util.Damage(p, damage, centre, owner);
-                // Thrown out and a little up, harder the nearer the centre: 6000 there, 2500 at the edge.
+                // Thrown out and a little up, harder the nearer the centre: 6000 there, 2500 at
+                // the edge.
                 if (knock) Util.Push(p, ((d.sqrMagnitude < 0.01f ? Vector2.up : d.normalized) + Vector2.up * 0.3f).normalized * Mathf.Lerp(6000f, 2500f, d.magnitude / radius), 0.5f);
             }
         }
@@ -112,7 +113,8 @@ namespace JaldaVia.Runtime
 
         internal static void ClearAll()
         {
-            // Destroy is deferred, so Live is emptied here; the later removals in OnDestroy find nothing.
+            // Destroy is deferred, so Live is emptied here; the later removals in OnDestroy find
+            // nothing.
             foreach (Hazard h in Live.ToArray()) if (h != null) Object.Destroy(h.gameObject);
             Live.Clear();
         }

@@ -68,7 +68,10 @@ namespace JaldaVia.Runtime
             if ((w & Weapon.Shockwave) != 0) Hazards.Spawn(HazardKind.Shockwave, owner, point, normal, velocity, damage);
         }
 
-        /// <summary>On the owner's client, after the strike's own damage: a ray, box, swing or wire met a player.</summary>
+        /// <summary>
+        /// On the owner's client, after the strike's own damage: a ray, box, swing or wire met a
+        /// player.
+        /// </summary>
         internal static void OnRayPlayer(Player owner, Weapon w, Player victim, float damage, bool beam)
         {
             if (owner == null || victim == null || !Util.IsEnemy(owner, victim)) return;
@@ -80,8 +83,7 @@ namespace JaldaVia.Runtime
             if (beam)
             {
                 float now = Time.time;
-                // A clock that ran backwards (a new world) counts as ready.
-                if (BeamSpawnAt.TryGetValue(owner.playerID, out float last) && now >= last && now - last < (float)Rules.SurfaceSpawnInterval) return;
+                if (BeamSpawnAt.TryGetValue(owner.playerID, out float last) && now - last < (float)Rules.SurfaceSpawnInterval) return;
                 BeamSpawnAt[owner.playerID] = now;
             }
             // Hazards carry a bullet's worth, not a beam tick's.
@@ -109,7 +111,9 @@ namespace JaldaVia.Runtime
             if ((w & Weapon.Harpoon) != 0) Util.Push(owner, PullForce(owner.transform.position, point) * (beam ? 0.15f : 1f), 0.4f);
         }
 
-        /// <summary>The living enemy nearest the point, other than the one already struck, or null.</summary>
+        /// <summary>
+        /// The living enemy nearest the point, other than the one already struck, or null.
+        /// </summary>
         internal static Player ChainTarget(Player owner, Player from, Vector2 at)
         {
             if (PlayerManager.instance == null) return null;
@@ -128,13 +132,15 @@ namespace JaldaVia.Runtime
             return best;
         }
 
-        /// <summary>The Harpoon's yank of the victim towards the owner, in Util.Push units.</summary>
+        /// <summary>
+        /// The Harpoon's yank of the victim towards the owner, in Util.Push units.
+        /// </summary>
         internal static Vector2 PullForce(Vector2 victim, Vector2 owner)
         {
             Vector2 d = owner - victim;
             if (d.sqrMagnitude < 0.01f) return Vector2.zero;
-            // Farther means harder, so the victim still arrives: 10 units gives 4000, within 1500..7000.
-            // The small lift keeps the floor from eating it.
+            // Farther means harder, so the victim still arrives: 10 units gives 4000, within
+            // 1500..7000. The small lift keeps the floor from eating it.
             return (d.normalized + Vector2.up * 0.2f).normalized * Mathf.Clamp(d.magnitude * 400f, 1500f, 7000f);
         }
 

@@ -6,9 +6,9 @@ namespace JaldaVia.Runtime
 {
     /// <summary>
     /// Emergency Unzip. The lethal hit that Perks.OnDamage swallowed tears the bearer in two: the
-    /// knock carries the body on, and the other half is left behind, back toward the shot. Reaching it within the window reforms the bearer at 20% health; running
-    /// out of time, or the half being shot, kills them. The owner decides and tells every client
-    /// through Perks.RPCA_Unzip.
+    /// knock carries the body on, and the other half is left behind, back toward the shot.
+    /// Reaching it within the window reforms the bearer at 20% health; running out of time kills
+    /// them. The owner decides and tells every client through Perks.RPCA_Unzip.
     /// </summary>
     internal sealed class Unzip : MonoBehaviour
     {
@@ -103,20 +103,12 @@ namespace JaldaVia.Runtime
 
             if (_sent || !Util.IsMine(_p)) return;
             bool reformed = (body - half).magnitude <= Reach;
-            if (reformed || left <= 0f || Shot(half))
+            if (reformed || left <= 0f)
             {
                 // Sent once; Resolve removes the half on every client.
                 _sent = true;
                 NetworkingManager.RPC(typeof(Perks), nameof(Perks.RPCA_Unzip), _p.playerID, reformed);
             }
-        }
-
-        // Either half dying kills the bearer: an enemy round reaching the half counts.
-        private bool Shot(Vector2 half)
-        {
-            foreach (ProjectileHit ph in Moves.EnemyRounds(_p))
-                if (((Vector2)ph.transform.position - half).magnitude <= HalfRadius) return true;
-            return false;
         }
     }
 }
