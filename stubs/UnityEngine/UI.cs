@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's UI, scene management and rendering helpers as plain data, so the plug-ins run without the engine.
+// Stand-in for UnityEngine's UI and scene management as plain data, so the plug-ins run without the engine.
 using System;
 using System.Linq;
 
