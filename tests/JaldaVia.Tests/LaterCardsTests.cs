@@ -239,12 +239,16 @@ namespace JaldaVia.Tests
             LastShotAtP1();
             P1.data.health = P1.data.maxHealth;
             Assert.True(Shown("CGC_Spell_disco0_ball"));
-            float hop = PeakRise(P1, 1f), wobbled = P1ShotAngle();
+            float hop = PeakRise(P1, 1f), first = P1ShotAngle();
+            // The next shot is 0.5236 s on, where 9t has moved 3π/2: the two turns go as sin and cos, never both small.
+            Run(0.5236f - Frame * 3);
+            float second = P1ShotAngle();
             Run(4f);
             Assert.False(Shown("CGC_Spell_disco0_ball"));               // four seconds on, the ball is gone
             Assert.Equal(7f, hop, 1);
             Assert.Equal(0f, PeakRise(P1, 1f), 1);
-            Assert.True(Mathf.Abs(wobbled - P1ShotAngle()) > 2f);
+            float plain = P1ShotAngle();
+            Assert.True(Mathf.Max(Mathf.Abs(first - plain), Mathf.Abs(second - plain)) > 2f);
         }
 
         [Fact]
