@@ -1132,7 +1132,8 @@ namespace JaldaVia.Runtime
 
             if (HitEffects.Any(gun))
             {
-                SendHitEffects(tr);
+                // The rail trace always pierces, whatever the beam's own flag says.
+                SendHitEffects(tr, true);
             }
 
             // Points are flattened to x, y pairs for the RPC.
@@ -1494,7 +1495,7 @@ namespace JaldaVia.Runtime
 
             if (_timers.Ready(6, now, 0.33f) && HitEffects.Any(gun))
             {
-                SendHitEffects(main);
+                SendHitEffects(main, _beamPierce);
             }
 
             if (main.HitTerrain)
@@ -1534,14 +1535,14 @@ namespace JaldaVia.Runtime
             }
         }
 
-        void SendHitEffects(TraceResult trace)
+        void SendHitEffects(TraceResult trace, bool pierce)
         {
             // The effects go at the beam's end, facing back along it or off the surface it hit.
             Vector2 end = trace.Points[trace.Points.Count - 1];
             // A trace with a single point has no direction and falls back to right.
             Vector2 travel = trace.Points.Count <= 1 ? Vector2.right : (end - trace.Points[trace.Points.Count - 2]).normalized;
             // Without pierce the trace ends on its victim, so effects go at him.
-            if (trace.Players.Count > 0 && !_beamPierce)
+            if (trace.Players.Count > 0 && !pierce)
             {
                 Player victim = trace.Players[trace.Players.Count - 1];
                 NetworkingManager.RPC(typeof(Net), nameof(Net.RPCA_HitEffects), _player.playerID, end.x, end.y, -travel.x, -travel.y, travel.x, travel.y, victim.playerID);
