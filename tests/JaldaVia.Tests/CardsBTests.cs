@@ -140,6 +140,7 @@ namespace JaldaVia.Tests
             Place(P0, 0, -9); Place(P1, 1, -9); Run(0.5f);
             Assert.True(Holds(P0, "Handshake") && Holds(P0, "Featherfall") && !Holds(P0, "Stilts"));
             Assert.True(Holds(P1, "Stilts") && !Holds(P1, "Featherfall"));
+            Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name == "CGC_FloatingLabel"));   // each shows the card it got
             Run(2f);
             Assert.True(Holds(P1, "Stilts"));
             Run(1f);                                        // still touching: the next handshake trades back

@@ -148,6 +148,7 @@ namespace JaldaVia.Runtime
             }
 
             Swaps++;
+            NetworkingManager.RPC(typeof(Handshake), nameof(RPCA_Handshake), a.playerID, b.playerID, fromA.cardName, fromB.cardName);
             // Clearing Trading lets the pair be matched again once the cooldown passes.
             Trading.Remove(a.playerID);
             Trading.Remove(b.playerID);
