@@ -129,7 +129,7 @@ namespace JaldaVia.Tests
             Run(8f);
             Place(P0, -15, 8); Place(P1, -13, -9); Run(0.2f);
             Hold(P0, "S"); Run(0.6f);
-            Assert.Equal(45f, P1.data.health, 1);           // beside the path, caught by the landing blast
+            Assert.Equal(28.5f, P1.data.health, 1);         // beside the path, caught by the landing blast
         }
 
         [Fact]

@@ -261,7 +261,7 @@ namespace JaldaVia.Runtime
                 Motion.SetVelocity(_p, Vector2.zero);
                 Motion.Grounded(_p);
                 float r = SlamRadius + SlamRadiusPerSpeed * spd;
-                float dmg = Util.BulletDamage(Util.GunOf(_p)) * DamageBase;
+                float dmg = Util.BulletDamage(Util.GunOf(_p)) * SlamDamage;
                 RaycastHit2D gr = Movement.Ground(_p, Movement.GroundReach(_p) + 2f);
                 Vector2 at = gr ? gr.point : pos + Vector2.down * 0.9f;
                 NetworkingManager.RPC(typeof(Plunge), "RPCA_PlungeQuake", _p.playerID, at.x, at.y, dmg, r);
