@@ -68,9 +68,9 @@ namespace JaldaVia.Runtime
             Vector2 c = transform.position;
             _ring.transform.localScale = new Vector3(r * 2f, r * 2f, 1f);
             _ring2.transform.localScale = new Vector3(r * 1.7f, r * 1.7f, 1f);
-            _ring.color = new Color(0.7f, 0.9f, 1f, 0.9f * (1f - a));
+            _ring.color = new Color(_ring.color.r, _ring.color.g, _ring.color.b, 0.9f * (1f - a));
             _ring2.color = new Color(1f, 1f, 1f, 0.5f * (1f - a));
-            _flash.color = new Color(0.85f, 0.95f, 1f, 0.9f * (1f - a) * (1f - a));
+            _flash.color = new Color(_flash.color.r, _flash.color.g, _flash.color.b, 0.9f * (1f - a) * (1f - a));
             // bullets that meet the wall get massively deflected outward
             foreach (MoveTransform mt in Object.FindObjectsOfType<MoveTransform>())
             {
