@@ -49,11 +49,20 @@ namespace JaldaVia.Runtime
             if (owner == null) return;
 
             var gun = Util.GunOf(owner);
-            // This runs on every machine. The shard fallback is built locally by each one, so
-            // nothing is sent for it.
-            if (_broken || !Usable(gun))
+            // This runs on every machine. When the gun's bullets cannot be remade, the shard
+            // fallback is built locally by each one, so nothing is sent for it.
+            if (!Usable(gun))
             {
                 Shard.Split(owner, at, vel, podDamage);
+                return;
+            }
+            // Only the owner's machine knows it has failed before, so it has every machine
+            // make the shards.
+            if (_broken)
+            {
+                if (Util.IsMine(owner))
+                    NetworkingManager.RPC(typeof(Splitter), nameof(RPCA_Shards), owner.playerID,
+                        at.x, at.y, vel.x, vel.y, podDamage);
                 return;
             }
 
