@@ -291,7 +291,7 @@ namespace JaldaVia.Runtime
         private static void WatchDeath(Player p)
         {
             // Coming back to life clears the death time so the next death starts a fresh delay.
-            if (Util.Alive(p)) { DiedAt.Remove(p.playerID); return; }
+            if (Util.Alive(p)) { DiedAt.Remove(p.playerID); Possessed.Remove(p.playerID); return; }
             // The first dead tick only records the time, so possession starts at least
             // PossessDelay later.
             if (!DiedAt.TryGetValue(p.playerID, out float when)) { DiedAt[p.playerID] = Time.time; return; }
