@@ -9,7 +9,7 @@ using Xunit;
 
 namespace JaldaVia.Tests
 {
-    // The movement, perk and weapon cards of issue #10 (second half), each through the plug-in on the stand-in game.
+    // The movement, perk and weapon cards after CardsATests, each through the plug-in on the stand-in game.
     public class CardsBTests : GameTest
     {
         static Vector2 Vel(Player p) => p.data.playerVel.velocity;

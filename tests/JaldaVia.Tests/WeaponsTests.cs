@@ -6,7 +6,7 @@ using Xunit;
 
 namespace JaldaVia.Tests
 {
-    // The weapon cards (#4 Net, #5 Hazards and Payload), each through the plug-in on the stand-in game.
+    // The weapon cards (Net, Hazards and Payload), each through the plug-in on the stand-in game.
     // The floor's top is y = -10 (players stand at -9.45); the movable crate sits at x = 8, so the tests stay left of it.
     public class WeaponsTests : GameTest
     {

@@ -117,7 +117,7 @@ namespace JaldaVia.Runtime
             int slotB = IndexOf(b, fromB);
             if (slotA < 0 || slotB < 0)
             {
-                // (#57) A player's hand changed under us - never replace the wrong slot.
+                // A player's hand changed under us - never replace the wrong slot.
                 Plugin.Warn("Handshake: card not found on a player; trade skipped.");
                 Trading.Remove(a.playerID);
                 Trading.Remove(b.playerID);
@@ -133,7 +133,7 @@ namespace JaldaVia.Runtime
             }
             catch (Exception e)
             {
-                // (#53) ReplaceCard throws while stats are resetting mid-round; skip rather than kill the round.
+                // ReplaceCard throws while stats are resetting mid-round; skip rather than kill the round.
                 Plugin.Warn("Handshake trade: " + e.Message);
             }
 

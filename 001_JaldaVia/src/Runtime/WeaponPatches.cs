@@ -181,7 +181,7 @@ namespace JaldaVia.Runtime
             Perks.Sparks(pos, Vector2.up, new Color(1f, 0.7f, 0.3f, 1f), 180f, 8f, 20f, 16, 0.5f, 0.12f, 25f);
             Sfx.Explosion(pos);
 
-            // (#57/#59) The holder takes 2.5x from whoever fired it, even if they have since walked off.
+            // The holder takes 2.5x from whoever fired it, even if they have since walked off.
             PowderCloud.Scatter(pos, (float)System.Math.Round(DamageMultiplier, 2));
             // Effects play on every client, but only the authority deals the damage and push, so
             // they land once. Damage is the attacker's current bullet damage times 2.5, so 50
@@ -223,12 +223,12 @@ namespace JaldaVia.Runtime
                 return;
             }
 
-            // #46: hover above the head
+            // hover above the head
             this.transform.position = this._holder.transform.position + new Vector3(0f, PassRange, 0f);
 
             float remaining = this._end - Time.time;
 
-            // (#37) pulse and flicker tell you how long you have left.
+            // pulse and flicker tell you how long you have left.
             float flicker = remaining < 1f ? 16f : 7f;
             if (this._glow != null)
             {
@@ -261,7 +261,7 @@ namespace JaldaVia.Runtime
                 if (!this._boomSent)
                 {
                     this._boomSent = true;
-                    // (#78) Tell everyone, not just the holder.
+                    // Tell everyone, not just the holder.
                     UnboundLib.NetworkingManager.RPC(typeof(Perks), nameof(Perks.RPCA_PotatoBoom), this._attacker.playerID);
                 }
 
