@@ -152,7 +152,7 @@ namespace JaldaVia.Runtime
                 {
                     _needRelease = false;
                 }
-                if (crouch && air && clear && !_needRelease && Time.time - _endedAt > 8f)
+                if (crouch && air && clear && !_needRelease && Time.time - _endedAt > JaldaVia.Extras.PlungeFix.Cooldown)
                 {
                     _speed = StartSpeed;
                     _lockX = _p.transform.position.x;
