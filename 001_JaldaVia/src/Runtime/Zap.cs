@@ -19,7 +19,7 @@ namespace JaldaVia.Runtime
             this._a = a;
             this._b = b;
             this._life = life;
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < Pieces; i++)
             {
                 this._glow.Add(Fx.MakeSprite("zapGlow", Fx.SoftLine, new UnityEngine.Color(0.4f, 0.75f, 1f, 0.5f), 6));
                 this._core.Add(Fx.MakeSprite("zapCore", Fx.Pixel, new UnityEngine.Color(0.9f, 0.97f, 1f, 1f), 7));
@@ -39,12 +39,12 @@ namespace JaldaVia.Runtime
             // gives 0.4.
             float jitter = UnityEngine.Mathf.Clamp(axis.magnitude * 0.08f, 0.2f, 0.7f);
             var pts = new UnityEngine.Vector2[10];
-            for (int i = 0; i <= 9; i++)
+            for (int i = 0; i <= Pieces; i++)
             {
                 float f = i / 9f;
                 // Ten points make nine segments. Both endpoints stay fixed so the bolt always
                 // touches a and b.
-                pts[i] = UnityEngine.Vector2.Lerp(this._a, this._b, f) + (i > 0 && i < 9 ? perp * UnityEngine.Random.Range(-jitter, jitter) : UnityEngine.Vector2.zero);
+                pts[i] = UnityEngine.Vector2.Lerp(this._a, this._b, f) + (i > 0 && i < Pieces ? perp * UnityEngine.Random.Range(-jitter, jitter) : UnityEngine.Vector2.zero);
             }
 
             // Linear fade from 1 at spawn to 0 at _life.
@@ -52,7 +52,7 @@ namespace JaldaVia.Runtime
             // About three frames in four are bright. The rest are thin and dim, which gives the
             // flicker.
             bool bright = UnityEngine.Random.Range(0f, 1f) > 0.25f;
-            for (int k = 0; k < 9; k++)
+            for (int k = 0; k < Pieces; k++)
             {
                 Fx.PlaceLine(this._glow[k], pts[k], pts[k + 1], 0.9f);
                 Fx.PlaceLine(this._core[k], pts[k], pts[k + 1], !bright ? 0.06f : 0.12f);
