@@ -250,7 +250,7 @@ public static class Visuals {
         // Keeps the track phase locked to the battle clock. 28.8 s is 32 beats of 0.9 s. Example:
         // epoch 10 and now 40 give 30 % 28.8 = 1.2. The wrap below covers a now before the epoch,
         // because C# % keeps the sign of the dividend.
-        float target = (float)(now - epoch) % 28.8f; if (target < 0) target += 28.8f;
+        float target = (now - epoch) % 28.8f; if (target < 0) target += 28.8f;
         if (!B(G(music, "isPlaying"))) { S(music, "time", target); C(music, "Play"); }
         else if (Math.Abs(F(G(music, "time")) - target) > .06f) S(music, "time", target);
     }

@@ -53,7 +53,7 @@ namespace LetItRide
             float centre = size * 0.5f;
             float dx = x + 0.5f - centre;
             float dy = y + 0.5f - centre;
-            float distance = (float)Math.Sqrt((double)(dx * dx + dy * dy));
+            float distance = (float)Math.Sqrt(dx * dx + dy * dy);
             float edge = centre - distance;
             if (edge <= 0f)
             {

@@ -524,7 +524,7 @@ namespace LetItRide
 				if (state.Outcome == Win)
 				{
 					Draw.Confetti(top, 60, _rng);
-					Draw.Confetti((Vector2)p.transform.position, 30, _rng);
+					Draw.Confetti(p.transform.position, 30, _rng);
 					Draw.Play(Draw.Win, 0.6f);
 					FloatingLabel.Show(p, "WIN  +" + state.Prize, new Color(1f, 0.85f, 0.3f, 1f));
 				}

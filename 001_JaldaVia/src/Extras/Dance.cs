@@ -268,7 +268,7 @@ namespace JaldaVia.Extras {
             if (streak > 0) {
                 if (heal > 0f && Util.Alive(target) && target.data.healthHandler != null)
                     target.data.healthHandler.Heal(heal);
-                Vector2 at = (Vector2)target.transform.position;
+                Vector2 at = target.transform.position;
                 Fx.Burst(at, 1.30f + 0.15f * streak, new Color(0.40f, 1f, 0.60f, Period));
                 Perks.Sparks(at, Vector2.up, new Color(0.50f, 1f, 0.60f, 1f),
                     40f, 3f, 6f, 2 + streak, 0.50f, 0.06f, -6f);

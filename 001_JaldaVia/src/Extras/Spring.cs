@@ -55,7 +55,7 @@ namespace JaldaVia.Extras
                     if (before < FullCharge && now >= FullCharge)
                     {
                         Controls.Trace("Spring Loaded: fully charged, player " + p.playerID);
-                        Fx.Burst((Vector2)p.transform.position, 1.1f, new Color(0.75f, 0.9f, 1f, 0.8f));
+                        Fx.Burst(p.transform.position, 1.1f, new Color(0.75f, 0.9f, 1f, 0.8f));
                     }
                 }
                 catch (System.Exception e)

@@ -103,8 +103,8 @@ namespace JaldaVia.Extras
                         : default(RaycastHit2D);
                     bool wall = hit.collider != null;
                     if (!Step(ref b.Pos, ref b.Vel, b.Gravity, dt, wall,
-                        wall ? (Vector2)hit.point : b.Pos,
-                        wall ? (Vector2)hit.normal : new Vector2(0f, 1f), b.Radius, b.Bounce))
+                        wall ? hit.point : b.Pos,
+                        wall ? hit.normal : new Vector2(0f, 1f), b.Radius, b.Bounce))
                     {
                         Fx.Burst(b.Pos, 0.5f, b.Sprite.color);
                         Kill(i);

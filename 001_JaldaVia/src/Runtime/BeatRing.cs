@@ -152,7 +152,7 @@ namespace JaldaVia.Runtime
 
             // Five pips are made on the first live frame. Pips below the streak are lit, so 0
             // lights none and 5 or more lights all.
-            int streak = (int)Tricks.StreakOf(this._p);
+            int streak = Tricks.StreakOf(this._p);
             while (this._pips.Count < 5)
             {
                 this._pips.Add(this.Make("CGC_BeatPip", Fx.Disc, Color.white, 6));

@@ -244,7 +244,7 @@ namespace JaldaVia.Runtime
                 if (!_dragged.Contains(target.playerID))
                 {
                     _dragged.Add(target.playerID);
-                    Perks.Sparks((Vector2)target.transform.position, to.normalized,
+                    Perks.Sparks(target.transform.position, to.normalized,
                         new Color(0.85f, 0.65f, 1f, 1f), 50f, 4f, 9f, 6, 0.35f, 0.08f, 0f);
                 }
                 // Refreshed on every client before the ownership check, so Dragging gives the same
@@ -280,7 +280,7 @@ namespace JaldaVia.Runtime
 
                 // The drag ends at once rather than 0.12 s later.
                 DraggedUntil.Remove(target.playerID);
-                Fx.Burst((Vector2)target.transform.position, 1.6f, new Color(0.8f, 0.5f, 1f, 0.9f));
+                Fx.Burst(target.transform.position, 1.6f, new Color(0.8f, 0.5f, 1f, 0.9f));
                 // The burst shows on every client; damage and push are applied only by the
                 // authority.
                 if (Util.IsAuthority())
@@ -326,7 +326,7 @@ namespace JaldaVia.Runtime
                 h.Move.transform.position = new Vector3(c.x + dir.x * 0.9f, c.y + dir.y * 0.9f,
                     h.Move.transform.position.z);
                 h.Move.transform.localScale = h.Scale;
-                h.Move.velocity = (Vector3)(dir * h.Speed);
+                h.Move.velocity = dir * h.Speed;
                 placed++;
             }
             _held.Clear(); _heldSet.Clear();

@@ -132,7 +132,7 @@ namespace JaldaVia.Runtime
                 return;
             }
             bool crouch = Movement.Crouching(_p);
-            bool grounded = (bool)Movement.Ground(_p, Movement.GroundReach(_p) + 0.3f);
+            bool grounded = Movement.Ground(_p, Movement.GroundReach(_p) + 0.3f);
             // Releasing crouch re-arms the catapult. While crouch is still held after a throw, a
             // new charge cannot start.
             if (!crouch) _fired = false;
@@ -243,7 +243,7 @@ namespace JaldaVia.Runtime
             if (state == 2)
             {
                 // If this peer has no target, the effects play at the player instead.
-                Vector2 at = _target != null ? (Vector2)_target.transform.position : (Vector2)_p.transform.position;
+                Vector2 at = _target != null ? _target.transform.position : _p.transform.position;
                 Fx.Burst(at, 2.2f, new Color(1f, 0.85f, 0.45f, 0.9f));
                 Perks.Sparks(at, Vector2.up, new Color(1f, 0.9f, 0.6f, 1f), 60f, 5f, 14f, 12, 0.35f, 0.07f, 20f);
                 Sfx.Play(Sfx.CatapultTwang, 0.75f);

@@ -474,11 +474,11 @@ namespace JaldaVia.Runtime
             Vector2 dir = new Vector2(Mathf.Cos(rad), Mathf.Sin(rad));
 
             const float length = 1.8f;
-            _handle.transform.localPosition = (Vector3)(dir * (length * 0.5f + 0.2f));
+            _handle.transform.localPosition = dir * (length * 0.5f + 0.2f);
             _handle.transform.localRotation = Quaternion.Euler(0f, 0f, angle);
             _handle.transform.localScale = new Vector3(length, 0.16f, 1f);
 
-            _head.transform.localPosition = (Vector3)(dir * (length + 0.25f));
+            _head.transform.localPosition = dir * (length + 0.25f);
             _head.transform.localRotation = Quaternion.Euler(0f, 0f, angle);
             _head.transform.localScale = new Vector3(0.65f, 1.05f, 1f);
 

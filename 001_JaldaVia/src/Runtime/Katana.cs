@@ -562,8 +562,8 @@ namespace JaldaVia.Runtime
                     if (Vector2.Dot(aimed, dir) > 0.5f) dir = aimed;
                 }
 
-                mt.velocity = (Vector3)(dir * speed);
-                ph.transform.position = (Vector3)((Vector2)ph.transform.position + dir * 0.4f);
+                mt.velocity = dir * speed;
+                ph.transform.position = (Vector2)ph.transform.position + dir * 0.4f;
                 // Taking ownership means later hits credit this player. The ownPlayer == _p check
                 // also skips this round on every following frame. The shooter, listed as already
                 // hit since it fired, is taken off the list so the round can hit them.

@@ -64,7 +64,7 @@ namespace JaldaVia.Runtime
                 object v = _vel.GetValue(p.data.playerVel);
                 if (v is Vector2) return (Vector2)v;
                 // A Vector3 field loses its z.
-                if (v is Vector3) return (Vector3)(Vector3)v;
+                if (v is Vector3) return (Vector3)v;
             }
             catch { }
             return Vector2.zero;

@@ -99,7 +99,7 @@ namespace JaldaVia.Runtime
                 Destroy(this);
                 return;
             }
-            Vector2 pos = (Vector2)transform.position;
+            Vector2 pos = transform.position;
             // Per-frame displacement; dividing by deltaTime gives units per second, with a floor
             // against a zero frame time.
             Vector2 vel = pos - _last;

@@ -192,7 +192,7 @@ namespace JaldaVia.Runtime
                 }
             }
             MoveTransform mt = near != null ? near.GetComponent<MoveTransform>() : null;
-            if (mt != null) mt.velocity = (Vector3)(dir * ((Vector2)mt.velocity).magnitude);
+            if (mt != null) mt.velocity = dir * ((Vector2)mt.velocity).magnitude;
             Fx.Burst(at, 1.1f, new Color(1f, 0.95f, 0.75f, 0.9f));
             Perks.Sparks(at, dir, new Color(1f, 0.95f, 0.7f, 1f), 60f, 5f, 12f, 8, 0.3f, 0.06f, 10f);
             Sfx.Play(Sfx.KickClack, 0.6f);

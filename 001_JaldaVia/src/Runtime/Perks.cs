@@ -268,8 +268,8 @@ namespace JaldaVia.Runtime
             float spend = s.Stored / CounterCap;
             multiplier *= 1f + spend;
             s.Stored = 0f;
-            Sparks((Vector2)(p.transform.position + new Vector3(0f, -0.8f, 0f)), Vector2.up, new Color(0.8f, 0.9f, 1f, 1f), 70f, 6f, 14f, 8, 0.35f, 0.1f, 20f);
-            Fx.Burst((Vector2)(p.transform.position + new Vector3(0f, -0.8f, 0f)), 1.2f + spend, new Color(0.8f, 0.9f, 1f, 0.8f));
+            Sparks(p.transform.position + new Vector3(0f, -0.8f, 0f), Vector2.up, new Color(0.8f, 0.9f, 1f, 1f), 70f, 6f, 14f, 8, 0.35f, 0.1f, 20f);
+            Fx.Burst(p.transform.position + new Vector3(0f, -0.8f, 0f), 1.2f + spend, new Color(0.8f, 0.9f, 1f, 0.8f));
             Sfx.Play(Sfx.CounterRelease, CounterAbsorb + CounterAbsorb * spend);
         }
 
@@ -459,7 +459,7 @@ namespace JaldaVia.Runtime
                 // same ring.
                 if (Util.IsMine(p))
                     NetworkingManager.RPC(typeof(Perks), nameof(RPCA_Quills),
-                        p.playerID, n, (float)at.x, (float)at.y);
+                        p.playerID, n, at.x, at.y);
             }
 
             // Hostile Architecture: block to raise whatever is marked.
@@ -498,7 +498,7 @@ namespace JaldaVia.Runtime
                 float floor = (down && down.collider != null) ? down.point.y : at.y - 1f;
                 // The wall rests on the floor, and must not start inside it.
                 NetworkingManager.RPC(typeof(Perks), nameof(RPCA_Cover),
-                    p.playerID, (float)base2.x, (float)(floor + 2.2f * 0.5f));
+                    p.playerID, base2.x, floor + 2.2f * 0.5f);
             }
 
             // Moving Day: start a wall slide.

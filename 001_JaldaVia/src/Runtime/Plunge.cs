@@ -515,7 +515,7 @@ namespace JaldaVia.Runtime
             {
                 return;
             }
-            Player far = Payload.ChainTarget(Owner, null, (Vector2)transform.position);
+            Player far = Payload.ChainTarget(Owner, null, transform.position);
             if (far == null || ((Vector2)far.transform.position - (Vector2)transform.position).magnitude > Range)
             {
                 return;

@@ -165,7 +165,7 @@ namespace JaldaVia.Runtime
             // The entry is removed before Destroy, so OnDestroy finds nothing left to remove.
             ByOwner.Remove(pid);
             Vector2 at = p.Position;
-            Fx.Burst(at, 1.6f, p._owner != null ? (Color)Util.ColourOf(p._owner) : Color.white);
+            Fx.Burst(at, 1.6f, p._owner != null ? Util.ColourOf(p._owner) : Color.white);
             if (p._ghost)
                 Perks.Sparks(at, Vector2.up, new Color(0.85f, 0.85f, 0.95f, 1f), 180f, 3f, 8f, 10, 0.4f, 0.08f, 20f);
             Sfx.Play(Sfx.GhostRelease, 0.45f);
@@ -289,7 +289,7 @@ namespace JaldaVia.Runtime
                             // Ownership is requested before pushing so the push acts on the
                             // networked body.
                             _npo.RequestOwnership(_owner.data);
-                            _npo.BulletPush(s * Push, (Vector2)_npo.transform.position, _owner.data);
+                            _npo.BulletPush(s * Push, _npo.transform.position, _owner.data);
                         }
                         catch { }
                     }
@@ -370,7 +370,7 @@ namespace JaldaVia.Runtime
         internal static void Rammed(Player owner, Player victim)
         {
             if (victim == null) return;
-            Fx.Burst(victim.transform.position, 1.5f, owner != null ? (Color)Util.ColourOf(owner) : Color.white);
+            Fx.Burst(victim.transform.position, 1.5f, owner != null ? Util.ColourOf(owner) : Color.white);
             Sfx.Play(Sfx.GhostSlam, 0.7f);
         }
 

@@ -154,7 +154,7 @@ namespace JaldaVia.Runtime
                     if (p == _owner && (_spareOwner || Time.time - _born < OwnerGrace)) continue;
                     // Testing the whole segment moved this frame stops fast shards from skipping
                     // past a player between frames.
-                    if (DistToSegment((Vector2)p.transform.position, pos, pos + delta) > 0.7f)
+                    if (DistToSegment(p.transform.position, pos, pos + delta) > 0.7f)
                         continue;
                     Sfx.GameHit(_owner, p, pos);
                     if (_percent <= 0f)
@@ -174,7 +174,7 @@ namespace JaldaVia.Runtime
                             if (chained != null)
                             {
                                 Util.Damage(chained, _damage * 0.6f,
-                                    (Vector2)p.transform.position, _owner);
+                                    p.transform.position, _owner);
                                 UnboundLib.NetworkingManager.RPC(typeof(Net), nameof(Net.RPCA_Arc),
                                     p.transform.position.x, p.transform.position.y,
                                     chained.transform.position.x, chained.transform.position.y);

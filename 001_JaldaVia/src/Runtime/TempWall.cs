@@ -73,7 +73,7 @@ namespace JaldaVia.Runtime
                     (Vector2)transform.position + (Vector2)(transform.rotation * new Vector3(size.x * 0.5f, 0f, 0f)),
                     0.9f, new Color(pc.r, pc.g, pc.b, 0.7f), 0.3f);
             }
-            Perks.Sparks((Vector2)transform.position, Vector2.up, new Color(0.7f, 0.7f, 0.75f, 1f),
+            Perks.Sparks(transform.position, Vector2.up, new Color(0.7f, 0.7f, 0.75f, 1f),
                 160f, 3f, 9f, 8, 0.4f, 0.1f, 25f);
             // Only the sprites grow. The collider has its full size from the first frame.
             Place(0.01f);
@@ -109,7 +109,7 @@ namespace JaldaVia.Runtime
                 // Guards against repeated dust and sound before the deferred Destroy takes effect.
                 _gone = true;
                 // Crumbles into dust
-                Perks.Sparks((Vector2)transform.position, Vector2.up, new Color(0.55f, 0.55f, 0.6f, 1f),
+                Perks.Sparks(transform.position, Vector2.up, new Color(0.55f, 0.55f, 0.6f, 1f),
                     180f, 3f, 8f, 10, 0.5f, 0.1f, 30f);
                 Sfx.Play(Sfx.BoxCrumble, 0.4f);
                 Destroy(gameObject);

@@ -218,7 +218,7 @@ namespace JaldaVia.Runtime
                     // Invoke throws and the transform fallbacks below are used.
                     object rot = _shootRot.Invoke(gun, new object[] { 0, 0, 0f });
                     // The rotation's forward (z) axis projected onto the 2D plane.
-                    Vector2 f = (Vector2)((Quaternion)rot * Vector3.forward);
+                    Vector2 f = (Quaternion)rot * Vector3.forward;
                     if (f.sqrMagnitude > 0.0001f)
                     {
                         return f.normalized;
@@ -233,16 +233,16 @@ namespace JaldaVia.Runtime
             {
                 return ((Vector2)gun.shootPosition.forward).normalized;
             }
-            return (Vector2)gun.transform.right;
+            return gun.transform.right;
         }
 
         internal static Vector2 Muzzle(Gun gun)
         {
             if (gun.shootPosition != null)
             {
-                return (Vector2)gun.shootPosition.position;
+                return gun.shootPosition.position;
             }
-            return (Vector2)gun.transform.position;
+            return gun.transform.position;
         }
     }
 }
