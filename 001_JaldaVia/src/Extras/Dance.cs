@@ -269,7 +269,7 @@ namespace JaldaVia.Extras {
                 if (heal > 0f && Util.Alive(target) && target.data.healthHandler != null)
                     target.data.healthHandler.Heal(heal);
                 Vector2 at = target.transform.position;
-                Fx.Burst(at, 1.30f + 0.15f * streak, new Color(0.40f, 1f, 0.60f, Period));
+                Fx.Burst(at, 1.30f + 0.15f * streak, new Color(0.40f, 1f, 0.60f, 0.9f));
                 Perks.Sparks(at, Vector2.up, new Color(0.50f, 1f, 0.60f, 1f),
                     40f, 3f, 6f, 2 + streak, 0.50f, 0.06f, -6f);
                 // Pitch rises 0.08 per streak step, from 1.0 at streak 1 to 1.32 at streak 5.

@@ -85,7 +85,7 @@ namespace JaldaVia.Extras
                     if (aim.sqrMagnitude < 0.0001f) return;
                     d.Dir = aim.normalized;
                     d.Speed = SpeedFor(Stacks.Scale(p, Stacks.Slipstream)
-                        * Mathf.Clamp(Stat.Speed(p), HitDamage, 2f));
+                        * Mathf.Clamp(Stat.Speed(p), 0.6f, 2f));
                     Motion.SetVelocity(p, d.Dir * d.Speed);
                     Motion.Grounded(p);
                     Controls.Trace("Slipstream: dash for player " + p.playerID);
@@ -174,8 +174,8 @@ namespace JaldaVia.Extras
                 // The push goes mostly sideways, toward the side of the dash line the enemy is on,
                 // with some push along the dash.
                 float lean = Vector2.Dot(off, side) >= 0f ? 1f : -1f;
-                Util.Push(enemy, (d.Dir * HitDamage + side * 0.8f * lean).normalized * Knock, 0.4f);
-                Fx.Burst(enemy.transform.position, HitReach, new Color(1f, 1f, 1f, 0.9f));
+                Util.Push(enemy, (d.Dir * 0.6f + side * 0.8f * lean).normalized * Knock, 0.4f);
+                Fx.Burst(enemy.transform.position, 1.5f, new Color(1f, 1f, 1f, 0.9f));
             }
         }
     }

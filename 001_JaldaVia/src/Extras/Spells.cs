@@ -366,10 +366,10 @@ namespace JaldaVia.Extras
         [UnboundRPC]
         public static void RPC_Baa(int pid)
         {
-            Sfx.PlayPitched(WildSound.Baa, 0.35f, ChairSize);
+            Sfx.PlayPitched(WildSound.Baa, 0.35f, 1.1f);
             Player p = Util.PlayerById(pid);
             if (p != null) Fx.Burst((Vector2)p.transform.position + new Vector2(0f, 0.6f),
-                0.8f, new Color(1f, 1f, 1f, DoorBulletRadius));
+                0.8f, new Color(1f, 1f, 1f, 0.7f));
         }
 
         [UnboundRPC]
@@ -434,13 +434,13 @@ namespace JaldaVia.Extras
                 if (t >= d.Until) { Discos.RemoveAt(i); Pen.Off("disco"); continue; }
 
                 Pen.Line(p + "string", d.At + new Vector2(0f, 0.4f), d.At + new Vector2(0f, 3f),
-                    0.05f, new Color(0.8f, 0.8f, 0.85f, DoorBulletRadius), 5);
+                    0.05f, new Color(0.8f, 0.8f, 0.85f, 0.7f), 5);
                 SpriteRenderer reach = Pen.Get(p + "reach", Fx.Ring,
                     new Color(1f, 0.6f, 0.95f, 0.35f), 4);
                 reach.transform.position = d.At; reach.transform.localScale = Vector3.one * d.Radius * 2f;
 
                 Color[] beam = {
-                    new Color(1f, 0.4f, DoorBulletRadius, 0.22f),
+                    new Color(1f, 0.4f, 0.7f, 0.22f),
                     new Color(0.4f, 1f, 0.6f, 0.22f),
                     new Color(0.4f, 0.75f, 1f, 0.22f),
                     new Color(1f, 0.85f, 0.3f, 0.22f) };
@@ -620,7 +620,7 @@ namespace JaldaVia.Extras
                 if (t >= d.NextSpark)
                 {
                     d.NextSpark = t + 0.3f;
-                    Perks.Sparks(d.A, Vector2.up, new Color(DoorBulletRadius, 0.95f, 1f, 1f), 180f, 1f, 4f, 2, 0.6f, 0.05f, -3f);
+                    Perks.Sparks(d.A, Vector2.up, new Color(0.7f, 0.95f, 1f, 1f), 180f, 1f, 4f, 2, 0.6f, 0.05f, -3f);
                     Perks.Sparks(d.B, Vector2.up, new Color(1f, 0.75f, 1f, 1f), 180f, 1f, 4f, 2, 0.6f, 0.05f, -3f);
                 }
 
@@ -747,7 +747,7 @@ namespace JaldaVia.Extras
                     {
                         Owner = p, Loose = c,
                         Until = Time.time + ObjectLife,
-                        NextHop = Time.time + 0.2f + SheepGrace * set
+                        NextHop = Time.time + 0.2f + 0.25f * set
                     });
                     set++;
                 }
@@ -762,7 +762,7 @@ namespace JaldaVia.Extras
                 int id = _nextId++;
                 // Boxes alternate sides and spread outward: i = 0..4 gives +1.6, -1.6, +2.5, -2.5,
                 // +3.4. They start with velocity (side × 1.5, 5).
-                float side = (i % 2 == 0 ? 1f : -1f) * (DoorBeside + 0.9f * (i / 2));
+                float side = (i % 2 == 0 ? 1f : -1f) * (1.6f + 0.9f * (i / 2));
                 NetworkingManager.RPC(typeof(Net), nameof(Net.RPCA_BoxFire), new object[]
                 {
                     p.playerID, id, pos.x + side, pos.y + 0.6f, side * 1.5f, 5f, damage, ObjectSize
@@ -770,7 +770,7 @@ namespace JaldaVia.Extras
                 Things.Add(new Thing
                 {
                     Owner = p, Id = id, Until = Time.time + ObjectLife,
-                    NextHop = Time.time + ObjectRest + SheepGrace * i
+                    NextHop = Time.time + ObjectRest + 0.25f * i
                 });
             }
         }
@@ -803,7 +803,7 @@ namespace JaldaVia.Extras
                     {
                         if (th.Id >= 0)
                             NetworkingManager.RPC(typeof(Spells), nameof(RPC_ThingEnd), th.Owner.playerID, th.Id);
-                        else Fx.Burst(at, 1.2f, new Color(0.8f, DoorBulletRadius, 1f, 0.8f));
+                        else Fx.Burst(at, 1.2f, new Color(0.8f, 0.7f, 1f, 0.8f));
                         Things.RemoveAt(i);
                         continue;
                     }
@@ -818,7 +818,7 @@ namespace JaldaVia.Extras
                                 && ((Vector2)bullets[b].transform.position - at).magnitude
                                     < box.Size * 0.5f + 0.35f)
                             { Wild.Absorb(bullets[b]); th.Hits++;
-                              Fx.Burst(at, 1f, new Color(0.9f, DoorBulletRadius, 0.4f, 0.9f));
+                              Fx.Burst(at, 1f, new Color(0.9f, 0.7f, 0.4f, 0.9f));
                               break; }
                     }
 
@@ -837,8 +837,8 @@ namespace JaldaVia.Extras
                                 th.Owner.playerID, th.Id);
                         else
                         {
-                            Fx.Burst(at, ChairSize, new Color(0.8f, DoorBulletRadius, 1f, 0.9f));
-                            Perks.Sparks(at, Vector2.up, new Color(0.8f, DoorBulletRadius, 1f, 1f), 120f, 2f, 5f, 4, 0.4f, 0.06f, 6f);
+                            Fx.Burst(at, 1.1f, new Color(0.8f, 0.7f, 1f, 0.9f));
+                            Perks.Sparks(at, Vector2.up, new Color(0.8f, 0.7f, 1f, 1f), 120f, 2f, 5f, 4, 0.4f, 0.06f, 6f);
                         }
                         continue;
                     }
@@ -1002,7 +1002,7 @@ namespace JaldaVia.Extras
                 From = new Vector2(x, top),
                 Ground = new Vector2(x, ground),
                 At = Time.time + ChairWarn,
-                Until = Time.time + ChairWarn + DoorBeside,
+                Until = Time.time + ChairWarn + 1.6f,
                 Crit = crit
             };
             Chairs.Add(f);

@@ -882,7 +882,7 @@ namespace JaldaVia.Extras
                 if (orb.Hit != null) { orb.Hit.dealDamageMultiplierr = orb.Saved; }
                 // A released bullet flies along dir at its recorded speed, but never slower than
                 // 40.
-                if (fire) { orb.Move.velocity = dir * Mathf.Max(TrolleyAccel, orb.Speed); }
+                if (fire) { orb.Move.velocity = dir * Mathf.Max(40f, orb.Speed); }
             }
             s.Orbit.Clear();
         }

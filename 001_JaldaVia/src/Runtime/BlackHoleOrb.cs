@@ -199,7 +199,7 @@ namespace JaldaVia.Runtime
                     _held.Add(h); _heldSet.Add(m);
                     // Zero scale hides it while it is held.
                     m.transform.localScale = Vector3.zero;
-                    Sfx.Play(Sfx.HoleSwallow, SlamShare);
+                    Sfx.Play(Sfx.HoleSwallow, 0.35f);
                     continue;
                 }
                 // k is 0 at the edge of PullRadius and 1 at the centre. At d = 3, k = 0.5:

@@ -400,7 +400,7 @@ namespace JaldaVia.Runtime
 
                 if (UnityEngine.Random.Range(0f, 1f) < 0.6f)
                 {
-                    Spark.Emit((Vector2)_player.transform.position + new Vector2(0f, -0.7f), -dir, new Color(1f, 0.45f, 0.4f, 0.9f), PowderEvery, 5f, 11f, 0.12f, 0.2f, 0.045f);
+                    Spark.Emit((Vector2)_player.transform.position + new Vector2(0f, -0.7f), -dir, new Color(1f, 0.45f, 0.4f, 0.9f), 0.25f, 5f, 11f, 0.12f, 0.2f, 0.045f);
                 }
             }
         }

@@ -259,7 +259,7 @@ namespace JaldaVia.Runtime
             float hostDamage = Util.BulletDamage(gun);
             // At 55 bullet damage: charge 0 and momentum 0 give 68.75; charge 1 and momentum 1
             // give 96.25 + 41.25 = 137.5.
-            float damage = hostDamage * 1.25f * (1f + QuakeWindow * charge) + hostDamage * MaxWind * momentum;
+            float damage = hostDamage * 1.25f * (1f + 0.4f * charge) + hostDamage * 0.75f * momentum;
             // Knockback runs from 3500 with no momentum or charge up to 9000 × 1.5 = 13500.
             float knock = (3500f + 5500f * momentum) * (1f + 0.5f * charge);
             _quakeDamage = damage * QuakeShare;
@@ -356,7 +356,7 @@ namespace JaldaVia.Runtime
                 // The capsule is centred half the reach ahead and measures 3.2 by 4.8. If the
                 // query throws, nothing is pushed.
                 hits = Physics2D.OverlapCapsuleAll(me + aim * Reach * 0.5f, new Vector2(Reach, 4.8f),
-                    CapsuleDirection2D.Vertical, Mathf.Atan2(aim.y, aim.x) * Mathf.Rad2Deg - Arc);
+                    CapsuleDirection2D.Vertical, Mathf.Atan2(aim.y, aim.x) * Mathf.Rad2Deg - 90f);
             }
             catch
             {

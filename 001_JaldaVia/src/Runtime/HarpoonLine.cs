@@ -86,9 +86,9 @@ namespace JaldaVia.Runtime
                 }
                 tex.Apply();
                 UnityEngine.Object.DontDestroyOnLoad(tex);
-                // Pixels-per-unit equals Speed (48), so the 48 px width is one world unit at scale
+                // Pixels-per-unit is 48, so the 48 px width is one world unit at scale
                 // 1. The pivot sits inside the head, so the head lands on the hit point.
-                _arrow = Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.75f, 0.5f), Speed);
+                _arrow = Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.75f, 0.5f), 48f);
                 return _arrow;
             }
         }
@@ -391,7 +391,7 @@ namespace JaldaVia.Runtime
                 var straight = Vector2.Lerp(from, to, f);
                 var sag = i < _ropeAtAttach.Count ? _ropeAtAttach[i] : straight;
                 // Zero at both ends and at full tightness, so the wobble dies out by TightenTime.
-                float flex = Mathf.Sin(f * Mathf.PI) * Mathf.Sin(t * Mathf.PI * 3f) * (1f - t) * HitMultiplier;
+                float flex = Mathf.Sin(f * Mathf.PI) * Mathf.Sin(t * Mathf.PI * 3f) * (1f - t) * 0.35f;
                 pts.Add(Vector2.Lerp(sag, straight, e) + perp * flex);
             }
             DrawRope(pts);
@@ -418,7 +418,7 @@ namespace JaldaVia.Runtime
             _headSr.transform.position = at;
             // A near-zero direction keeps the previous rotation instead of taking atan2 of noise.
             if (dir.sqrMagnitude > 1e-4f) { _headSr.transform.rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg); }
-            _headSr.transform.localScale = Vector3.one * MaxFlight;
+            _headSr.transform.localScale = Vector3.one * 0.6f;
         }
 
         private void Hide()

@@ -84,13 +84,13 @@ namespace JaldaVia.Runtime
             // 0.59, 0.65).
             Color pale = new Color(Mathf.Lerp(0.75f, owned.r, 0.35f), Mathf.Lerp(0.9f, owned.g, 0.35f), Mathf.Lerp(1f, owned.b, 0.35f), 0.22f);
             s2.Fx = Fx.MakeSprite("CGC_Tunnel", Fx.SoftLine, pale, 3);
-            Fx.PlaceLine(s2.Fx, a, b, ArrowSpacing);
+            Fx.PlaceLine(s2.Fx, a, b, 2.2f);
             s2.Core = Fx.MakeSprite("CGC_TunnelCore", Fx.SoftLine, new Color(1f, 1f, 1f, 0.12f), 3);
             Fx.PlaceLine(s2.Core, a, b, 0.77f);
             // Chevrons are two Pixel limbs in a "<" shape, each replaced every frame by PlaceLine, so they scroll toward the stream's
             // flow and make the rail read as a channel with a direction rather than a line that happens to push you.
-            s2.ArrowL = Fx.MakeSprite("CGC_TunnelArrow", Fx.Pixel, new Color(1f, 1f, 1f, ObjectShare), 4);
-            s2.ArrowR = Fx.MakeSprite("CGC_TunnelArrow", Fx.Pixel, new Color(1f, 1f, 1f, ObjectShare), 4);
+            s2.ArrowL = Fx.MakeSprite("CGC_TunnelArrow", Fx.Pixel, new Color(1f, 1f, 1f, 0.55f), 4);
+            s2.ArrowR = Fx.MakeSprite("CGC_TunnelArrow", Fx.Pixel, new Color(1f, 1f, 1f, 0.55f), 4);
             s2.ArrowL.enabled = false; s2.ArrowR.enabled = false;
             Segs.Add(s2);
         }
@@ -170,8 +170,8 @@ namespace JaldaVia.Runtime
             if (from >= seg.Len) { seg.ArrowL.enabled = false; seg.ArrowR.enabled = false; return; }
             Vector2 tip = seg.A + seg.Dir * from;
             Vector2 perp = new Vector2(-seg.Dir.y, seg.Dir.x);
-            // ObjectShare doubles as the limb size: each limb reaches 0.55 back and 0.55 out.
-            float w = ObjectShare; Vector2 back = tip - seg.Dir * w;
+            // Each limb reaches 0.55 back and 0.55 out.
+            float w = 0.55f; Vector2 back = tip - seg.Dir * w;
             seg.ArrowL.enabled = true; seg.ArrowR.enabled = true;
             Fx.PlaceLine(seg.ArrowL, back + perp * w, tip, 0.11f);
             Fx.PlaceLine(seg.ArrowR, back - perp * w, tip, 0.11f);

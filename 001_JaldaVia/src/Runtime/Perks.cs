@@ -176,7 +176,7 @@ namespace JaldaVia.Runtime
             Vector2 at = p.transform.position;
             Color c = new Color(0.75f, 0.8f, 0.9f, 1f);
             Sparks(at, Vector2.up, c, 180f, 8f, 18f, 14, 0.5f, 0.12f, 30f);
-            Fx.Burst(at, PickRange, c);
+            Fx.Burst(at, 1.6f, c);
             Fx.Burst(at, 2.4f, new Color(c.r, c.g, c.b, 0.5f));
             Sfx.Play(Sfx.ShellBreak, 0.75f);
 
@@ -203,7 +203,7 @@ namespace JaldaVia.Runtime
 
             // LEAVE
             Fx.Burst(at, 1.4f, c);
-            Fx.FlashLine(at, s.Mark, BreakawayThreshold,
+            Fx.FlashLine(at, s.Mark, 0.25f,
                 new Color(c.r, c.g, c.b, 0.6f), 0.35f);
 
             // ARRIVE
@@ -270,7 +270,7 @@ namespace JaldaVia.Runtime
             s.Stored = 0f;
             Sparks(p.transform.position + new Vector3(0f, -0.8f, 0f), Vector2.up, new Color(0.8f, 0.9f, 1f, 1f), 70f, 6f, 14f, 8, 0.35f, 0.1f, 20f);
             Fx.Burst(p.transform.position + new Vector3(0f, -0.8f, 0f), 1.2f + spend, new Color(0.8f, 0.9f, 1f, 0.8f));
-            Sfx.Play(Sfx.CounterRelease, CounterAbsorb + CounterAbsorb * spend);
+            Sfx.Play(Sfx.CounterRelease, 0.4f + 0.4f * spend);
         }
 
         // =====================================================================
@@ -374,8 +374,8 @@ namespace JaldaVia.Runtime
                 s.MarkSprites.Add(sr.gameObject);
             }
             if (s.Marks.Count == 2)
-                Fx.FlashLine(s.Marks[0], s.Marks[1], QuillPercent,
-                    new Color(c.r, c.g, c.b, 0.5f), CounterAbsorb);
+                Fx.FlashLine(s.Marks[0], s.Marks[1], 0.08f,
+                    new Color(c.r, c.g, c.b, 0.5f), 0.4f);
             Sfx.Play(Sfx.BridgeMark, 0.4f);
         }
 
@@ -453,7 +453,7 @@ namespace JaldaVia.Runtime
                 s.QuillFx.Clear();
 
                 Sfx.Play(Sfx.QuillVolley, 0.6f);
-                Fx.Burst(at, PickRange, new Color(0.95f, 0.9f, 0.75f, 0.9f));
+                Fx.Burst(at, 1.6f, new Color(0.95f, 0.9f, 0.75f, 0.9f));
                 // Every client clears the quills and plays the effects, but only the owner sends
                 // the volley. It carries the count and the block point so every client fires the
                 // same ring.
@@ -549,7 +549,7 @@ namespace JaldaVia.Runtime
             s.Dud = false;
             if (before > 0) AmmoBox.Set(ammo, before - 1);
             // Kicks the shooter back, against the aim direction.
-            Util.Push(p, -Util.AimDirection(gun).normalized * 7000f, CounterAbsorb);
+            Util.Push(p, -Util.AimDirection(gun).normalized * 7000f, 0.4f);
 
             NetworkingManager.RPC(typeof(Perks), nameof(RPCA_DudFire), p.playerID);
             return true;

@@ -460,7 +460,7 @@ namespace JaldaVia.Runtime
             Vector2 at = new Vector2(x, y);
             float a = Mathf.Clamp01((speed - StartSpeed) / StartSpeed);
             Fx.Burst(at, 1.2f + 1.5f * a, new Color(1f, 0.95f, 0.85f, 1f));
-            Perks.Sparks(at, Vector2.down, new Color(1f, 0.9f, 0.7f, 1f), Accel, 6f, 14f, 10, 0.3f, 0.06f, 20f);
+            Perks.Sparks(at, Vector2.down, new Color(1f, 0.9f, 0.7f, 1f), 120f, 6f, 14f, 10, 0.3f, 0.06f, 20f);
             Sfx.Play(Sfx.PlungeHit, 0.6f + 0.25f * a);
         }
 

@@ -66,7 +66,7 @@ namespace JaldaVia.Runtime
                 go.transform.position = at;
                 Shard shard = go.AddComponent<Shard>();
                 shard.Init(owner, parentDamage * 0.25f,
-                    dir * baseSpeed * (0.9f + OwnerGrace * (float)rng.NextDouble()),
+                    dir * baseSpeed * (0.9f + 0.15f * (float)rng.NextDouble()),
                     reflects);
             }
             Sfx.Play(Sfx.SplitPop, 0.5f);

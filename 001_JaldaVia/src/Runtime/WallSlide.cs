@@ -86,7 +86,7 @@ namespace JaldaVia.Runtime
             {
                 _nextSpark = Time.time + 0.04f;
                 Perks.Sparks((Vector2)_p.transform.position - _n * Radius, -_t + _n * 0.5f,
-                    new Color(1f, 0.9f, 0.7f, 1f), 25f, 4f, 9f, 1, AfterCorner, 0.05f, 20f);
+                    new Color(1f, 0.9f, 0.7f, 1f), 25f, 4f, 9f, 1, 0.2f, 0.05f, 20f);
             }
             float dt = Time.deltaTime;
             Vector2 pos = _p.transform.position;

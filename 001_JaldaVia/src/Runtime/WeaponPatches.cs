@@ -182,7 +182,7 @@ namespace JaldaVia.Runtime
             Sfx.Explosion(pos);
 
             // The holder takes 2.5x from whoever fired it, even if they have since walked off.
-            PowderCloud.Scatter(pos, (float)System.Math.Round(DamageMultiplier, 2));
+            PowderCloud.Scatter(pos, 2.5f);
             // Effects play on every client, but only the authority deals the damage and push, so
             // they land once. Damage is the attacker's current bullet damage times 2.5, so 50
             // becomes 125.
@@ -224,7 +224,7 @@ namespace JaldaVia.Runtime
             }
 
             // hover above the head
-            this.transform.position = this._holder.transform.position + new Vector3(0f, PassRange, 0f);
+            this.transform.position = this._holder.transform.position + new Vector3(0f, 1.4f, 0f);
 
             float remaining = this._end - Time.time;
 
@@ -232,7 +232,7 @@ namespace JaldaVia.Runtime
             float flicker = remaining < 1f ? 16f : 7f;
             if (this._glow != null)
             {
-                this._glow.color = new Color(1f, 0.3f, 0.2f, 0.3f + (PassCooldown * (0.5f + 0.5f * Mathf.Sin(Time.time * flicker))));
+                this._glow.color = new Color(1f, 0.3f, 0.2f, 0.3f + (0.4f * (0.5f + 0.5f * Mathf.Sin(Time.time * flicker))));
             }
 
             if (Time.time >= this._nextSpark)

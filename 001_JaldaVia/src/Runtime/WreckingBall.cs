@@ -251,17 +251,17 @@ namespace JaldaVia.Runtime
                 float dmg = bullet * Mathf.Min(3f, 0.35f + 0.07f * closing);
                 Util.Damage(e, dmg, _pos, _p);
                 // Knockback is 2500 + 300 × closing, tilted upward by 0.25.
-                Util.Push(e, (_vel.normalized + Vector2.up * AirDrag).normalized * (2500f + 300f * closing), BallRadius);
+                Util.Push(e, (_vel.normalized + Vector2.up * 0.25f).normalized * (2500f + 300f * closing), 0.6f);
                 // Each hit costs the ball 30% of its speed.
                 _vel *= 0.7f;
-                NetworkingManager.RPC(typeof(Moves), "RPCA_HammerHit", e.transform.position.x, e.transform.position.y, Mathf.Min(SteerDamp, closing / 20f));
+                NetworkingManager.RPC(typeof(Moves), "RPCA_HammerHit", e.transform.position.x, e.transform.position.y, Mathf.Min(1.5f, closing / 20f));
                 if ((w & Core.Weapon.LightningArc) != 0)
                 {
                     var t = Payload.ChainTarget(_p, e, e.transform.position);
                     if (t != null)
                     {
-                        // The chained target takes 0.6× the hit damage (BallRadius as factor).
-                        Util.Damage(t, dmg * BallRadius, e.transform.position, _p);
+                        // The chained target takes 0.6× the hit damage.
+                        Util.Damage(t, dmg * 0.6f, e.transform.position, _p);
                         NetworkingManager.RPC(typeof(Net), "RPCA_Arc", e.transform.position.x, e.transform.position.y, t.transform.position.x, t.transform.position.y);
                     }
                 }
