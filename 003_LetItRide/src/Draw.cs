@@ -335,7 +335,7 @@ namespace LetItRide
                     _lose = Clip("LIR_Lose", LoseBuzz());
                 }
                 // 0 is tick, 1 pull, 2 win; any other value plays the lose sound.
-                AudioClip clip = which == 2 ? _win : which == 1 ? _pull : which == 0 ? _tick : _lose;
+                AudioClip clip = which == Win ? _win : which == Pull ? _pull : which == Reel ? _tick : _lose;
                 Source().PlayOneShot(clip, volume);
             }
             catch (Exception e)

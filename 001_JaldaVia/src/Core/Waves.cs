@@ -118,8 +118,7 @@ public sealed class BeamCycle
         Tick(now);
         if (State != BeamState.Ready) return false;
         FireEnds = now + Rules.LaserDuration(projectileCount);
-        // The literal 5 matches Rules.LaserReload but does not read it.
-        ReloadEnds = FireEnds + 5;
+        ReloadEnds = FireEnds + Rules.LaserReload;
         State = BeamState.Firing;
         return true;
     }

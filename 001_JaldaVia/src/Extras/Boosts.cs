@@ -90,7 +90,7 @@ namespace JaldaVia.Extras
             s.Charge = RevMeter(s.Charge, speed, dt, Stat.Speed(p));
             // The 0.001 keeps float error from dropping a step, such as 0.3 * 10 landing just
             // under 3.
-            int step = (int)(s.Charge * 10f + 0.001f);
+            int step = (int)(s.Charge * RedlineSteps + 0.001f);
             // Only step changes go over the network; the charge itself stays on the owner.
             if (step != s.Level)
             {

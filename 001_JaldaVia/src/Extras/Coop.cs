@@ -349,7 +349,7 @@ namespace JaldaVia.Extras
                 if (Core.TakeOutcome(round, out int outcome))
                 {
                     // 1 means lost. Any other value counts as cleared.
-                    if (outcome == 1) yield return mode.Lost();
+                    if (outcome == SyncCore.Lost) yield return mode.Lost();
                     else yield return mode.Cleared();
                     yield break;
                 }
@@ -361,13 +361,13 @@ namespace JaldaVia.Extras
                     if (mode.HumansDead())
                     {
                         decided = true;
-                        Core.SendOutcome(round, 1);
+                        Core.SendOutcome(round, SyncCore.Lost);
                     }
                     else if (mode.Pending == 0 && Enemies.AliveCount == 0
                              && (Enemies.ActiveCount > 0 || UnityEngine.Time.time - began > 3f))
                     {
                         decided = true;
-                        Core.SendOutcome(round, 2);
+                        Core.SendOutcome(round, SyncCore.Won);
                     }
                     else
                     {
@@ -405,21 +405,21 @@ namespace JaldaVia.Extras
 
                 if (Core.TakeOutcome(round, out int outcome))
                 {
-                    if (outcome == 1) yield return mode.Lost();
-                    else yield return mode.Defeated(outcome == 2);
+                    if (outcome == SyncCore.Lost) yield return mode.Lost();
+                    else yield return mode.Defeated(outcome == SyncCore.Won);
                     yield break;
                 }
 
                 if (Host && !decided)
                 {
-                    if (mode.HumansDead()) { decided = true; Core.SendOutcome(round, 1); }
+                    if (mode.HumansDead()) { decided = true; Core.SendOutcome(round, SyncCore.Lost); }
                     else if (mode.BossPlayer == null && UnityEngine.Time.time - began > 3f)
-                    { decided = true; Core.SendOutcome(round, 3); }
+                    { decided = true; Core.SendOutcome(round, SyncCore.Skipped); }
                     else if (mode.BossPlayer != null && mode.BossPlayer.data.dead)
-                    { decided = true; Core.SendOutcome(round, 2); }
+                    { decided = true; Core.SendOutcome(round, SyncCore.Won); }
                     else
                     {
-                        mode.StalemateStep(45.0);
+                        mode.StalemateStep(JaldaVia.Core.BossRules.OvertimeAfter);
                         // The waves counters are sent as zeros here. A client applies them only in
                         // the waves mode.
                         SendProgress(round, 0, 0, mode.InOvertime);

@@ -57,7 +57,7 @@ namespace JaldaVia.Extras
                 }
 
                 int kind = KindOf(clip);
-                if (kind == 0)
+                if (kind == None)
                 {
                     return volume; // a game sound: leave it alone
                 }
@@ -114,10 +114,10 @@ namespace JaldaVia.Extras
         {
             // 44100 samples make one second at 44.1 kHz. Every frequency used, including the 4 Hz
             // swell, completes whole cycles in that second, so the clip loops without a click.
-            float[] samples = new float[44100];
+            float[] samples = new float[Dsp.Rate];
             for (int i = 0; i < samples.Length; i++)
             {
-                double time = i / 44100.0;
+                double time = i / (double)Dsp.Rate;
 
                 double hum = Math.Sin(2 * Math.PI * 120 * time) + (0.3 * Math.Sin(2 * Math.PI * 240 * time)) + (0.12 * Math.Sin(2 * Math.PI * 360 * time));
 
@@ -273,7 +273,7 @@ namespace JaldaVia.Extras
             // The result is cached per clip instance, including "not ours", so each name is
             // compared only once.
             string name = clip.name ?? string.Empty;
-            cached = 0;
+            cached = None;
             if (name == "CGC_BallHit")
             {
                 cached = BallHit;

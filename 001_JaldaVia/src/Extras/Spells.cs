@@ -337,7 +337,7 @@ namespace JaldaVia.Extras
                 float ballSize = DiscoRadius * Mathf.Sqrt(Stat.Shots(own));
                 // The ball is placed 1.2 above the hit and lasts 4 × stack scale seconds.
                 NetworkingManager.RPC(typeof(Spells), nameof(RPC_Disco),
-                    own.playerID, point.x, point.y + 1.2f, ballSize, 4f * Stacks.Scale(own, Stacks.OttoDance));
+                    own.playerID, point.x, point.y + 1.2f, ballSize, DanceTime * Stacks.Scale(own, Stacks.OttoDance));
             }
 
             // Blocked hits and hits on non-enemies still drop a disco ball but never sheep anyone.

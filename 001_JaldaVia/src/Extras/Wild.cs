@@ -129,7 +129,7 @@ namespace JaldaVia.Extras
             public float ForkAsked;
             public int Shots;
             // Each of a person's Wild Magic cards makes its own roll.
-            public readonly int[] Rolls = new int[4];
+            public readonly int[] Rolls = new int[MaxCopies];
             public float AskedAt = -99f;
             public readonly Dictionary<string, SpriteRenderer> Sprites = new Dictionary<string, SpriteRenderer>();
             public float LastShot = -99f;
@@ -137,11 +137,11 @@ namespace JaldaVia.Extras
             public float LastNote = -99f;
             public float LastLaugh = -99f;
             public float StretchUntil = -99f;
-            public readonly bool[] Rock = new bool[3];
-            public readonly float[] RockBack = new float[3];
+            public readonly bool[] Rock = new bool[MoonRocks];
+            public readonly float[] RockBack = new float[MoonRocks];
             public readonly List<Orbiter> Orbit = new List<Orbiter>();
             public readonly Dictionary<int, float> Rammed = new Dictionary<int, float>();
-            public readonly bool[] Duck = new bool[4];
+            public readonly bool[] Duck = new bool[DuckCount];
             public readonly List<Vector2> Trail = new List<Vector2>();
             public readonly HashSet<int> Pies = new HashSet<int>();
             public float DoorUntil = -99f;
@@ -282,8 +282,8 @@ namespace JaldaVia.Extras
 
         private static void ResetPoint(State s)
         {
-            for (int i = 0; i < 3; i++) { s.Rock[i] = true; }
-            for (int d = 0; d < 4; d++) { s.Duck[d] = true; }
+            for (int i = 0; i < MoonRocks; i++) { s.Rock[i] = true; }
+            for (int d = 0; d < DuckCount; d++) { s.Duck[d] = true; }
             s.Orbit.Clear();
             s.Pies.Clear();
             s.Trail.Clear();
@@ -816,7 +816,7 @@ namespace JaldaVia.Extras
                 }
                 // The three rocks are spaced 2π/3 radians (120°) apart around the player and share
                 // one spin.
-                Vector2 rock = Around(pos, MoonRockRadius * size, s.Spin * MoonRockSpin + i * Mathf.PI * 2f / 3f);
+                Vector2 rock = Around(pos, MoonRockRadius * size, s.Spin * MoonRockSpin + i * Mathf.PI * 2f / MoonRocks);
                 Dot(s, name, rock, 0.55f * size, new Color(0.62f, 0.64f, 0.7f, 1f), 8);
                 if (mine)
                 {

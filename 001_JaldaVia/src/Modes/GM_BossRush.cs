@@ -159,7 +159,7 @@ namespace JaldaVia.Modes
                 if (BossPlayer == null && Time.time - began > 3f) { yield return Defeated(false); yield break; }
                 if (BossPlayer != null && BossPlayer.data.dead) { yield return Defeated(true); yield break; }
 
-                StalemateStep(45d);
+                StalemateStep(BossRules.OvertimeAfter);
                 yield return null;
             }
         }

@@ -125,7 +125,7 @@ namespace JaldaVia.Runtime
 
             // 0.6 s per beat, so 100 beats a minute. phase runs 0 to 1 within each beat. beat
             // counts from Time.time, so every ring on a client beats in step.
-            float period = 0.6f;
+            float period = Tricks.Beat;
             float phase = (Time.time % period) / period;
             int beat = (int)(Time.time / period);
             // _lastBeat starts at -1, so the first frame always ticks. Only the owner hears the
@@ -153,7 +153,7 @@ namespace JaldaVia.Runtime
             // Five pips are made on the first live frame. Pips below the streak are lit, so 0
             // lights none and 5 or more lights all.
             int streak = Tricks.StreakOf(this._p);
-            while (this._pips.Count < 5)
+            while (this._pips.Count < Tricks.MaxStreak)
             {
                 this._pips.Add(this.Make("CGC_BeatPip", Fx.Disc, Color.white, 6));
             }

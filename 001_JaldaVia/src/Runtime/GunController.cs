@@ -1052,7 +1052,7 @@ namespace JaldaVia.Runtime
                 // The laser locks for the wind-up, the beam and a fixed 5 s reload. That 5 s is
                 // the same span BeginBeam adds to _reloadEnd and UpdateRing divides by, so all
                 // three must change together.
-                _lockedUntil = now + windup + duration + 5f;
+                _lockedUntil = now + windup + duration + (float)Rules.LaserReload;
                 NetworkingManager.RPC(typeof(Net), nameof(Net.RPCA_Beam), _player.playerID, windup, duration, dps, rail);
                 return;
             }
@@ -1076,11 +1076,11 @@ namespace JaldaVia.Runtime
                 int count = LaunchedBox.CountFor(gun);
                 float boxSize = LaunchedBox.SizeFor(gun, mult);
                 float speed = LaunchedBox.SpeedFor(gun);
-                _lockedUntil = now + 0.9f;
+                _lockedUntil = now + LaunchedBox.Cooldown;
                 for (int i = 0; i < count; i++)
                 {
                     // Boxes fan out 7° apart around the aim. Three boxes go at -7°, 0° and +7°.
-                    float angle = ((i - ((count - 1) * 0.5f)) * 7f) * Mathf.Deg2Rad;
+                    float angle = ((i - ((count - 1) * 0.5f)) * LaunchedBox.SpreadDeg) * Mathf.Deg2Rad;
                     float c = Mathf.Cos(angle);
                     float s = Mathf.Sin(angle);
                     Vector2 v = new Vector2((aim.x * c) - (aim.y * s), (aim.x * s) + (aim.y * c)) * speed;
@@ -1306,7 +1306,7 @@ namespace JaldaVia.Runtime
             }
 
             // A time charge is full after 2 s and raises the loop's pitch up to 1.8.
-            float charge = Mathf.Clamp01((now - _chargeStart) / 2f);
+            float charge = Mathf.Clamp01((now - _chargeStart) / (float)Rules.ChargeTime);
             try
             {
                 if (_chargeSrc != null && !_chargeFullSound)
@@ -1329,7 +1329,7 @@ namespace JaldaVia.Runtime
             _windupEnd = Time.time + windup;
             _beamEnd = _windupEnd + duration;
             _beamStart = _windupEnd;
-            _reloadEnd = _beamEnd + 5f;
+            _reloadEnd = _beamEnd + (float)Rules.LaserReload;
             // Set so the ring can show its ready burst once the reload ends.
             _readyPending = true;
             _beamDps = dps;
@@ -1365,7 +1365,7 @@ namespace JaldaVia.Runtime
             {
                 // Laser-type charges fill over 2 s; others fill by drained bullets out of four.
                 float charge = ChargesByTime
-                    ? Mathf.Clamp01((now - _chargeStart) / 2f)
+                    ? Mathf.Clamp01((now - _chargeStart) / (float)Rules.ChargeTime)
                     : Mathf.Clamp01(_shownSpent / 4f);
                 if (_chargeFullSound)
                 {
@@ -1615,7 +1615,7 @@ namespace JaldaVia.Runtime
             }
             else if (_reloadEnd > 0f && now >= _beamEnd && now < _reloadEnd)
             {
-                float fill = 1f - Mathf.Clamp01((_reloadEnd - now) / 5f);
+                float fill = 1f - Mathf.Clamp01((_reloadEnd - now) / (float)Rules.LaserReload);
                 ShowRing(true, fill, Color.Lerp(new Color(0.5f, 0.5f, 0.55f, 0.8f), new Color(0.3f, 0.9f, 1f, 0.95f), fill));
             }
             else if (_readyPending && _reloadEnd > 0f && now >= _reloadEnd)

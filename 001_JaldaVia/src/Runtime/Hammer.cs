@@ -152,7 +152,7 @@ namespace JaldaVia.Runtime
             _aim = aim.sqrMagnitude > 0.01f ? aim.normalized : Vector2.right;
             _swingAt = Time.time;
             _state = State.Recover;
-            _recoverUntil = Time.time + 1.0f;
+            _recoverUntil = Time.time + Recovery;
             Sfx.Play(Sfx.HammerSwing, 0.5f + 0.3f * charge);
         }
 
@@ -300,7 +300,7 @@ namespace JaldaVia.Runtime
                         Player next = Payload.ChainTarget(_p, other, other.transform.position);
                         if (next != null)
                         {
-                            Util.Damage(next, damage * 0.6f, other.transform.position, _p);
+                            Util.Damage(next, damage * (float)Rules.LightningMultiplier, other.transform.position, _p);
                             NetworkingManager.RPC(typeof(Net), nameof(Net.RPCA_Arc),
                                 other.transform.position.x, other.transform.position.y,
                                 next.transform.position.x, next.transform.position.y);
@@ -344,8 +344,8 @@ namespace JaldaVia.Runtime
         {
             // attackSpeed 0.3 gives 1 s, 0.15 gives 0.5 s, and 0.9 gives 2 s. Below about 0.105
             // the result clamps to 0.35 s. A missing gun or a near-zero speed uses 0.3.
-            float speed = gun != null && gun.attackSpeed > 0.001f ? gun.attackSpeed : 0.3f;
-            return 1.0f * Mathf.Clamp(speed / 0.3f, 0.35f, 2f);
+            float speed = gun != null && gun.attackSpeed > 0.001f ? gun.attackSpeed : BaseAttackSpeed;
+            return Recovery * Mathf.Clamp(speed / BaseAttackSpeed, 0.35f, 2f);
         }
 
         private void PushTerrain(Vector2 me, Vector2 aim, float charge, float momentum)

@@ -405,7 +405,7 @@ namespace JaldaVia.Runtime
                         var next = Payload.ChainTarget(_p, enemy, at);
                         if (next != null)
                         {
-                            Util.Damage(next, st.Damage * 0.6f, at, _p);
+                            Util.Damage(next, st.Damage * (float)Rules.LightningMultiplier, at, _p);
                             NetworkingManager.RPC(typeof(Net), "RPCA_Arc",
                                 at.x, at.y, next.transform.position.x, next.transform.position.y);
                         }

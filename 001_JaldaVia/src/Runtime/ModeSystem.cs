@@ -208,7 +208,7 @@ namespace JaldaVia.Runtime
                 Vector2 closest = Closest(pos, best.A, best.B);
                 // The second term pulls back to the centreline. Example: 0.4 units off gives 2
                 // units/s inward.
-                Vector2 target = best.Dir * Extras.Stacks.TunnelSpeed(best) + (closest - pos) * 5f;
+                Vector2 target = best.Dir * Extras.Stacks.TunnelSpeed(best) + (closest - pos) * Centre;
                 // At 60 fps this blends about 0.15 of the way each frame. At the 0.05 dt cap,
                 // 0.45.
                 Motion.SetVelocity(p, Vector2.Lerp(v0, target, Mathf.Clamp01(9f * dt)));
@@ -264,7 +264,7 @@ namespace JaldaVia.Runtime
                 Vector2 closest = Closest(pos, best.A, best.B);
                 // Objects take ObjectShare of the rail's base Speed. Example: speed 40 pushes at
                 // 22 along, with half the players' centring pull.
-                Vector2 target = best.Dir * best.Speed * ObjectShare + (closest - pos) * 2.5f;
+                Vector2 target = best.Dir * best.Speed * ObjectShare + (closest - pos) * (Centre * 0.5f);
                 try
                 {
                     // Whoever is inside their own stream claims what is in it, so the physics runs on one machine and is not fought over.
@@ -324,14 +324,14 @@ namespace JaldaVia.Runtime
         private static void Note(float[] d, float at, float freq, float len, float gain, float bright)
         {
             // A start at or past the buffer's end writes nothing.
-            int start = (int)(at * 44100f);
+            int start = (int)(at * Dsp.Rate);
             // Example: bright 0.35 gives a 1810 Hz cutoff.
             Dsp.Biquad lp = Dsp.Biquad.LowPass(900 + 2600 * bright, 0.8);
             // Staggered start phases keep the three voices from lining up on sample one.
             double ph = 0, p2 = 0.3, pm = 0.6;
             for (int i = start; i < d.Length; i++)
             {
-                float t = (i - start) / 44100f;
+                float t = (i - start) / (float)Dsp.Rate;
                 // The tail gets 0.6s after len, by which point it is under 1%.
                 if (t > len + 0.6f) break;
                 // 35 ms attack, then after len an exponential tail. Example: 0.12s past release it
@@ -341,7 +341,7 @@ namespace JaldaVia.Runtime
                 float vib = 1f + 0.004f * Mathf.Sin(2f * Mathf.PI * 5.5f * t) * Mathf.Min(1f, t * 3f);
                 // The second saw is 0.4% sharp for beating. The under-sine runs at half freq and
                 // skips the vibrato.
-                ph += freq * vib / 44100.0; p2 += freq * 1.004 * vib / 44100.0; pm += freq * 0.5 / 44100.0;
+                ph += freq * vib / (double)Dsp.Rate; p2 += freq * 1.004 * vib / Dsp.Rate; pm += freq * 0.5 / Dsp.Rate;
                 float src = Brass(ph) * 0.45f + Brass(p2) * 0.4f + Dsp.Sin((float)pm) * 0.3f;
                 d[i] += lp.Run(src) * env * gain;
             }
@@ -350,12 +350,12 @@ namespace JaldaVia.Runtime
         // A struck bell: four inharmonic partials, the higher ones dying away sooner.
         private static void Bell(float[] d, float at, float freq, float gain, float decay)
         {
-            int start = (int)(at * 44100f);
+            int start = (int)(at * Dsp.Rate);
             float[] ratios = { 1f, 2.01f, 2.76f, 4.07f };
             float[] amps = { 1f, 0.45f, 0.25f, 0.12f };
             for (int i = start; i < d.Length; i++)
             {
-                float t = (i - start) / 44100f;
+                float t = (i - start) / (float)Dsp.Rate;
                 float s = 0f;
                 for (int k = 0; k < ratios.Length; k++)
                     s += Dsp.Sin(freq * ratios[k] * t) * amps[k] * Mathf.Exp(-t / (decay / (1f + k * 0.8f)));
@@ -438,7 +438,7 @@ namespace JaldaVia.Runtime
                 // Pitch falls from 95 to 55 Hz over 1.9s with a ±6 Hz wobble at 7 Hz. The second
                 // saw sits a fifth up.
                 float freq = 95f - 40f * Mathf.Min(1f, t / 1.9f) + 6f * Mathf.Sin(2f * Mathf.PI * 7f * t);
-                ph += freq / 44100.0; p2 += freq * 1.5 / 44100.0;
+                ph += freq / (double)Dsp.Rate; p2 += freq * 1.5 / Dsp.Rate;
                 // Ramps in over 0.12s and fades over the last 0.5s, reaching zero at 1.9s.
                 float env = Mathf.Min(1f, t / 0.12f) * Mathf.Min(1f, (1.9f - t) / 0.5f);
                 float src = Brass(ph) * 0.6f + Brass(p2) * 0.25f;
@@ -481,11 +481,11 @@ namespace JaldaVia.Runtime
             for (int k = 0; k < 2; k++)
             {
                 // Two 0.26s chirps, 0.32s apart, each rising 620 to 1000 Hz.
-                float at = k * 0.32f; int start = (int)(at * 44100f); double ph = 0;
+                float at = k * 0.32f; int start = (int)(at * Dsp.Rate); double ph = 0;
                 for (int i = start; i < d.Length; i++)
                 {
                     float t = Dsp.T(i) - at; if (t > 0.26f) break;
-                    ph += (620f + 380f * t / 0.26f) / 44100.0;
+                    ph += (620f + 380f * t / 0.26f) / (double)Dsp.Rate;
                     float env = Mathf.Min(1f, t / 0.01f) * Mathf.Min(1f, (0.26f - t) / 0.04f);
                     d[i] += (Brass(ph) * 0.35f + Dsp.Sin((float)ph * 2f) * 0.15f) * env;
                 }
@@ -500,13 +500,13 @@ namespace JaldaVia.Runtime
 
         private static void Pop(float[] d, float at, float from, float to, float len, float gain)
         {
-            int start = (int)(at * 44100f); double ph = 0;
+            int start = (int)(at * Dsp.Rate); double ph = 0;
             for (int i = start; i < d.Length; i++)
             {
-                float t = (i - start) / 44100f; if (t > len) break;
+                float t = (i - start) / (float)Dsp.Rate; if (t > len) break;
                 // The glide is exponential. Example: 520 to 140 Hz passes about 270 Hz halfway.
                 float f = t / len; float freq = from * Mathf.Pow(to / from, f);
-                ph += freq / 44100.0;
+                ph += freq / (double)Dsp.Rate;
                 // 4 ms attack, then a (1 - f)^1.6 decay that reaches zero at len.
                 float env = Mathf.Min(1f, t / 0.004f) * Mathf.Pow(1f - f, 1.6f);
                 d[i] += (Dsp.Sin((float)ph) * 0.8f + Dsp.Sin((float)ph * 2) * 0.2f) * env * gain;
@@ -515,11 +515,11 @@ namespace JaldaVia.Runtime
 
         private static void Whoosh(float[] d, Dsp r, float at, float len, float from, float to, float gain)
         {
-            int start = (int)(at * 44100f);
+            int start = (int)(at * Dsp.Rate);
             var bp = Dsp.Biquad.BandPass(from, 1.1);
             for (int i = start; i < d.Length; i++)
             {
-                float t = (i - start) / 44100f; if (t > len) break;
+                float t = (i - start) / (float)Dsp.Rate; if (t > len) break;
                 float f = t / len;
                 bp.SetBandPass(from + (to - from) * f, 1.1);
                 // The sine envelope starts and ends at zero, so the sweep has no edges.

@@ -63,19 +63,19 @@ namespace JaldaVia.Runtime
             _born = Time.time;
             _last = transform.position;
             // Kind 2 reuses the glide clip but plays it at zero volume.
-            AudioClip clip = _kind == 0 ? Sfx.GlideLoop
-                : _kind == 1 ? Sfx.SkateLoop : Sfx.GlideLoop;
+            AudioClip clip = _kind == (int)Kind.Glide ? Sfx.GlideLoop
+                : _kind == (int)Kind.Skate ? Sfx.SkateLoop : Sfx.GlideLoop;
             // If audio setup throws, the fx still runs; later uses check _loop for null.
             try
             {
                 _loop = Sfx.MakeSource(transform, "move");
                 _loop.clip = clip;
                 _loop.loop = true;
-                _loop.volume = _kind == 0 ? 0.1f : 0f;
+                _loop.volume = _kind == (int)Kind.Glide ? 0.1f : 0f;
                 _loop.Play();
             }
             catch { }
-            if (_kind == 0)
+            if (_kind == (int)Kind.Glide)
             {
                 Color wc = new Color(1f, 1f, 1f, 0.8f);
                 _a = Fx.MakeSprite("CGC_Wing", Fx.SoftLine, wc, 4);
@@ -83,13 +83,13 @@ namespace JaldaVia.Runtime
                 _a.transform.SetParent(transform, false);
                 _b.transform.SetParent(transform, false);
             }
-            if (_kind == 2)
+            if (_kind == (int)Kind.Surface)
             {
                 Sfx.Play(Sfx.CeilingStick, 0.5f);
                 Fx.Burst((Vector2)transform.position + Vector2.up * 0.9f,
                     1f, new Color(0.9f, 0.9f, 0.95f, 0.8f));
             }
-            if (_kind == 1 && _loop != null) _loop.volume = 0.05f;
+            if (_kind == (int)Kind.Skate && _loop != null) _loop.volume = 0.05f;
         }
 
         private void Update()
@@ -104,7 +104,7 @@ namespace JaldaVia.Runtime
             // against a zero frame time.
             Vector2 vel = pos - _last;
             _last = pos;
-            if (_kind == 0 && _a != null)
+            if (_kind == (int)Kind.Glide && _a != null)
             {
                 float beat = Mathf.Sin((Time.time - _born) * 6f) * 0.12f;
                 // The wings tilt with horizontal speed.
@@ -122,10 +122,10 @@ namespace JaldaVia.Runtime
             // when nearly still, which also avoids normalizing a zero vector.
             if (Time.time < _next
                 || vel.sqrMagnitude < 0.00001f) return;
-            _next = Time.time + (_kind == 0 ? 0.08f : 0.04f);
-            if (_kind == 0) Perks.Sparks(pos + Vector2.down * 0.3f,
+            _next = Time.time + (_kind == (int)Kind.Glide ? 0.08f : 0.04f);
+            if (_kind == (int)Kind.Glide) Perks.Sparks(pos + Vector2.down * 0.3f,
                 -vel.normalized, new Color(1f, 1f, 1f, 0.7f), 30f, 1f, 3f, 1, 0.4f, 0.05f, -2f);
-            if (_kind == 1)
+            if (_kind == (int)Kind.Skate)
             {
                 Perks.Sparks(pos + Vector2.down * 0.9f, -vel.normalized
                     + Vector2.up * 0.5f, new Color(0.8f, 0.95f, 1f, 1f),
@@ -142,7 +142,7 @@ namespace JaldaVia.Runtime
                         + Mathf.Clamp01(sp / 42f) * 0.35f;
                 }
             }
-            if (_kind == 2) Perks.Sparks(pos + Vector2.up * 0.9f,
+            if (_kind == (int)Kind.Surface) Perks.Sparks(pos + Vector2.up * 0.9f,
                 -vel.normalized + Vector2.down * 0.4f,
                 new Color(0.85f, 0.85f, 0.9f, 1f), 30f, 2f, 6f, 1, 0.3f, 0.05f, 15f);
         }

@@ -54,7 +54,7 @@ namespace JaldaVia.Runtime
         internal static float[] SwitchArm()
         {
             // Arm: two plunger clicks and a 750 ms rising blip, 500→1400 Hz.
-            const int sr = 44100;
+            const int sr = Dsp.Rate;
             var d = new Dsp(311);
             float[] buf = Dsp.Buf(0.85f);
             d.Transient(buf, 0f, 1500f, 2.5f, 0.006f, 1.2f);             // felt plunger clack
@@ -199,7 +199,7 @@ namespace JaldaVia.Runtime
         {
             // Ice Bridge build: two rising saw sweeps (180→440 / 271→661 Hz) with bandpassed noise,
             // then a quake thud.
-            const int sr = 44100;
+            const int sr = Dsp.Rate;
             var d = new Dsp(342);
             float[] buf = Dsp.Buf(1.0f);
             var ice = Dsp.Biquad.BandPass(800, 1.2);
@@ -299,7 +299,7 @@ namespace JaldaVia.Runtime
         internal static float[] CounterRelease()
         {
             // Penalty released: crackling noise sweeping upward over a kettle thud and a warbling tone.
-            const int sr = 44100;
+            const int sr = Dsp.Rate;
             var d = new Dsp(362);
             float[] buf = Dsp.Buf(0.8f);
             Dsp.Thump(buf, 0f, 70f, 140f, 0.05f, 0.10f, 1.2f);           // kettle thud
@@ -624,7 +624,7 @@ namespace JaldaVia.Runtime
         internal static float[] HoleCollapse()
         {
             // Collapse: falling noise build-up, release thud, long hiss out.
-            const int sr = 44100;
+            const int sr = Dsp.Rate;
             var d = new Dsp(423);
             float[] buf = Dsp.Buf(1.4f);
             var kk = Dsp.Biquad.BandPass(500, 0.8);
@@ -664,7 +664,7 @@ namespace JaldaVia.Runtime
         internal static float[] SlickEnter()
         {
             // Glide-mode: wobbling rising tone + a long wet slip.
-            const int sr = 44100;
+            const int sr = Dsp.Rate;
             var d = new Dsp(431);
             float[] buf = Dsp.Buf(0.6f);
             double p = 0;
@@ -741,7 +741,7 @@ namespace JaldaVia.Runtime
         internal static float[] Possess()
         {
             // Soul-slime release: swelling two-voice choir over rising misty noise.
-            const int sr = 44100;
+            const int sr = Dsp.Rate;
             var d = new Dsp(451);
             float[] buf = Dsp.Buf(1.3f);
             var mist = Dsp.Biquad.BandPass(500, 1.2);
@@ -1427,7 +1427,7 @@ namespace JaldaVia.Runtime
                 // Pitch starts at 125 Hz (95 + 30) and settles toward 95 Hz with a 50 ms time
                 // constant. The ±4 Hz vibrato runs at 7 Hz (14π·t). The 44100.0 divisor has to
                 // match the buffer rate.
-                x += (95.0 + 30.0 * Math.Exp(-t / 0.05) + 4.0 * Math.Sin(14 * Mathf.PI * t)) / 44100.0;
+                x += (95.0 + 30.0 * Math.Exp(-t / 0.05) + 4.0 * Math.Sin(14 * Mathf.PI * t)) / Dsp.Rate;
                 buf[i] += (float)(Math.Sin(2.0 * Math.PI * x) * 0.6 * Math.Exp(-t / 0.30));
             }
             Dsp.Thump(buf, 0f, 150f, 60f, 0.020f, 0.080f, 1.2f);
@@ -1442,7 +1442,7 @@ namespace JaldaVia.Runtime
         internal static float[] PlungeStart()
         {
             // Start: falling metallic glide (4.4 kHz to 2.6 kHz) + falling air noise + one click.
-            const int sr = 44100;
+            const int sr = Dsp.Rate;
             var d = new Dsp(1201);
             float[] buf = Dsp.Buf(0.8f);
             double p = 0;

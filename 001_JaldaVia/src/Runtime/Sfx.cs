@@ -390,7 +390,7 @@ namespace JaldaVia.Runtime
             Level(data);
             // Mono, 44100 Hz, not streamed. A render must produce 44100 Hz mono samples; 22050
             // samples last 0.5 s.
-            cached = AudioClip.Create("CGC_" + name, data.Length, 1, 44100, false);
+            cached = AudioClip.Create("CGC_" + name, data.Length, 1, Dsp.Rate, false);
             cached.SetData(data, 0);
             Clips[name] = cached;
             return cached;

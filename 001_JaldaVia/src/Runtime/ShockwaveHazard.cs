@@ -64,7 +64,7 @@ namespace JaldaVia.Runtime
             float a = Mathf.Clamp01((Time.time - Born) / Duration);
             // The ring grows with the square root of progress, so it expands fast at first. For
             // the boom at a = 0.25, r = 7 × 0.5 = 3.5.
-            float r = (_pulse ? 6f : _quake ? _quakeRadius : Radius) * Mathf.Sqrt(a);
+            float r = (_pulse ? Perks.SwitchRadius : _quake ? _quakeRadius : Radius) * Mathf.Sqrt(a);
             Vector2 c = transform.position;
             _ring.transform.localScale = new Vector3(r * 2f, r * 2f, 1f);
             _ring2.transform.localScale = new Vector3(r * 1.7f, r * 1.7f, 1f);

@@ -19,7 +19,7 @@ namespace JaldaVia.Runtime
                 float t = Dsp.T(i);
                 // The phase step assumes 44100 samples per second. 110.6 sits 0.6 Hz off twice 55,
                 // and 164.3 sits 0.7 Hz off three times 55, so the layers beat slowly.
-                ph1 += 55.0 / 44100.0; ph2 += 110.6 / 44100.0; ph3 += 164.3 / 44100.0;
+                ph1 += 55.0 / Dsp.Rate; ph2 += 110.6 / Dsp.Rate; ph3 += 164.3 / Dsp.Rate;
                 // 2*(ph - floor(ph + 0.5)) is a sawtooth in [-1, 1): ph = 0.25 gives 0.5 and ph =
                 // 0.75 gives -0.5.
                 float tone = 0.5f * (float)(2 * (ph1 - System.Math.Floor(ph1 + 0.5)))
@@ -69,7 +69,7 @@ namespace JaldaVia.Runtime
                 float t = Dsp.T(i);
                 // Pitch glides from 300 Hz toward 40 Hz. At t = 0.12 it is 40 + 260/e ≈ 136 Hz.
                 float f = 40 + 260 * (float)System.Math.Exp(-t / 0.12);
-                ph += f / 44100f;
+                ph += f / Dsp.Rate;
                 // The cutoff falls with the pitch, from 3200 Hz toward 200 Hz, so the buzz dulls
                 // as it drops.
                 lp.SetLowPass(200 + 3000 * System.Math.Exp(-t / 0.10), 1.2);
@@ -377,7 +377,7 @@ namespace JaldaVia.Runtime
                 // The sweep is quadratic: 180 Hz at the start, 2780 Hz at t = 1 and about 4.9 kHz
                 // at t = 1.35.
                 float f = 180 + 2600f * t * t;
-                ph += f / 44100f;
+                ph += f / Dsp.Rate;
                 // The sine runs at twice the saw's phase, an octave above it.
                 float h = 0.35f * (float)(2 * (ph - System.Math.Floor(ph + 0.5)))
                           + 0.2f * (float)System.Math.Sin(2 * System.Math.PI * 2 * ph);
@@ -420,9 +420,9 @@ namespace JaldaVia.Runtime
                 double slide = 1.0 - 0.18 * System.Math.Min(1.0, t / 1.4);
                 // slide drops from 1.0 to 0.82 by t = 1.4 and holds, taking 55 Hz down to about 45
                 // Hz. phB stays 0.6·slide Hz above phA and beats against it.
-                phA += 55.0 * slide / 44100.0;
-                phB += 55.6 * slide / 44100.0;
-                phC += 110.9 * slide / 44100.0;
+                phA += 55.0 * slide / Dsp.Rate;
+                phB += 55.6 * slide / Dsp.Rate;
+                phC += 110.9 * slide / Dsp.Rate;
                 // These saws use ph - floor(ph), which rises from 0 to 1 and is mapped to [-1, 1).
                 float saw = (float)((phA - System.Math.Floor(phA)) * 2 - 1)
                           + (float)((phB - System.Math.Floor(phB)) * 2 - 1)
@@ -441,7 +441,7 @@ namespace JaldaVia.Runtime
                 float glow = gl.Run(d.Noise()) * 0.9f * flicker;
 
                 // The frequency falls from 1690 Hz toward 90 Hz over about 80 ms.
-                phD += (1600.0 * System.Math.Exp(-t / 0.08) + 90.0) / 44100.0;
+                phD += (1600.0 * System.Math.Exp(-t / 0.08) + 90.0) / Dsp.Rate;
                 float iter = 2f * (float)(phD - System.Math.Floor(phD + 0.5)) * 0.4f
                              * (float)System.Math.Exp(-t / 0.16);
 
@@ -508,7 +508,7 @@ namespace JaldaVia.Runtime
                 // 0.1.
                 if (i % 90 == 0) gate = d.Rand() < 0.55f ? 1f : 0.1f;
                 // A 120 Hz saw through the 1500 Hz high-pass keeps only its upper harmonics.
-                ph += 120.0 / 44100.0;
+                ph += 120.0 / Dsp.Rate;
                 float saw = (float)(2 * (ph - System.Math.Floor(ph + 0.5)));
                 b[i] = (band.Run(d.Noise()) * gate * 1.2f + hp.Run(saw) * 0.5f) * Dsp.Env(t, 0.002f, 0.100f);
             }
@@ -526,7 +526,7 @@ namespace JaldaVia.Runtime
             double ph = 0;
             for (int i = 0; i < b.Length; i++)
             {
-                ph += 60.0 / 44100.0;
+                ph += 60.0 / Dsp.Rate;
                 // About 0.4% of samples, roughly 176 per second. The ×30 turns each into an
                 // impulse that rings the 4 kHz band.
                 float gate = d.Rand() < 0.004f ? 1f : 0f;
@@ -575,7 +575,7 @@ namespace JaldaVia.Runtime
             {
                 float t = Dsp.T(i);
                 // 110 and 111.3 Hz beat at 1.3 Hz.
-                ph1 += 110.0 / 44100.0; ph2 += 111.3 / 44100.0;
+                ph1 += 110.0 / Dsp.Rate; ph2 += 111.3 / Dsp.Rate;
                 float v = 0.4f * (float)(2f * (ph1 - System.Math.Floor(ph1 + 0.5))
                                           + 2f * (ph2 - System.Math.Floor(ph2 + 0.5)));
                 // The cutoff swings 450–950 Hz six times a second. Q 2.5 makes the swing audible
@@ -597,7 +597,7 @@ namespace JaldaVia.Runtime
             for (int i = 0; i < b.Length; i++)
             {
                 // 220 and 221.7 Hz beat at 1.7 Hz. The sine at 110 Hz sits an octave below.
-                ph1 += 220.0 / 44100.0; ph2 += 221.7 / 44100.0; phs += 110.0 / 44100.0;
+                ph1 += 220.0 / Dsp.Rate; ph2 += 221.7 / Dsp.Rate; phs += 110.0 / Dsp.Rate;
                 float v = 0.3f * (float)(2f * (ph1 - System.Math.Floor(ph1 + 0.5))
                                           + 2f * (ph2 - System.Math.Floor(ph2 + 0.5)))
                           + 0.3f * (float)System.Math.Sin(2 * System.Math.PI * phs);

@@ -43,7 +43,7 @@ internal sealed class SplitSelfHit : MonoBehaviour
     private float _at;
     private bool _done;
 
-    private void Start() => _at = Time.time + 0.15f;
+    private void Start() => _at = Time.time + Splitter.OwnerGrace;
 
     private void Update()
     {
