@@ -92,19 +92,19 @@ namespace JaldaVia.Extras
         }
 
         /// <summary>
-        /// Registers the hooks only once, so repeated calls do not add Sleep to each hook again.
+        /// Registers the hooks only once, so repeated calls do not add ClearOnHook to each hook again.
         /// </summary>
         internal static void RegisterHooks()
         {
             if (_hooked) return;
             _hooked = true;
-            GameModeManager.AddHook(GameModeHooks.HookPointEnd, Sleep);
-            GameModeManager.AddHook(GameModeHooks.HookPickStart, Sleep);
-            GameModeManager.AddHook(GameModeHooks.HookRoundEnd, Sleep);
-            GameModeManager.AddHook(GameModeHooks.HookGameEnd, Sleep);
+            GameModeManager.AddHook(GameModeHooks.HookPointEnd, ClearOnHook);
+            GameModeManager.AddHook(GameModeHooks.HookPickStart, ClearOnHook);
+            GameModeManager.AddHook(GameModeHooks.HookRoundEnd, ClearOnHook);
+            GameModeManager.AddHook(GameModeHooks.HookGameEnd, ClearOnHook);
         }
 
-        private static IEnumerator Sleep(IGameModeHandler gm)
+        private static IEnumerator ClearOnHook(IGameModeHandler gm)
         {
             // The exception is logged and swallowed, so the game mode hook chain still runs to
             // completion.

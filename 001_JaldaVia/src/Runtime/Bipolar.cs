@@ -34,7 +34,7 @@ namespace JaldaVia.Runtime
 
         internal static void RegisterHooks()
         {
-            // Hooks are added only once. Without this guard, repeated calls would add Sleep again
+            // Hooks are added only once. Without this guard, repeated calls would add ClearOnHook again
             // for each phase.
             if (_hooked) return;
             _hooked = true;
@@ -42,15 +42,15 @@ namespace JaldaVia.Runtime
             {
                 // Clearing at every phase change after the battle means a twin never outlives the
                 // point it was made in.
-                GameModeManager.AddHook("PointEnd", Sleep);
-                GameModeManager.AddHook("PickStart", Sleep);
-                GameModeManager.AddHook("RoundEnd", Sleep);
-                GameModeManager.AddHook("GameEnd", Sleep);
+                GameModeManager.AddHook("PointEnd", ClearOnHook);
+                GameModeManager.AddHook("PickStart", ClearOnHook);
+                GameModeManager.AddHook("RoundEnd", ClearOnHook);
+                GameModeManager.AddHook("GameEnd", ClearOnHook);
             }
             catch (Exception e) { Plugin.Warn("Bipolar hooks: " + e.Message); }
         }
 
-        private static System.Collections.IEnumerator Sleep(IGameModeHandler gm)
+        private static System.Collections.IEnumerator ClearOnHook(IGameModeHandler gm)
         {
             ClearAll();
             yield break;
