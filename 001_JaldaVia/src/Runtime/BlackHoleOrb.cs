@@ -232,7 +232,7 @@ namespace JaldaVia.Runtime
             // dt is capped at 0.05, so the blend below is at most 0.6 per frame. At 60 fps it is
             // 0.2.
             float dt = Mathf.Min(Time.deltaTime, 0.05f);
-            var ownerVel = _self != null ? (Vector2)_self.velocity : Vector2.zero;
+            var holeVel = _self != null ? (Vector2)_self.velocity : Vector2.zero;
             foreach (var target in PlayerManager.instance.players)
             {
                 if (!Util.Alive(target)) continue;
@@ -255,7 +255,7 @@ namespace JaldaVia.Runtime
 
                 // Follow the hole's own motion and pull toward its centre, so the victim
                 // visibly chases the hole.
-                var desired = ownerVel + to * DragSpring;
+                var desired = holeVel + to * DragSpring;
                 var current = Motion.Velocity(target);
                 Motion.SetVelocity(target, Vector2.Lerp(current, desired, Mathf.Clamp01(12f * dt)));
                 Motion.Grounded(target);
@@ -266,7 +266,7 @@ namespace JaldaVia.Runtime
         {
             // Only enemies this hole has reached can be slammed.
             if (_owner == null || _dragged.Count == 0 || PlayerManager.instance == null) return;
-            var slam = _self != null ? (Vector2)_self.velocity : Vector2.zero;
+            var holeVel = _self != null ? (Vector2)_self.velocity : Vector2.zero;
             // Each target takes this full amount, not a share, for example 50 bullet damage gives
             // 17.5.
             float total = Util.BulletDamage(Util.GunOf(_owner)) * SlamShare;
@@ -288,7 +288,7 @@ namespace JaldaVia.Runtime
                     Util.Damage(target, total, c, _owner);
                     // Pushed along the hole's motion when it moves faster than 1 unit/s, otherwise
                     // away from the centre.
-                    var dir = slam.sqrMagnitude > 1f ? slam.normalized
+                    var dir = holeVel.sqrMagnitude > 1f ? holeVel.normalized
                         : ((Vector2)target.transform.position - c).normalized;
                     Util.Push(target, dir * 2500f, 0.3f);
                 }
