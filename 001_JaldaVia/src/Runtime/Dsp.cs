@@ -64,7 +64,7 @@ namespace JaldaVia.Runtime
         internal static void Reverb(float[] d, float size, float wet, float damp = 0.4f)
         {
             var combs = new int[] { 1116, 1188, 1277, 1356 };
-            var spaced = new int[] { 556, 441 };
+            var diffusers = new int[] { 556, 441 };
             // Feedback runs from 0.7 at size 0 to 0.95 at size 1. Size 1 gives the longest tail.
             var fb = 0.7f + (0.25f * size);
             var wetBuf = new float[d.Length];
@@ -90,7 +90,7 @@ namespace JaldaVia.Runtime
             }
             // The diffusers run in series, in place on the comb sum. They must start only after
             // every comb has finished writing wetBuf.
-            foreach (int lag2 in spaced)
+            foreach (int lag2 in diffusers)
             {
                 int n2 = Math.Max(1, (int)(lag2 * (0.5f + (0.7f * size))));
                 var delay2 = new float[n2];
@@ -173,8 +173,7 @@ namespace JaldaVia.Runtime
         {
             int start = (int)(at * Rate);
             double phase = 0.0;
-            var length = d.Length;
-            for (int i = start; i < length; i++)
+            for (int i = start; i < d.Length; i++)
             {
                 float t = T(i - start);
                 // Pitch glides from f0 toward f1 with time constant pitchTime.
@@ -206,8 +205,7 @@ namespace JaldaVia.Runtime
                 // Higher partials are quieter and shorter. k = 4 gets gain/4.2 and decay/3.4.
                 float level = gain / (1f + (k * 0.8f));
                 float tau = decay / (1f + (k * 0.6f));
-                var length = d.Length;
-                for (int i = offset; i < length; i++)
+                for (int i = offset; i < d.Length; i++)
                 {
                     float t = T(i - offset);
                     float e = (float)Math.Exp(-t / tau);
