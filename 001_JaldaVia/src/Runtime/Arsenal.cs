@@ -86,8 +86,7 @@ namespace JaldaVia.Runtime
                 // pop twice.
                 if (bullet.GetComponent<PaintRound>() == null)
                 {
-                    var seen = bullet.AddComponent<PaintRound>();
-                    seen.Init(owner);
+                    bullet.AddComponent<PaintRound>().Init(owner);
                     if (bullet.GetComponent<PaintSeeker>() == null)
                         bullet.AddComponent<PaintSeeker>().Init(owner);
                     // Only parent rounds pop, and no more often than every 0.04 s.
