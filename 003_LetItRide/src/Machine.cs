@@ -416,10 +416,10 @@ namespace LetItRide
 
 		private static IEnumerator Settle(Player p, int outcome, int stakeIndex, string stake, string prize)
 		{
-			var start = 0f;
-			while (start < SpinTime)
+			var elapsed = 0f;
+			while (elapsed < SpinTime)
 			{
-				start += Time.deltaTime > 0f ? Time.deltaTime : 0f;
+				elapsed += Time.deltaTime > 0f ? Time.deltaTime : 0f;
 				yield return null;
 			}
 
