@@ -515,14 +515,14 @@ public static class Visuals {
         }
     }
     static void Discos(float t) {
-        int washes = 0; bool active = false;
+        int balls = 0; bool active = false;
         foreach (object d in Each(G(X("Spells"), "Discos"))) {
             if (F(G(d, "Until")) <= t) continue; active = true;
             HideOld("disco");
             Pt origin = P(G(d, "At"));
             // The index runs over active balls only, so keys shift when an earlier ball expires.
             // The unused parts are then hidden by the sweep.
-            string root = "discoV" + washes++ + "/";
+            string root = "discoV" + balls++ + "/";
             DiscoSphere(root, origin, t, F(G(d, "Radius")));
         }
         // Runs every tick, so the disco loop stops on the first tick with no active ball.
@@ -755,15 +755,15 @@ public static class Visuals {
             Ring(k + "ring", f.at, .4f + age * 2.3f, Color(f.color, (1 - age) * .7f), 14);
             for (int j = 0; j < 8; j++) { float a = j * .7854f; Star(k + j, f.at + new Pt(Cos(a), Sin(a)) * (.25f + age * 1.6f), .1f * (1 - age), Color((j + f.color) % 4, 1 - age), 18); }
         }
-        int washes = 0;
+        int blobs = 0;
         foreach (object blob in Each(G(X("WildBlobs"), "Live"))) {
             if (!B(G(blob, "Bounce"))) continue;
-            Pt p = P(G(blob, "Pos")); float r = F(G(blob, "Radius")); string k = "grocery" + washes + "/";
+            Pt p = P(G(blob, "Pos")); float r = F(G(blob, "Radius")); string k = "grocery" + blobs + "/";
             // Blob visuals cycle by bounce order: apple, milk, then bread.
-            if (washes % 3 == 0) { Dot(k + "apple", p, r * 2, Col(.9f, .2f, .15f), 18); Line(k + "stem", p + new Pt(0, r * .5f), p + new Pt(.05f, r * 1.3f), .04f, Col(.4f, .25f, .12f), 19); Shape(k + "leaf", "Disc", p + new Pt(r * .6f, r), r, r * .4f, Col(.4f, .85f, .3f), 20, 25); }
-            else if (washes % 3 == 1) { Shape(k + "milk", "Pixel", p, r * 1.6f, r * 2.3f, Col(.92f, .98f, 1), 18, Sin(t * 4 + washes) * 12); Shape(k + "label", "Pixel", p, r * 1.25f, r * .75f, Col(.25f, .65f, 1), 19); }
+            if (blobs % 3 == 0) { Dot(k + "apple", p, r * 2, Col(.9f, .2f, .15f), 18); Line(k + "stem", p + new Pt(0, r * .5f), p + new Pt(.05f, r * 1.3f), .04f, Col(.4f, .25f, .12f), 19); Shape(k + "leaf", "Disc", p + new Pt(r * .6f, r), r, r * .4f, Col(.4f, .85f, .3f), 20, 25); }
+            else if (blobs % 3 == 1) { Shape(k + "milk", "Pixel", p, r * 1.6f, r * 2.3f, Col(.92f, .98f, 1), 18, Sin(t * 4 + blobs) * 12); Shape(k + "label", "Pixel", p, r * 1.25f, r * .75f, Col(.25f, .65f, 1), 19); }
             else { Shape(k + "bread", "Disc", p, r * 2.4f, r * 1.5f, Col(.9f, .66f, .32f), 18, 30); for (int side = 0; side < 2; side++) Line(k + "score" + side, p + new Pt((side - .5f) * r, -r * .3f), p + new Pt((side - .8f) * r, r * .3f), .045f, Col(1, .89f, .6f), 19); }
-            washes++;
+            blobs++;
         }
     }
 
@@ -810,9 +810,9 @@ public static class Visuals {
     }
     static void HarmonyPatch(object harmony, MethodInfo target, string prefix, string postfix = null) {
         if (target == null) throw new MissingMethodException("GunAmmo patch target");
-        Type method = T("HarmonyLib.HarmonyMethod");
-        object[] patch = { target, prefix == null ? null : Activator.CreateInstance(method, typeof(Visuals).GetMethod(prefix)),
-            postfix == null ? null : Activator.CreateInstance(method, typeof(Visuals).GetMethod(postfix)), null, null };
+        Type harmonyMethod = T("HarmonyLib.HarmonyMethod");
+        object[] patch = { target, prefix == null ? null : Activator.CreateInstance(harmonyMethod, typeof(Visuals).GetMethod(prefix)),
+            postfix == null ? null : Activator.CreateInstance(harmonyMethod, typeof(Visuals).GetMethod(postfix)), null, null };
         // Assumes exactly one five-parameter Patch overload; Single throws otherwise.
         harmony.GetType().GetMethods().Single(m => m.Name == "Patch" && m.GetParameters().Length == 5).Invoke(harmony, patch);
     }
