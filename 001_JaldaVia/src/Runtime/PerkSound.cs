@@ -60,7 +60,7 @@ namespace JaldaVia.Runtime
             d.Transient(buf, 0f, 1500f, 2.5f, 0.006f, 1.2f);             // felt plunger clack
             d.Transient(buf, 0.110f, 1500f, 2.5f, 0.006f, 1.0f);         // second click
             // rising blip, 500 -> 1400 Hz
-            double sq = 0;
+            double p = 0;
             for (int i = 0; i < buf.Length; i++)
             {
                 float t = Dsp.T(i);
@@ -73,12 +73,12 @@ namespace JaldaVia.Runtime
                 // continuous. Dsp.Sin takes cycles here, as in the Dsp.Sin(freq * t) calls
                 // elsewhere. If sr differed from the buffer rate, every pitch would scale by the
                 // ratio.
-                sq += f / sr;
+                p += f / sr;
                 // Gain ramps up over the first 50 ms (t × 20) and down over the last ~33 ms before
                 // 0.75 s ((0.75 − t) × 30). The blip therefore reaches zero exactly where the loop
                 // breaks, instead of stopping at full level.
                 float v = Mathf.Min(1f, t * 20f) * Mathf.Min(1f, (0.75f - t) * 30f);
-                buf[i] += Dsp.Sin((float)sq) * 0.18f * v;
+                buf[i] += Dsp.Sin((float)p) * 0.18f * v;
             }
             Dsp.Reverb(buf, 0.2f, 0.12f, 0.4f);
             return buf;
@@ -87,17 +87,17 @@ namespace JaldaVia.Runtime
         internal static float[] SwitchPulse()
         {
             // Ready lamp: transformer hum, relay snap and a falling breath of noise.
-            Dsp func = new Dsp(312);
+            Dsp d = new Dsp(312);
             float[] buf = Dsp.Buf(1.1f);
             Dsp.Thump(buf, 0f, 95f, 30f, 0.06f, 0.30f, 1.6f);            // transformer hum
-            func.Transient(buf, 0f, 700f, 0.7f, 0.03f, 1.0f);            // relay snap
+            d.Transient(buf, 0f, 700f, 0.7f, 0.03f, 1.0f);            // relay snap
             var hiss = Dsp.Biquad.BandPass(900, 0.7);
             for (int i = 0; i < buf.Length; i++)
             {
                 float t = Dsp.T(i);
                 // The band starts at 1550 Hz and falls toward 150 Hz with a 300 ms time constant.
                 hiss.SetBandPass(1400.0 * Math.Exp(-t / 0.3) + 150.0, 0.7);
-                buf[i] += hiss.Run(func.Noise()) * 0.9f * Dsp.Env(t, 0.030f, 0.25f); // lit breath
+                buf[i] += hiss.Run(d.Noise()) * 0.9f * Dsp.Env(t, 0.030f, 0.25f); // lit breath
             }
             Dsp.Saturate(buf, 1.8f);
             Dsp.Reverb(buf, 0.6f, 0.30f, 0.4f);
@@ -627,7 +627,7 @@ namespace JaldaVia.Runtime
             const int sr = Dsp.Rate;
             var d = new Dsp(423);
             float[] buf = Dsp.Buf(1.4f);
-            var kk = Dsp.Biquad.BandPass(500, 0.8);
+            var bp = Dsp.Biquad.BandPass(500, 0.8);
             for (int i = 0; i < buf.Length; i++)
             {
                 float t = Dsp.T(i);
@@ -637,8 +637,8 @@ namespace JaldaVia.Runtime
                 }
                 // Center falls linearly 2650→150 Hz over 0.3 s. Meanwhile the squared gain climbs
                 // to 1.3, arriving just as the release thud starts.
-                kk.SetBandPass(2500f * (1f - t / 0.3f) + 150f, 0.8);    // falling to a whisper
-                buf[i] += kk.Run(d.Noise()) * 1.3f * (t / 0.3f) * (t / 0.3f);
+                bp.SetBandPass(2500f * (1f - t / 0.3f) + 150f, 0.8);    // falling to a whisper
+                buf[i] += bp.Run(d.Noise()) * 1.3f * (t / 0.3f) * (t / 0.3f);
             }
             Dsp.Thump(buf, 0.30f, 120f, 28f, 0.06f, 0.30f, 1.8f);        // release thud
             d.Transient(buf, 0.30f, 1400f, 0.8f, 0.030f, 1.4f);
@@ -712,9 +712,9 @@ namespace JaldaVia.Runtime
         internal static float[] BeatHit()
         {
             // Beat hit: tick, soft metallic tock and a chorus tail.
-            Dsp func = new Dsp(441);
+            Dsp d = new Dsp(441);
             float[] buf = Dsp.Buf(0.9f);
-            func.Transient(buf, 0f, 3000f, 2.0f, 0.004f, 0.6f);
+            d.Transient(buf, 0f, 3000f, 2.0f, 0.004f, 0.6f);
             Dsp.Metal(buf, 0f, 1320f, 0.25f, 0.35f);                     // soft metallic tock
             for (int i = 0; i < buf.Length; i++)
             {
@@ -728,10 +728,10 @@ namespace JaldaVia.Runtime
         internal static float[] BeatMiss()
         {
             // Beat miss: dull wet drum + ghost click for an off-beat press.
-            Dsp fn = new Dsp(442);
+            Dsp d = new Dsp(442);
             float[] buf = Dsp.Buf(0.4f);
             Dsp.Thump(buf, 0f, 160f, 90f, 0.02f, 0.06f, 1f);
-            fn.Transient(buf, 0f, 500f, 1f, 0.020f, 0.6f);
+            d.Transient(buf, 0f, 500f, 1f, 0.020f, 0.6f);
             Dsp.Reverb(buf, 0.2f, 0.12f, 0.4f);
             return buf;
         }
@@ -836,9 +836,9 @@ namespace JaldaVia.Runtime
         internal static float[] CrownShift()
         {
             // Crown swap: softer ring + low conduit throb under it.
-            Dsp s = new Dsp(462);
+            Dsp d = new Dsp(462);
             float[] buf = Dsp.Buf(1.0f);
-            s.Transient(buf, 0f, 2600f, 2f, 0.004f, 0.6f);
+            d.Transient(buf, 0f, 2600f, 2f, 0.004f, 0.6f);
             Dsp.Metal(buf, 0f, 990f, 0.35f, 0.4f);                       // bone ring (55 Hz * 18)
             Dsp.Metal(buf, 0.08f, 1320f, 0.35f, 0.35f);                  // landing ring (55 Hz * 24)
             Dsp.Thump(buf, 0.08f, 140f, 70f, 0.02f, 0.08f, 0.6f);        // low conduit throb under the ring
@@ -909,11 +909,11 @@ namespace JaldaVia.Runtime
         internal static float[] Bump()
         {
             // A simple bonk: a felt body thud + a gentle tick + a soft ring-off.
-            Dsp f = new Dsp(474);
+            Dsp d = new Dsp(474);
             float[] buf = Dsp.Buf(0.7f);
             Dsp.Thump(buf, 0f, 150f, 60f, 0.02f, 0.10f, 1.6f);     // warm felt body
-            f.Transient(buf, 0f, 700f, 0.8f, 0.030f, 1.3f);        // gentle tick
-            f.Transient(buf, 0.001f, 2200f, 1.4f, 0.008f, 0.7f);   // soft air ring-off
+            d.Transient(buf, 0f, 700f, 0.8f, 0.030f, 1.3f);        // gentle tick
+            d.Transient(buf, 0.001f, 2200f, 1.4f, 0.008f, 0.7f);   // soft air ring-off
             Dsp.Saturate(buf, 1.7f);
             Dsp.Reverb(buf, 0.3f, 0.18f, 0.4f);
             return buf;
@@ -997,9 +997,9 @@ namespace JaldaVia.Runtime
         internal static float[] KatanaParry()
         {
             // Parry: sharp crack and two overlapping steel rings
-            Dsp f = new Dsp(493);
+            Dsp d = new Dsp(493);
             float[] buf = Dsp.Buf(1.0f);
-            f.Transient(buf, 0f, 3200f, 1.2f, 0.006f, 1.4f);                    // closing crack
+            d.Transient(buf, 0f, 3200f, 1.2f, 0.006f, 1.4f);                    // closing crack
             Dsp.Metal(buf, 0f, 2350f, 0.45f, 0.5f);                              // main ring
             Dsp.Metal(buf, 0.001f, 3720f, 0.3f, 0.3f);                           // upper partial, 1 ms later
             Dsp.Reverb(buf, 0.4f, 0.22f, 0.4f);
@@ -1085,7 +1085,7 @@ namespace JaldaVia.Runtime
         internal static float[] PaintSplat()
         {
             // 190 Hz body + falling plop noise, then 5 drops 40-200 ms in 900-2300 Hz
-            Dsp god = new Dsp(501);
+            Dsp d = new Dsp(501);
             float[] buf = Dsp.Buf(0.45f);
             Dsp.Thump(buf, 0f, 190f, 70f, 0.015f, 0.07f, 1.1f);          // soft body
             var plop = Dsp.Biquad.BandPass(900, 0.8);
@@ -1097,12 +1097,12 @@ namespace JaldaVia.Runtime
                 plop.SetBandPass(1400.0 * Math.Exp(-t / 0.04) + 350.0, 0.8); // plop falling
                 // One noise sample feeds both filters, so the plop band and the lowpassed rain
                 // share a single source instead of two independent ones.
-                float n = god.Noise();
+                float n = d.Noise();
                 buf[i] += (plop.Run(n) * 1.0f + rain.Run(n) * 0.5f) * Dsp.Env(t, 0.003f, 0.09f);
             }
             for (int i = 0; i < 5; i++) // 5-drop cluster in the [0.04,0.20) window
             {
-                god.Transient(buf, 0.04f + god.Rand() * 0.16f, 900f + god.Rand() * 1400f, 3.0f, 0.008f, 0.22f);
+                d.Transient(buf, 0.04f + d.Rand() * 0.16f, 900f + d.Rand() * 1400f, 3.0f, 0.008f, 0.22f);
             }
             Dsp.Saturate(buf, 1.3f);
             Dsp.Reverb(buf, 0.18f, 0.1f, 0.4f);
@@ -1112,14 +1112,14 @@ namespace JaldaVia.Runtime
         internal static float[] PaintPop()
         {
             // short rounded drop body + liquid tick, 0.16 s
-            Dsp f = new Dsp(516);
+            Dsp d = new Dsp(516);
             float[] buf = Dsp.Buf(0.16f);
             Dsp.Thump(buf, 0f, 320f, 140f, 0.008f, 0.03f, 0.9f);           // rounded body
             var popf = Dsp.Biquad.BandPass(1100, 1.0);
             for (int i = 0; i < buf.Length; i++)
             {
                 float t = Dsp.T(i);
-                buf[i] += popf.Run(f.Noise()) * 0.8f * Dsp.Env(t, 0.002f, 0.035f); // soft liquid tick
+                buf[i] += popf.Run(d.Noise()) * 0.8f * Dsp.Env(t, 0.002f, 0.035f); // soft liquid tick
             }
             Dsp.Fade(buf, 0.002f, 0.04f);
             return buf;
@@ -1128,7 +1128,7 @@ namespace JaldaVia.Runtime
         internal static float[] PaintWash()
         {
             // rising pulsing wash with scattered droplet ticks
-            Dsp fun = new Dsp(502);
+            Dsp d = new Dsp(502);
             float[] buf = Dsp.Buf(0.8f);
             var wash = Dsp.Biquad.BandPass(3000, 0.7);
             for (int i = 0; i < buf.Length; i++)
@@ -1138,12 +1138,12 @@ namespace JaldaVia.Runtime
                 wash.SetBandPass(2000.0 + 2500.0 * Math.Min(1.0, t / 0.3), 0.7);
                 // |sin(74π·t)| pulses 74 times per second, keeping gain between 0.6 and 1.0.
                 float swell = 0.6f + 0.4f * Mathf.Abs(Mathf.Sin(74f * Mathf.PI * t));
-                buf[i] += wash.Run(fun.Noise()) * 0.9f * swell * Dsp.Env(t, 0.03f, 0.25f);
+                buf[i] += wash.Run(d.Noise()) * 0.9f * swell * Dsp.Env(t, 0.03f, 0.25f);
             }
             for (int i = 0; i < 8; i++) // 8 ticks in the [0.0,0.4) window
             {
                 // With Rand in [0,1), ticks start anywhere in 0–0.4 s at 3–6 kHz.
-                fun.Transient(buf, fun.Rand() * 0.4f, 3000.0f + fun.Rand() * 3000.0f, 3.0f, 0.004f, 0.4f);
+                d.Transient(buf, d.Rand() * 0.4f, 3000.0f + d.Rand() * 3000.0f, 3.0f, 0.004f, 0.4f);
             }
             Dsp.Reverb(buf, 0.3f, 0.18f, 0.4f);
             return buf;
@@ -1152,18 +1152,18 @@ namespace JaldaVia.Runtime
         internal static float[] PowderPop()
         {
             // 140 Hz body + flash + crackle with sparse residual clicks
-            Dsp kk = new Dsp(503);
+            Dsp d = new Dsp(503);
             float[] buf = Dsp.Buf(0.9f);
             Dsp.Thump(buf, 0f, 140f, 55f, 0.02f, 0.10f, 1.4f);            // body
-            kk.Transient(buf, 0f, 1200f, 0.7f, 0.020f, 1.3f);            // flash
+            d.Transient(buf, 0f, 1200f, 0.7f, 0.020f, 1.3f);            // flash
             var crackle = Dsp.Biquad.BandPass(2500, 0.8);
             for (int i = 0; i < buf.Length; i++)
             {
                 float t = Dsp.T(i);
                 // Rand is drawn on every sample, even when the residual stays 0. With Rand in
                 // [0,1), about 1% of samples (roughly 400 over 0.9 s) get a 0.5 step.
-                float residual = (kk.Rand() < 0.010f) ? 1f : 0f;          // brief quantized residual
-                buf[i] += crackle.Run(kk.Noise()) * 0.6f * Dsp.Env(t, 0.010f, 0.20f) + residual * 0.5f * Dsp.Env(t, 0.010f, 0.30f);
+                float residual = (d.Rand() < 0.010f) ? 1f : 0f;          // brief quantized residual
+                buf[i] += crackle.Run(d.Noise()) * 0.6f * Dsp.Env(t, 0.010f, 0.20f) + residual * 0.5f * Dsp.Env(t, 0.010f, 0.30f);
             }
             Dsp.Saturate(buf, 1.8f);
             Dsp.Reverb(buf, 0.4f, 0.22f, 0.4f);
@@ -1173,9 +1173,9 @@ namespace JaldaVia.Runtime
         internal static float[] LastWordShot()
         {
             // single flash + body + warm ring + falling whisper tone
-            Dsp f = new Dsp(504);
+            Dsp d = new Dsp(504);
             float[] buf = Dsp.Buf(1.1f);
-            f.Transient(buf, 0f, 2400f, 0.8f, 0.012f, 1.6f);             // flash
+            d.Transient(buf, 0f, 2400f, 0.8f, 0.012f, 1.6f);             // flash
             Dsp.Thump(buf, 0f, 180f, 50f, 0.03f, 0.18f, 1.6f);          // vacuum body
             Dsp.Metal(buf, 0.002f, 260f, 0.4f, 0.35f);                   // warm relief
             for (int i = 0; i < buf.Length; i++)                          // whisper body
@@ -1193,9 +1193,9 @@ namespace JaldaVia.Runtime
         internal static float[] LastWordTick()
         {
             // short tick with a faint ring
-            Dsp f = new Dsp(505);
+            Dsp d = new Dsp(505);
             float[] buf = Dsp.Buf(0.3f);
-            f.Transient(buf, 0f, 1800f, 3.0f, 0.004f, 0.8f);
+            d.Transient(buf, 0f, 1800f, 3.0f, 0.004f, 0.8f);
             Dsp.Metal(buf, 0f, 820f, 0.05f, 0.25f);
             return buf;
         }
@@ -1223,21 +1223,21 @@ namespace JaldaVia.Runtime
         internal static float[] ChainLoop()
         {
             // chain rattling loop: 16 staggered clacks + a lowpassed noise floor
-            Dsp f = new Dsp(507);
+            Dsp d = new Dsp(507);
             float[] buf = Dsp.Buf(0.8f);
             for (int i = 0; i < 16; i++)
             {
                 // One clack every 50 ms plus up to 10 ms of jitter spreads the 16 clacks across
                 // the 0.8 s buffer; the sixteenth lands at 0.75–0.76 s.
-                float at = i * 0.05f + f.Rand() * 0.01f;
-                Dsp.Metal(buf, at, 1800f + f.Rand() * 900f, 0.03f, 0.3f);
-                f.Transient(buf, at, 3500f, 3.0f, 0.002f, 0.4f);
+                float at = i * 0.05f + d.Rand() * 0.01f;
+                Dsp.Metal(buf, at, 1800f + d.Rand() * 900f, 0.03f, 0.3f);
+                d.Transient(buf, at, 3500f, 3.0f, 0.002f, 0.4f);
             }
             // subtle lowpassed noise floor linking clacks
-            var bp = Dsp.Biquad.LowPass(500, 0.707);
+            var lp = Dsp.Biquad.LowPass(500, 0.707);
             for (int i = 0; i < buf.Length; i++)
             {
-                buf[i] += bp.Run(f.Noise()) * 0.2f;
+                buf[i] += lp.Run(d.Noise()) * 0.2f;
             }
             return Dsp.Loop(buf, 0.05f);
         }
@@ -1245,7 +1245,7 @@ namespace JaldaVia.Runtime
         internal static float[] BallSwish()
         {
             // casting swish: 0.42 s bandpass swept 500→2400 Hz and back, half-sine squared envelope
-            Dsp f = new Dsp(515);
+            Dsp d = new Dsp(515);
             float[] buf = Dsp.Buf(0.42f);
             var swish = Dsp.Biquad.BandPass(600, 1.2);
             for (int i = 0; i < buf.Length; i++)
@@ -1260,7 +1260,7 @@ namespace JaldaVia.Runtime
                 float amp = Mathf.Sin(u * Mathf.PI);
                 // Squared half-sine gives zero level and zero slope at both ends. Assigns, so it
                 // has to be the first writer into buf.
-                buf[i] = swish.Run(f.Noise()) * amp * amp * 1.6f;
+                buf[i] = swish.Run(d.Noise()) * amp * amp * 1.6f;
             }
             Dsp.Fade(buf, 0.01f, 0.08f);
             return JaldaVia.Extras.Quiet.Soften(buf);
@@ -1298,15 +1298,15 @@ namespace JaldaVia.Runtime
             // low, soft bandpassed noise loop with a slow wobble
             Dsp d = new Dsp(510);
             float[] buf = Dsp.Buf(1.2f);
-            var lp = Dsp.Biquad.BandPass(500, 0.6);
+            var bp = Dsp.Biquad.BandPass(500, 0.6);
             for (int i = 0; i < buf.Length; i++)
             {
                 float t = Dsp.T(i);
                 float shift = 0.75f + 0.25f * Dsp.Sin(t * 6f);            // slow wobble
                 // shift ranges 0.5–1.0 at 6 Hz. The band center (525–650 Hz) and the gain move
                 // together with it.
-                lp.SetBandPass(400f + 250f * shift, 0.6);
-                buf[i] = lp.Run(d.Noise()) * shift;
+                bp.SetBandPass(400f + 250f * shift, 0.6);
+                buf[i] = bp.Run(d.Noise()) * shift;
             }
             return Dsp.Loop(buf, 0.25f);
         }
@@ -1366,7 +1366,7 @@ namespace JaldaVia.Runtime
         internal static float[] StiltsCreak()
         {
             // rail bind: 350 ms 500→1100 Hz bandpass with a speeding beat, then a relief click
-            Dsp f = new Dsp(514);
+            Dsp d = new Dsp(514);
             float[] buf = Dsp.Buf(0.6f);
             var rail = Dsp.Biquad.BandPass(700, 3.0);
             for (int i = 0; i < buf.Length; i++)
@@ -1382,9 +1382,9 @@ namespace JaldaVia.Runtime
                 // Center rises 500→1100 Hz over the 0.35 s window, under a half-sine gain that
                 // closes just after the 0.33 s relief click starts.
                 rail.SetBandPass(500f + 600f * t / 0.35f, 3.0);                  // swept carrier
-                buf[i] += rail.Run(f.Noise()) * 1.4f * h * Mathf.Sin(Mathf.PI * t / 0.35f);
+                buf[i] += rail.Run(d.Noise()) * 1.4f * h * Mathf.Sin(Mathf.PI * t / 0.35f);
             }
-            f.Transient(buf, 0.33f, 800f, 1.0f, 0.010f, 0.6f);                   // relief click
+            d.Transient(buf, 0.33f, 800f, 1.0f, 0.010f, 0.6f);                   // relief click
             Dsp.Reverb(buf, 0.2f, 0.12f, 0.4f);
             return buf;
         }
@@ -1392,7 +1392,7 @@ namespace JaldaVia.Runtime
         internal static float[] CatapultCreak()
         {
             // tensioning: 1.2 s swelling creak, bandpass swept 250→750 Hz
-            Dsp f = new Dsp(515);
+            Dsp d = new Dsp(515);
             float[] buf = Dsp.Buf(1.3f);
             var tension = Dsp.Biquad.BandPass(300, 3.0);
             for (int i = 0; i < buf.Length; i++)
@@ -1409,7 +1409,7 @@ namespace JaldaVia.Runtime
                 // Center rises 250→750 Hz while the gain ramps from 0.4 to 1.5. The loop stops at
                 // full level, and the fade below handles the end.
                 tension.SetBandPass(250f + 500f * u, 3.0);                      // swept carrier
-                buf[i] += tension.Run(f.Noise()) * (0.4f + 1.1f * u) * h;       // linear ramp
+                buf[i] += tension.Run(d.Noise()) * (0.4f + 1.1f * u) * h;       // linear ramp
             }
             Dsp.Fade(buf, 0.02f, 0.10f);                                        // gentle end, no click
             return buf;
@@ -1418,7 +1418,7 @@ namespace JaldaVia.Runtime
         internal static float[] CatapultTwang()
         {
             // spring twang: tone falling from 125 Hz to 95 Hz with a slight vibrato, plus a thump and a click
-            Dsp f = new Dsp(516);
+            Dsp d = new Dsp(516);
             float[] buf = Dsp.Buf(1.0f);
             double x = 0;
             for (int i = 0; i < buf.Length; i++)
@@ -1431,7 +1431,7 @@ namespace JaldaVia.Runtime
                 buf[i] += (float)(Math.Sin(2.0 * Math.PI * x) * 0.6 * Math.Exp(-t / 0.30));
             }
             Dsp.Thump(buf, 0f, 150f, 60f, 0.020f, 0.080f, 1.2f);
-            f.Transient(buf, 0f, 1500f, 1.0f, 0.010f, 1.0f);
+            d.Transient(buf, 0f, 1500f, 1.0f, 0.010f, 1.0f);
             Dsp.Saturate(buf, 1.6f);
             Dsp.Reverb(buf, 0.35f, 0.2f, 0.4f);
             return buf;
