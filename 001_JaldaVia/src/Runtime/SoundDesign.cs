@@ -12,7 +12,7 @@ namespace JaldaVia.Runtime
             float[] b = Dsp.Buf(1.15f);
             var body = Dsp.Biquad.LowPass(2600, 0.9);
             var band = Dsp.Biquad.BandPass(3400, 1.4);
-            var hp = Dsp.Biquad.LowPass(700, 0.707);
+            var lp = Dsp.Biquad.LowPass(700, 0.707);
             double ph1 = 0, ph2 = 0, ph3 = 0;
             for (int i = 0; i < b.Length; i++)
             {
@@ -28,7 +28,7 @@ namespace JaldaVia.Runtime
                 // About 8% of samples get the full band noise and the rest get 0.15 of it.
                 float crackle = d.Rand() < 0.08f ? 1f : 0.15f;
                 float mix = body.Run(tone) + band.Run(d.Noise()) * 0.35f * crackle
-                            + hp.Run(d.Noise()) * 0.25f;
+                            + lp.Run(d.Noise()) * 0.25f;
                 // A 14 Hz amplitude sway between 0.72 and 1.0.
                 float wobble = 0.86f + 0.14f * (float)System.Math.Sin(2 * System.Math.PI * 14 * t);
                 b[i] = Dsp.Sat(mix * wobble, 1.8f);
@@ -338,12 +338,12 @@ namespace JaldaVia.Runtime
             float[] b = Dsp.Buf(1.35f);
             Dsp.Thump(b, 0.00f, 110, 32, 0.05f, 0.25f, 1.3f);
             d.Transient(b, 0.00f, 1800, 0.8f, 0.02f, 1.0f);
-            var lp = Dsp.Biquad.BandPass(2000, 0.7);
+            var bp = Dsp.Biquad.BandPass(2000, 0.7);
             for (int i = 0; i < b.Length; i++)
             {
                 float t = Dsp.T(i);
-                lp.SetBandPass(2800 * System.Math.Exp(-t / 0.25) + 200, 0.8);
-                b[i] += lp.Run(d.Noise()) * 1.2f * Dsp.Env(t, 0.010f, 0.30f);
+                bp.SetBandPass(2800 * System.Math.Exp(-t / 0.25) + 200, 0.8);
+                b[i] += bp.Run(d.Noise()) * 1.2f * Dsp.Env(t, 0.010f, 0.30f);
             }
             Dsp.Saturate(b, 1.7f); Dsp.Reverb(b, 0.65f, 0.3f, 0.40f);
             return b;
@@ -459,11 +459,11 @@ namespace JaldaVia.Runtime
             var d = new Dsp(81);
             float[] b = Dsp.Buf(0.85f);
             Dsp.Thump(b, 0.00f, 130, 45, 0.03f, 0.12f, 1.2f);
-            var lp = Dsp.Biquad.BandPass(700, 0.7);
+            var bp = Dsp.Biquad.BandPass(700, 0.7);
             for (int i = 0; i < b.Length; i++)
             {
                 float t = Dsp.T(i);
-                b[i] += lp.Run(d.Noise()) * 1.2f * Dsp.Env(t, 0.004f, 0.080f);   // webbing unfurl
+                b[i] += bp.Run(d.Noise()) * 1.2f * Dsp.Env(t, 0.004f, 0.080f);   // webbing unfurl
             }
             Dsp.Saturate(b, 1.6f); Dsp.Reverb(b, 0.35f, 0.2f, 0.40f);
             return b;
@@ -540,14 +540,14 @@ namespace JaldaVia.Runtime
         {
             var d = new Dsp(101);
             float[] b = Dsp.Buf(0.85f);
-            var lp = Dsp.Biquad.BandPass(800, 0.8);
+            var bp = Dsp.Biquad.BandPass(800, 0.8);
             for (int i = 0; i < b.Length; i++)
             {
                 float t = Dsp.T(i);
                 // The centre climbs from 300 to 2800 Hz over 0.18 s and then holds, so the thump
                 // at 0.17 lands near the top.
-                lp.SetBandPass(300 + 2500 * System.Math.Min(1.0, t / 0.18), 0.9);
-                b[i] = lp.Run(d.Noise()) * Dsp.Env(t, 0.15f, 0.06f);
+                bp.SetBandPass(300 + 2500 * System.Math.Min(1.0, t / 0.18), 0.9);
+                b[i] = bp.Run(d.Noise()) * Dsp.Env(t, 0.15f, 0.06f);
             }
             Dsp.Thump(b, 0.17f, 200, 90, 0.020f, 0.060f, 0.8f);
             Dsp.Reverb(b, 0.35f, 0.2f, 0.40f);
