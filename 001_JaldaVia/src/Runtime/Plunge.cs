@@ -431,10 +431,10 @@ namespace JaldaVia.Runtime
             if (landed)
             {
                 Vector2 at = new Vector2(x, y - 0.9f);
-                float host = Mathf.Clamp01((speed - StartSpeed) / StartSpeed);
-                Fx.Burst(at, 1.4f + 2f * host, new Color(0.9f, 0.95f, 1f, 0.9f));
-                Perks.Sparks(at, Vector2.up, new Color(0.8f, 0.75f, 0.65f, 1f), 70f, 4f, 10f + 10f * host, 8 + (int)(10f * host), 0.45f, 0.08f, 25f);
-                Sfx.Play(Sfx.PlungeLand, 0.45f + 0.35f * host);
+                float a = Mathf.Clamp01((speed - StartSpeed) / StartSpeed);
+                Fx.Burst(at, 1.4f + 2f * a, new Color(0.9f, 0.95f, 1f, 0.9f));
+                Perks.Sparks(at, Vector2.up, new Color(0.8f, 0.75f, 0.65f, 1f), 70f, 4f, 10f + 10f * a, 8 + (int)(10f * a), 0.45f, 0.08f, 25f);
+                Sfx.Play(Sfx.PlungeLand, 0.45f + 0.35f * a);
             }
         }
 
