@@ -334,12 +334,12 @@ namespace JaldaVia.Runtime
             Vector2 pos = Position;
 
             // Speed comes from how far the thing moved since the last call, per second.
-            float dt = Time.time - _rampTime;
-            // The first call has no previous sample (_rampTime is 0), so it reports zero speed.
+            float dt = Time.time - _ramTime;
+            // The first call has no previous sample (_ramTime is 0), so it reports zero speed.
             // Moving 0.5 units in 0.05 s gives 10 units/s, which clears HitSpeed.
-            float sp = dt > 0.0001f && _rampTime > 0f ? (pos - _rampPos).magnitude / dt : 0f;
-            _rampPos = pos;
-            _rampTime = Time.time;
+            float sp = dt > 0.0001f && _ramTime > 0f ? (pos - _ramPos).magnitude / dt : 0f;
+            _ramPos = pos;
+            _ramTime = Time.time;
             if (sp < HitSpeed || PlayerManager.instance == null) return;
 
             foreach (var v in PlayerManager.instance.players)
@@ -361,8 +361,8 @@ namespace JaldaVia.Runtime
         }
 
         private readonly Dictionary<int, float> _hitAt = new Dictionary<int, float>();
-        private Vector2 _rampPos;
-        private float _rampTime;
+        private Vector2 _ramPos;
+        private float _ramTime;
 
         /// <summary>
         /// Effects only. The damage was dealt by the client that sent this.
