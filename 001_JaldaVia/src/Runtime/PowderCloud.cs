@@ -22,7 +22,7 @@ namespace JaldaVia.Runtime
         // fizzle to make room
         internal const int MaxPerOwner = 260;
         private static PowderCloud _host;
-        private static readonly List<Seg> Segs = new List<Seg>();
+        private static readonly List<Cloud> Clouds = new List<Cloud>();
         private static readonly HashSet<long> Burned = new HashSet<long>();
         private static int _nextChain = 1;
         private static float _lastPop;
@@ -31,15 +31,15 @@ namespace JaldaVia.Runtime
         // the chain a bullet's sweep has lit, so every cloud that bullet lights counts as one chain
         private static readonly Dictionary<ProjectileHit, int> BulletChain = new Dictionary<ProjectileHit, int>();
 
-        private sealed class Seg
+        private sealed class Cloud
         {
             internal Player Owner; internal Vector2 Pos, Vel; internal float Born, Size; internal int Creator, Chain, Stacks;
             internal SpriteRenderer Sr; internal bool Done;
             internal float IgniteAt = -1f;
         }
 
-        internal static int LiveCount { get { int n = 0; foreach (var c in Segs) if (!c.Done) n++; return n; } }
-        internal static int Lit { get { int n = 0; foreach (var c in Segs) if (!c.Done && c.IgniteAt > 0f) n++; return n; } }
+        internal static int LiveCount { get { int n = 0; foreach (var c in Clouds) if (!c.Done) n++; return n; } }
+        internal static int Lit { get { int n = 0; foreach (var c in Clouds) if (!c.Done && c.IgniteAt > 0f) n++; return n; } }
 
         // how far a point is from the body of a segment, whichever end it sits off (not just the line it lies on)
         private static float DistToSegment(Vector2 p, Vector2 a, Vector2 b)
@@ -68,20 +68,20 @@ namespace JaldaVia.Runtime
             Ensure();
             // an owner at its limit fizzles its oldest sleeping clouds first
             int live = 0;
-            foreach (var c in Segs) if (!c.Done && c.Owner == owner) live++;
-            // Segs is in drop order, so the oldest go first. Lit clouds are never fizzled, so an
+            foreach (var c in Clouds) if (!c.Done && c.Owner == owner) live++;
+            // Clouds is in drop order, so the oldest go first. Lit clouds are never fizzled, so an
             // owner whose clouds are all lit can go past the cap.
-            for (int i = 0; i < Segs.Count; i++)
+            for (int i = 0; i < Clouds.Count; i++)
             {
                 if (live < MaxPerOwner) break;
-                if (Segs[i].Done || Segs[i].Owner != owner || Segs[i].IgniteAt >= 0f) continue;
-                Fizzle(Segs[i]); live--;
+                if (Clouds[i].Done || Clouds[i].Owner != owner || Clouds[i].IgniteAt >= 0f) continue;
+                Fizzle(Clouds[i]); live--;
             }
             float scale = SizeFor(stacks);
             var sr = Fx.MakeSprite("CGC_Powder", Fx.Glow, new Color(0.32f, 0.30f, 0.30f, 0f), 4);
             sr.transform.position = at;
             sr.transform.localScale = Vector3.one * Random.Range(1.1f, 1.4f) * scale;
-            Segs.Add(new Seg
+            Clouds.Add(new Cloud
             {
                 Owner = owner, Pos = at, Born = Time.time, Creator = creator, Stacks = stacks, Size = scale,
                 Sr = sr, Vel = new Vector2(Random.Range(-0.15f, 0.15f), Random.Range(0.02f, 0.15f)),
@@ -90,8 +90,8 @@ namespace JaldaVia.Runtime
 
         internal static void ClearAll()
         {
-            foreach (var c in Segs) if (c.Sr) Destroy(c.Sr.gameObject);
-            Segs.Clear();
+            foreach (var c in Clouds) if (c.Sr) Destroy(c.Sr.gameObject);
+            Clouds.Clear();
             Burned.Clear();
             LastSeen.Clear();
             BulletChain.Clear();
@@ -99,7 +99,7 @@ namespace JaldaVia.Runtime
 
         internal static void Scatter(Vector2 at, float radius)
         {
-            foreach (var c in Segs)
+            foreach (var c in Clouds)
             {
                 if (c.Done) continue;
                 var d = c.Pos - at; float m = d.magnitude;
@@ -118,9 +118,9 @@ namespace JaldaVia.Runtime
         {
             float now = Time.time;
             int chain = 0;
-            for (int i = 0; i < Segs.Count; i++)
+            for (int i = 0; i < Clouds.Count; i++)
             {
-                var c = Segs[i];
+                var c = Clouds[i];
                 if (c.Done || c.IgniteAt > 0f || c.Creator == except) continue;
                 if (now - c.Born < MinAge) continue;
                 if (DistToSegment(c.Pos, a, b) > Radius * c.Size) continue;
@@ -143,9 +143,9 @@ namespace JaldaVia.Runtime
             {
                 var at = a + dir * t;
                 bool held = false;
-                for (int i = 0; i < Segs.Count; i++)
+                for (int i = 0; i < Clouds.Count; i++)
                 {
-                    var s = Segs[i];
+                    var s = Clouds[i];
                     if (s.Done || s.Creator != creator || s.IgniteAt >= 0f) continue;
                     // A spot counts as taken within spacing/√2 (squared distance below half of
                     // spacing²).
@@ -165,9 +165,9 @@ namespace JaldaVia.Runtime
             int chain = _nextChain++;
             int n = 0;
             float now = Time.time;
-            for (int i = 0; i < Segs.Count; i++)
+            for (int i = 0; i < Clouds.Count; i++)
             {
-                var c = Segs[i];
+                var c = Clouds[i];
                 if (c.Done || c.IgniteAt > 0f || c.Creator != creator) continue;
                 // The delay grows 0.02 s per metre. A cloud 5 m away bursts after 0.012 + 0.1 =
                 // 0.112 s.
@@ -182,10 +182,10 @@ namespace JaldaVia.Runtime
         internal static void IgniteAt(Player owner, Vector2 at)
         {
             // Only a sleeping cloud closer than 0.8 is lit, whoever owns it.
-            Seg best = null; float bestMag = 0.8f;
-            for (int i = 0; i < Segs.Count; i++)
+            Cloud best = null; float bestMag = 0.8f;
+            for (int i = 0; i < Clouds.Count; i++)
             {
-                var c = Segs[i];
+                var c = Clouds[i];
                 if (c.Done || c.IgniteAt > 0f) continue;
                 float m = (c.Pos - at).magnitude;
                 if (m >= bestMag) continue;
@@ -194,7 +194,7 @@ namespace JaldaVia.Runtime
             if (best != null) Light(best, _nextChain++);
         }
 
-        private static void Light(Seg s, int chain)
+        private static void Light(Cloud s, int chain)
         {
             if (s.Done || s.IgniteAt > 0f) return;
             s.IgniteAt = Time.time + FuseStep;
@@ -203,7 +203,7 @@ namespace JaldaVia.Runtime
             if (Time.time - _lastPop > 0.25f) { _lastPop = Time.time; Sfx.Play(Sfx.PowderHiss, 0.4f); }
         }
 
-        private static void Fizzle(Seg s)
+        private static void Fizzle(Cloud s)
         {
             s.Done = true;
             if (s.Sr != null) Destroy(s.Sr.gameObject);
@@ -218,7 +218,7 @@ namespace JaldaVia.Runtime
 
             // every live bullet lights the sleeping clouds along the path it covered since last frame, except
             // clouds its own trail laid; a bullet shrunk to nothing lights none
-            if (Segs.Count > 0)
+            if (Clouds.Count > 0)
             {
                 var alive = new HashSet<ProjectileHit>();
                 foreach (var hit in Object.FindObjectsOfType<ProjectileHit>())
@@ -238,9 +238,9 @@ namespace JaldaVia.Runtime
                     // by that bullet.
                     int except = trail != null ? trail.GetInstanceID() : 0;
                     BulletChain.TryGetValue(hit, out int c);
-                    for (int i = 0; i < Segs.Count; i++)
+                    for (int i = 0; i < Clouds.Count; i++)
                     {
-                        var s = Segs[i];
+                        var s = Clouds[i];
                         if (s.Done || s.IgniteAt > 0f || s.Creator == except) continue;
                         if (now - s.Born < MinAge) continue;
                         float r = Radius * s.Size;
@@ -263,34 +263,34 @@ namespace JaldaVia.Runtime
             }
             else { LastSeen.Clear(); BulletChain.Clear(); }
 
-            for (int i = 0; i < Segs.Count; i++)
+            for (int i = 0; i < Clouds.Count; i++)
             {
-                var seg = Segs[i]; if (seg.Done) continue;
-                float age = now - seg.Born;
+                var cloud = Clouds[i]; if (cloud.Done) continue;
+                float age = now - cloud.Born;
                 // The burst is checked before the Life timeout, so a lit cloud still bursts even
                 // if it is past Life.
-                if (seg.IgniteAt > 0f && now >= seg.IgniteAt) { Explode(seg); continue; }
+                if (cloud.IgniteAt > 0f && now >= cloud.IgniteAt) { Explode(cloud); continue; }
                 // a cloud that has not burst goes out after Life
-                if (age > Life) { Fizzle(seg); continue; }
-                seg.Vel *= 1f - Mathf.Clamp01(1.5f * dt);
-                seg.Pos += seg.Vel * dt;
-                if (seg.Sr == null) continue;
-                seg.Sr.transform.position = seg.Pos;
+                if (age > Life) { Fizzle(cloud); continue; }
+                cloud.Vel *= 1f - Mathf.Clamp01(1.5f * dt);
+                cloud.Pos += cloud.Vel * dt;
+                if (cloud.Sr == null) continue;
+                cloud.Sr.transform.position = cloud.Pos;
                 // The cloud fades in over its first 0.25 s and out over its last second. At age
                 // 5.5 the factor is 0.5.
                 float fade = Mathf.Clamp01(age / 0.25f) * Mathf.Clamp01((Life - age) / 1.0f);
-                bool burning = seg.IgniteAt > 0f;
-                seg.Sr.color = burning
+                bool burning = cloud.IgniteAt > 0f;
+                cloud.Sr.color = burning
                     ? new Color(1f, 0.6f, 0.2f, 0.80f)
                     : new Color(0.32f, 0.30f, 0.30f, 0.42f * fade);
             }
 
             // Removal waits until after the pass, because Explode marks clouds Done mid-loop and
             // indices must not shift.
-            Segs.RemoveAll(c => c.Done);
+            Clouds.RemoveAll(c => c.Done);
         }
 
-        private static void Explode(Seg s)
+        private static void Explode(Cloud s)
         {
             Fizzle(s);
             var p = s.Pos;
@@ -325,7 +325,7 @@ namespace JaldaVia.Runtime
 
             // the flash lights every sleeping cloud within its size-scaled chain radius, on the same chain
             float r = ChainRadius * s.Size;
-            foreach (var c in Segs)
+            foreach (var c in Clouds)
             {
                 if (c.Done || c.IgniteAt > 0f) continue;
                 // Clouds lit by the flash join the burst's own chain, so a chain reaction never
