@@ -945,11 +945,11 @@ namespace JaldaVia.Runtime
 
                 if (released)
                 {
-                    float held2 = Time.time - _chargeStart;
+                    float heldSeconds = Time.time - _chargeStart;
                     StopCharging();
                     if (isLaser)
                     {
-                        Fire(gun, w, (float)Rules.ChargeMultiplier(held2), 0);
+                        Fire(gun, w, (float)Rules.ChargeMultiplier(heldSeconds), 0);
                     }
                     else
                     {
@@ -1407,10 +1407,10 @@ namespace JaldaVia.Runtime
             {
                 float windEnd = railWinding ? _railWindupEnd : _windupEnd;
                 float t = 1f - Mathf.Clamp01((windEnd - now) / Mathf.Max(0.01f, _windupLength));
-                TraceResult aln = Trace(gun, true, 60f);
-                Vector2 am = aln.Points[0];
-                Vector2 af = aln.Points[aln.Points.Count > 1 ? 1 : 0];
-                SetAim(true, am, af, t);
+                TraceResult aimTrace = Trace(gun, true, 60f);
+                Vector2 aimFrom = aimTrace.Points[0];
+                Vector2 aimTo = aimTrace.Points[aimTrace.Points.Count > 1 ? 1 : 0];
+                SetAim(true, aimFrom, aimTo, t);
             }
             else
             {
@@ -1927,9 +1927,9 @@ namespace JaldaVia.Runtime
                 here.Sort((a, b) =>
                 {
                     Vector2 fromA = (Vector2)a.transform.position - o;
-                    float projA = fromA.sqrMagnitude;
+                    float distSqA = fromA.sqrMagnitude;
                     Vector2 fromB = (Vector2)b.transform.position - o;
-                    return projA.CompareTo(fromB.sqrMagnitude);
+                    return distSqA.CompareTo(fromB.sqrMagnitude);
                 });
                 if (!pierce && here.Count > 0)
                 {
