@@ -488,8 +488,8 @@ namespace JaldaVia.Runtime
             // recent hit. The head dims while the cool-down runs.
             float ready = 0.22f + 0.06f * Mathf.Sin(Time.time * 3f);
             // Decays linearly from the clamped hit power to zero over 0.6 s after ShowHit.
-            float wind = Mathf.Clamp01(1f - (Time.time - _hitAt) / 0.6f) * _hitPower;
-            float glow = Mathf.Max(ready, Mathf.Max(vibration, wind));
+            float hitFlash = Mathf.Clamp01(1f - (Time.time - _hitAt) / 0.6f) * _hitPower;
+            float glow = Mathf.Max(ready, Mathf.Max(vibration, hitFlash));
             _glow.transform.localScale = Vector3.one * (1.9f + 1.1f * glow);
             // The head only dims after the swing animation ends while the cool-down is still
             // running.
@@ -497,7 +497,7 @@ namespace JaldaVia.Runtime
             _head.color = new Color(0.62f * pale + 0.3f * glow, 0.64f * pale + 0.15f * glow, 0.7f * pale, 1f);
             _glow.color = new Color(1f, 0.6f, 0.2f, 0.7f * glow);
             // Throttled to one spark burst per 0.05 s while the hit flash lasts.
-            if (wind > 0.05f && Time.time >= _nextEmber)
+            if (hitFlash > 0.05f && Time.time >= _nextEmber)
             {
                 _nextEmber = Time.time + 0.05f;
                 Perks.Sparks((Vector2)_rig.transform.position + (Vector2)_head.transform.localPosition, Vector2.up,
