@@ -233,7 +233,7 @@ namespace JaldaVia.Runtime
         private SpriteRenderer _round;
         private SpriteRenderer _glow;
 
-        internal const float Time_ = 0.22f;
+        internal const float FlightTime = 0.22f;
         private const float Arc = 1.2f;
 
         internal static void Send(Transform from, Transform to)
@@ -268,7 +268,7 @@ namespace JaldaVia.Runtime
 
             // t runs 0 to 1 over 0.22 s. Endpoints are read every frame, so the round follows both
             // transforms as they move.
-            float t = Mathf.Clamp01((Time.time - this._born) / Time_);
+            float t = Mathf.Clamp01((Time.time - this._born) / FlightTime);
             Vector2 a = this._from.position;
             Vector2 b = this._to.position;
             // Height over the straight line is sin(t·π)·1.2: 1.2 units at t = 0.5, and zero at
