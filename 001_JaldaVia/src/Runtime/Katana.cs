@@ -311,16 +311,16 @@ namespace JaldaVia.Runtime
             if (cards == _lastCards) return;
             _lastCards = cards;
 
-            var now = StatsFor(_p);
-            var summary = Summary(now);
+            var stats = StatsFor(_p);
+            var summary = Summary(stats);
             // The summary rounds its numbers, so a change too small to show in it produces no
             // lines.
             if (summary == _lastSummary) return;
 
-            List<string> lines = _haveShown ? Changes(_shown, now)
+            List<string> lines = _haveShown ? Changes(_shown, stats)
                 : new List<string> { "FIRE TO SLASH", "TIME IT TO PARRY" };
             _lastSummary = summary;
-            _shown = now;
+            _shown = stats;
             _haveShown = true;
             Plugin.Log("Katana: " + summary);
             // At most four lines, stacked bottom-up.
