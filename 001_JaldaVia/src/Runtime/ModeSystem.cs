@@ -72,10 +72,10 @@ namespace JaldaVia.Runtime
             if (chain >= 0) ChainAlong.TryGetValue(chain, out along);
             // Length and the divisor are floored at 0.01. A zero-length rail gets a zero Dir, so
             // it only pulls toward its point and never carries. Speed is held to 12..70.
-            var s2 = new Seg { Owner = owner, A = a, B = b, Len = Mathf.Max(0.01f, (b - a).magnitude), Dir = (b - a) / Mathf.Max(0.01f, (b - a).magnitude), Along = along, Born = Time.time, Speed = Mathf.Clamp(speed, 12f, MaxSpeed) };
+            var rail = new Seg { Owner = owner, A = a, B = b, Len = Mathf.Max(0.01f, (b - a).magnitude), Dir = (b - a) / Mathf.Max(0.01f, (b - a).magnitude), Along = along, Born = Time.time, Speed = Mathf.Clamp(speed, 12f, MaxSpeed) };
             // The next rail on this chain starts where this one ends. Example: rails of length 4
             // then 6 get Along 0, 4, then 10.
-            if (chain >= 0) { ChainAlong[chain] = along + s2.Len; ChainSeen[chain] = Time.time; }
+            if (chain >= 0) { ChainAlong[chain] = along + rail.Len; ChainSeen[chain] = Time.time; }
 
             // Cool, but nudged toward the owner's own colour, because every reader distinguishes enemy fields by colour and a grey-blue
             // rail would sit right on top of everything that can read as hostile.
@@ -83,16 +83,16 @@ namespace JaldaVia.Runtime
             // Blends 35% from pale blue toward the owner. Example: a pure red owner gives (0.84,
             // 0.59, 0.65).
             Color pale = new Color(Mathf.Lerp(0.75f, owned.r, 0.35f), Mathf.Lerp(0.9f, owned.g, 0.35f), Mathf.Lerp(1f, owned.b, 0.35f), 0.22f);
-            s2.Fx = Fx.MakeSprite("CGC_Tunnel", Fx.SoftLine, pale, 3);
-            Fx.PlaceLine(s2.Fx, a, b, 2.2f);
-            s2.Core = Fx.MakeSprite("CGC_TunnelCore", Fx.SoftLine, new Color(1f, 1f, 1f, 0.12f), 3);
-            Fx.PlaceLine(s2.Core, a, b, 0.77f);
+            rail.Fx = Fx.MakeSprite("CGC_Tunnel", Fx.SoftLine, pale, 3);
+            Fx.PlaceLine(rail.Fx, a, b, 2.2f);
+            rail.Core = Fx.MakeSprite("CGC_TunnelCore", Fx.SoftLine, new Color(1f, 1f, 1f, 0.12f), 3);
+            Fx.PlaceLine(rail.Core, a, b, 0.77f);
             // Chevrons are two Pixel limbs in a "<" shape, each replaced every frame by PlaceLine, so they scroll toward the stream's
             // flow and make the rail read as a channel with a direction rather than a line that happens to push you.
-            s2.ArrowL = Fx.MakeSprite("CGC_TunnelArrow", Fx.Pixel, new Color(1f, 1f, 1f, 0.55f), 4);
-            s2.ArrowR = Fx.MakeSprite("CGC_TunnelArrow", Fx.Pixel, new Color(1f, 1f, 1f, 0.55f), 4);
-            s2.ArrowL.enabled = false; s2.ArrowR.enabled = false;
-            Segs.Add(s2);
+            rail.ArrowL = Fx.MakeSprite("CGC_TunnelArrow", Fx.Pixel, new Color(1f, 1f, 1f, 0.55f), 4);
+            rail.ArrowR = Fx.MakeSprite("CGC_TunnelArrow", Fx.Pixel, new Color(1f, 1f, 1f, 0.55f), 4);
+            rail.ArrowL.enabled = false; rail.ArrowR.enabled = false;
+            Segs.Add(rail);
         }
 
         internal static int NewChain()
@@ -128,11 +128,11 @@ namespace JaldaVia.Runtime
             {
                 Seg s = Segs[i];
                 // This is the rail's age. The rail dies past Life.
-                float left = now - s.Born;
-                if (left > Life) { Kill(s); Segs.RemoveAt(i); continue; }
+                float age = now - s.Born;
+                if (age > Life) { Kill(s); Segs.RemoveAt(i); continue; }
                 // The rail fades over the last FadeTime seconds. Example: age 4.4 gives k = (5 -
                 // 4.4) / 1.2 = 0.5; before age 3.8, k is 1.
-                float k = Mathf.Clamp01((Life - left) / FadeTime);
+                float k = Mathf.Clamp01((Life - age) / FadeTime);
                 // Pulse runs 0.7..1.0. The Along term shifts its phase along a chain.
                 float pulse = 0.85f + 0.15f * Mathf.Sin(now * 6f + s.Along * 0.8f);
                 // Only alpha is rewritten, from the 0.22 base, so the owner-tinted colour
@@ -313,7 +313,7 @@ namespace JaldaVia.Runtime
     internal static class ModeSound
     {
         // A plain rising saw, phase in cycles.
-        private static float Brass(double ph)
+        private static float Saw(double ph)
         {
             // Example: phase 0.25 gives -0.5. Output spans -1..1.
             double frac = ph - Math.Floor(ph);
@@ -342,7 +342,7 @@ namespace JaldaVia.Runtime
                 // The second saw is 0.4% sharp for beating. The under-sine runs at half freq and
                 // skips the vibrato.
                 ph += freq * vib / (double)Dsp.Rate; p2 += freq * 1.004 * vib / Dsp.Rate; pm += freq * 0.5 / Dsp.Rate;
-                float src = Brass(ph) * 0.45f + Brass(p2) * 0.4f + Dsp.Sin((float)pm) * 0.3f;
+                float src = Saw(ph) * 0.45f + Saw(p2) * 0.4f + Dsp.Sin((float)pm) * 0.3f;
                 d[i] += lp.Run(src) * env * gain;
             }
         }
@@ -441,7 +441,7 @@ namespace JaldaVia.Runtime
                 ph += freq / (double)Dsp.Rate; p2 += freq * 1.5 / Dsp.Rate;
                 // Ramps in over 0.12s and fades over the last 0.5s, reaching zero at 1.9s.
                 float env = Mathf.Min(1f, t / 0.12f) * Mathf.Min(1f, (1.9f - t) / 0.5f);
-                float src = Brass(ph) * 0.6f + Brass(p2) * 0.25f;
+                float src = Saw(ph) * 0.6f + Saw(p2) * 0.25f;
                 // A 23 Hz flutter between 0.7 and 1.0 gives the growl.
                 src *= 0.7f + 0.3f * Mathf.Sin(2f * Mathf.PI * 23f * t);
                 bp.SetBandPass(500 + 400 * Mathf.Sin(2 * Mathf.PI * 1.3f * t), 0.8);
@@ -487,7 +487,7 @@ namespace JaldaVia.Runtime
                     float t = Dsp.T(i) - at; if (t > 0.26f) break;
                     ph += (620f + 380f * t / 0.26f) / (double)Dsp.Rate;
                     float env = Mathf.Min(1f, t / 0.01f) * Mathf.Min(1f, (0.26f - t) / 0.04f);
-                    d[i] += (Brass(ph) * 0.35f + Dsp.Sin((float)ph * 2f) * 0.15f) * env;
+                    d[i] += (Saw(ph) * 0.35f + Dsp.Sin((float)ph * 2f) * 0.15f) * env;
                 }
             }
             Dsp.Thump(d, 0f, 90f, 50f, 0.05f, 0.2f, 0.8f);
