@@ -533,13 +533,13 @@ namespace JaldaVia.Runtime
                 return;
             }
 
-            var now = (Vector2)col.transform.position;
+            var platformPos = (Vector2)col.transform.position;
             // Speed is measured only when the same collider was under the player last frame. The
             // first frame on a platform just records its position.
             if (s.Platform == col && Time.deltaTime > 0.0001f)
             {
                 // Measured over frames rather than read off a rigidbody.
-                var vel = (now - s.PlatformLast) / Time.deltaTime;
+                var vel = (platformPos - s.PlatformLast) / Time.deltaTime;
                 // Speeds of 0.5 or less do not refresh PlatformSeen, so a still platform never
                 // arms the carry.
                 if (vel.magnitude > 0.5f)
@@ -551,7 +551,7 @@ namespace JaldaVia.Runtime
                 }
             }
             s.Platform = col;
-            s.PlatformLast = now;
+            s.PlatformLast = platformPos;
         }
 
         /// <summary>
