@@ -242,7 +242,7 @@ public static class WaveRules
         var rng = new Random(seed);
         var mine = Weapon.None;
         var vanilla = new List<string>();
-        bool hasMine = false;
+        bool hasWeapon = false;
         // A count of 0 or less returns no weapon and no vanilla cards.
         for (int i = 0; i < cards; i++)
         {
@@ -250,7 +250,7 @@ public static class WaveRules
             double r = rng.NextDouble();
             // Once a weapon is taken, rolls under 0.25 fall into the perk branch, so the perk
             // chance becomes 55%.
-            if (r < 0.25 && !hasMine) { mine |= EnemyWeapons[rng.Next(EnemyWeapons.Length)]; hasMine = true; }
+            if (r < 0.25 && !hasWeapon) { mine |= EnemyWeapons[rng.Next(EnemyWeapons.Length)]; hasWeapon = true; }
             else if (r < 0.55)
             {
                 // Perks already held are excluded. When none remain, the roll becomes a vanilla
