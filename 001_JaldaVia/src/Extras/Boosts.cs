@@ -65,14 +65,14 @@ namespace JaldaVia.Extras
         internal const float RedlineDrain = 1f / 6f;
 
         /// <summary>
-        /// Charge stays in 0..1. With slow 1, it gains 0.14/s at speed 9 and 0.40/s at 34 or more.
+        /// Charge stays in 0..1. With speedStat 1, it gains 0.14/s at speed 9 and 0.40/s at 34 or more.
         /// Between 3 and 9 it holds. Below 3 it drains from full to empty in 6 s.
         /// </summary>
-        internal static float RevMeter(float charge, float speed, float dt, float slow)
+        internal static float RevMeter(float charge, float speed, float dt, float speedStat)
         {
             // The stat is clamped to 0.4..1, so at the floor the thresholds drop to 3.6 and 1.2.
-            float need = RedlineBuildSpeed * Mathf.Clamp(slow, 0.4f, 1f);
-            float idle = RedlineIdleSpeed * Mathf.Clamp(slow, 0.4f, 1f);
+            float need = RedlineBuildSpeed * Mathf.Clamp(speedStat, 0.4f, 1f);
+            float idle = RedlineIdleSpeed * Mathf.Clamp(speedStat, 0.4f, 1f);
             if (speed >= need)
             {
                 float above = Mathf.Clamp01((speed - need) / 25f);
