@@ -167,13 +167,13 @@ namespace JaldaVia.Extras {
             }
 
             bool dancing = Controls.CrouchHeld(p);
-            bool[] now3 = { Controls.LeftHeld(p), Controls.UpHeld(p), Controls.RightHeld(p) };
+            bool[] held = { Controls.LeftHeld(p), Controls.UpHeld(p), Controls.RightHeld(p) };
 
             for (int d = 0; d < 3; d++) {
-                bool pressed = now3[d] && !s.Was[d];
+                bool pressed = held[d] && !s.Was[d];
                 // Was is updated before the crouch check, so a direction already held when crouch
                 // begins is not a press.
-                s.Was[d] = now3[d];
+                s.Was[d] = held[d];
                 if (!pressed || !dancing) continue;
 
                 int hit = Judge(s.Arrows, d, now);
