@@ -63,15 +63,15 @@ namespace JaldaVia.Extras
                 }
 
                 // Unscaled time, so pausing or slow motion does not stretch the cooldowns.
-                float before = Time.unscaledTime;
+                float now = Time.unscaledTime;
                 // Within the cooldown the clip is muted outright, and the timestamp is not
                 // refreshed, so repeats never extend the silence.
-                if (before - LastPlayed[kind] < Cooldown[kind])
+                if (now - LastPlayed[kind] < Cooldown[kind])
                 {
                     return 0f;
                 }
 
-                LastPlayed[kind] = before;
+                LastPlayed[kind] = now;
                 // Negative input is floored at zero, then scaled and capped. A ball hit at volume
                 // 0.8 gives 0.8 * 0.4 = 0.32, capped to 0.13.
                 return Mathf.Min(Cap[kind], Mathf.Max(0f, volume) * Scale[kind]);
