@@ -85,13 +85,13 @@ namespace JaldaVia.Extras
                 Charge.Remove(owner.playerID);
                 if (charge < 0.05f) return multiplier;
 
-                float copies = Stacks.Scale(owner, Stacks.SpringLoaded);
+                float scale = Stacks.Scale(owner, Stacks.SpringLoaded);
                 Fx.Burst(((Vector2)owner.transform.position) + Vector2.down * 0.6f, 0.8f + charge,
                     new Color(0.75f, 0.9f, 1f, 0.8f));
                 Controls.Trace("Spring Loaded: released " + charge.ToString("0.00") + " for player " + owner.playerID);
 
                 // With one copy, a full charge gives ×1.9 and half a charge gives ×1.45.
-                return multiplier * (1f + Bonus * Mathf.Clamp01(charge / FullCharge) * copies);
+                return multiplier * (1f + Bonus * Mathf.Clamp01(charge / FullCharge) * scale);
             }
             catch (System.Exception e)
             {
