@@ -762,11 +762,11 @@ namespace JaldaVia.Extras
                             continue;
                         }
                         Vector2 at = bullet.transform.position;
-                        Player passed = bullet.ownPlayer;
+                        Player shooter = bullet.ownPlayer;
                         Absorb(bullet);
                         // A bullet touching the stretched body is absorbed and then hurts this
                         // player as if the shooter's gun had hit them.
-                        Util.Damage(p, Util.BulletDamage(Util.GunOf(passed)), at, passed);
+                        Util.Damage(p, Util.BulletDamage(Util.GunOf(shooter)), at, shooter);
                     }
                 }
             }
@@ -833,7 +833,7 @@ namespace JaldaVia.Extras
                 }
             }
 
-            float window = 0f;
+            float oldestAge = 0f;
             for (int i = s.Orbit.Count - 1; i >= 0; i--)
             {
                 Orbiter orb = s.Orbit[i];
@@ -857,13 +857,13 @@ namespace JaldaVia.Extras
                 // point.
                 orb.Move.velocity = (point - (Vector2)orb.Bullet.transform.position) * 20f;
                 if (mine) { RideSafe.Hold(orb.Bullet, p); }
-                // window is the age of the oldest orbiting bullet. A release is asked for once it
-                // passes 2.5 seconds or once eight bullets are held.
-                window = Mathf.Max(window, orb.Since);
+                // A release is asked for once the oldest orbiting bullet is over 2.5 seconds old, or
+                // once eight bullets are held.
+                oldestAge = Mathf.Max(oldestAge, orb.Since);
             }
 
             // Let them go after a while, or once the orbit is full.
-            if (mine && s.Orbit.Count > 0 && (window > MoonHold || s.Orbit.Count >= MoonMaxOrbit))
+            if (mine && s.Orbit.Count > 0 && (oldestAge > MoonHold || s.Orbit.Count >= MoonMaxOrbit))
             {
                 if (gun != null)
                 {
@@ -1382,7 +1382,7 @@ namespace JaldaVia.Extras
             int mask = s.Applied;
             // Bullets within 0.08 seconds of the last one count as one volley, so duck shots,
             // balloon recoil and printer counts happen once per burst.
-            bool shown = Time.time - s.LastShot > 0.08f;
+            bool newVolley = Time.time - s.LastShot > 0.08f;
             s.LastShot = Time.time;
             Gun gun = Util.GunOf(owner);
             PhotonView view = bullet.GetComponent<PhotonView>();
@@ -1425,7 +1425,7 @@ namespace JaldaVia.Extras
                         }
                         break;
                     case Ducks:
-                        if (shown)
+                        if (newVolley)
                         {
                             // Duck damage scales with the number of shots.
                             NetworkingManager.RPC(typeof(Wild), "RPC_DuckShots", new object[] { owner.playerID, dir.x, dir.y, Util.BulletDamage(gun) * DuckDamage * Stat.Shots(owner) });
@@ -1447,13 +1447,13 @@ namespace JaldaVia.Extras
                     {
                         // Aiming more than 0.3 upward pushes the shooter down by up to 14, once
                         // per volley.
-                        if (!shown || dir.y <= 0.3f) { break; }
+                        if (!newVolley || dir.y <= 0.3f) { break; }
                         Vector2 velocity = Motion.Velocity(owner);
                         Motion.SetVelocity(owner, new Vector2(velocity.x, velocity.y - BalloonRecoil * dir.y));
                         break;
                     }
                     case Printer:
-                        if (shown)
+                        if (newVolley)
                         {
                             s.Shots++;
                             // Every third volley jams the printer. RPC_Sound kind 2 then sets
@@ -1471,17 +1471,17 @@ namespace JaldaVia.Extras
         internal static void OnBlock(Player blocker)
         {
             if (blocker == null || States.Count == 0 || !Util.IsMine(blocker)) { return; }
-            State check;
-            if (States.TryGetValue(blocker.playerID, out check))
+            State state;
+            if (States.TryGetValue(blocker.playerID, out state))
             {
-                if (Has(check, Fridge))
+                if (Has(state, Fridge))
                 {
-                    NetworkingManager.RPC(typeof(Wild), "RPC_Door", new object[] { blocker.playerID, check.Face });
+                    NetworkingManager.RPC(typeof(Wild), "RPC_Door", new object[] { blocker.playerID, state.Face });
                 }
-                if (Has(check, Moon) && check.Orbit.Count > 0)
+                if (Has(state, Moon) && state.Orbit.Count > 0)
                 {
                     Gun gun = Util.GunOf(blocker);
-                    Vector2 dir = gun != null ? Util.AimDirection(gun) : new Vector2(check.Face, 0f);
+                    Vector2 dir = gun != null ? Util.AimDirection(gun) : new Vector2(state.Face, 0f);
                     NetworkingManager.RPC(typeof(Wild), "RPC_Release", new object[] { blocker.playerID, dir.x, dir.y });
                 }
             }
