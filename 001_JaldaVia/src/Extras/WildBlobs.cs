@@ -119,16 +119,16 @@ namespace JaldaVia.Extras
                     bool stop = false;
                     for (int p = 0; p < list.Count; p++)
                     {
-                        Player hero = list[p];
-                        if (hero == null || hero == b.Owner || !Util.Alive(hero) ||
-                            !Util.IsEnemy(b.Owner, hero)) continue;
+                        Player victim = list[p];
+                        if (victim == null || victim == b.Owner || !Util.Alive(victim) ||
+                            !Util.IsEnemy(b.Owner, victim)) continue;
                         // Each player is hurt at most once by a given blob.
-                        if (b.Hit.Contains(hero.playerID)) continue;
-                        Vector2 delta = (Vector2)hero.transform.position - b.Pos;
+                        if (b.Hit.Contains(victim.playerID)) continue;
+                        Vector2 delta = (Vector2)victim.transform.position - b.Pos;
                         // Touch range is the blob radius plus 0.75 around the player's position.
                         if (delta.magnitude > b.Radius + 0.75f) continue;
-                        b.Hit.Add(hero.playerID);
-                        Stat.Hit(b.Owner, hero, b.Damage, b.Pos);
+                        b.Hit.Add(victim.playerID);
+                        Stat.Hit(b.Owner, victim, b.Damage, b.Pos);
                         // A non-bouncing blob stops at its first victim. A bouncing one can hit
                         // several players in one frame.
                         if (!b.Bounce) { stop = true; break; }
