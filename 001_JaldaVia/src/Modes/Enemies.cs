@@ -185,13 +185,13 @@ namespace JaldaVia.Modes
                 {
                     // A spot close to a human is penalised.
                     bool touch = humans.Count != 0 && humans.Min(p => (p - spot).magnitude) < 7f;
-                    float frame = humans.Count == 0 ? 20f : humans.Min(p => (p - spot).magnitude);
+                    float nearest = humans.Count == 0 ? 20f : humans.Min(p => (p - spot).magnitude);
                     float spread = taken.Count == 0 ? 10f : taken.Min(p => (p - spot).magnitude);
                     // Nearness to humans is capped at 18 (worth 27) and spread at 6. Example:
                     // nearest human 10 away, nearest taken spot 3 away gives 15 + 3 = 18. A human
                     // 5 away gives 7.5 + 3 - 40 = -29.5, so such a spot wins only if no other
                     // probe scores higher.
-                    float score = Mathf.Min(frame, 18f) * 1.5f + Mathf.Min(spread, 6f) - (touch ? 40f : 0f);
+                    float score = Mathf.Min(nearest, 18f) * 1.5f + Mathf.Min(spread, 6f) - (touch ? 40f : 0f);
                     if (score > bestScore)
                     {
                         bestScore = score;
@@ -550,17 +550,17 @@ namespace JaldaVia.Modes
         {
             // View ids are collected before Live is cleared. The remove RPC then runs on every
             // machine, including this one, where the entries are already unlisted.
-            var pool = new List<int>();
+            var viewIds = new List<int>();
             foreach (var e in Live.ToArray())
             {
                 if (e == null || e.Player == null || e.Player.data == null) continue;
-                if (e.Player.data.view != null) pool.Add(e.Player.data.view.ViewID);
+                if (e.Player.data.view != null) viewIds.Add(e.Player.data.view.ViewID);
                 Unlist(e.Player);
             }
             Live.Clear();
             // Ids start over after a clear.
             _issued = -1;
-            foreach (var view in pool) NetworkingManager.RPC(typeof(Enemies), nameof(RPCA_Remove), view);
+            foreach (var view in viewIds) NetworkingManager.RPC(typeof(Enemies), nameof(RPCA_Remove), view);
         }
 
         private static void Unlist(Player p)
