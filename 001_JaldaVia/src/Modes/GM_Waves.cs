@@ -160,9 +160,9 @@ namespace JaldaVia.Modes
                 bool timeUp = UnityEngine.Time.time - _lastSpawn >= spec.Interval;
                 // With nobody alive or in flight, the next enemy comes at once instead of waiting
                 // out Interval.
-                bool startved = alive == 0;
+                bool starved = alive == 0;
 
-                if (capSpace && (timeUp || startved))
+                if (capSpace && (timeUp || starved))
                 {
                     var e = spec.Enemies[_next++];
                     if (e.Elite)
@@ -210,9 +210,9 @@ namespace JaldaVia.Modes
             if (Transitioning) return;
             // Nothing is shown before the first wave starts.
             if (!Battling && Wave == 0) return;
-            var alive = Enemies.All.ToList();
-            int living = alive.Count(x => x.Player != null && !x.Player.data.dead);
-            ModeHud.ShowWave(Wave, PipColors(alive),
+            var enemies = Enemies.All.ToList();
+            int living = enemies.Count(x => x.Player != null && !x.Player.data.dead);
+            ModeHud.ShowWave(Wave, PipColors(enemies),
                 living, Pending, Remaining, InOvertime, UnityEngine.Mathf.Max(_startBest, 0));
         }
 
