@@ -429,13 +429,13 @@ namespace JaldaVia.Extras
             for (int i = Discos.Count - 1; i >= 0; i--)
             {
                 Disco d = Discos[i];
-                string p = "disco" + i + "_";
+                string key = "disco" + i + "_";
                 // The loop runs backward so RemoveAt does not skip entries.
                 if (t >= d.Until) { Discos.RemoveAt(i); Pen.Off("disco"); continue; }
 
-                Pen.Line(p + "string", d.At + new Vector2(0f, 0.4f), d.At + new Vector2(0f, 3f),
+                Pen.Line(key + "string", d.At + new Vector2(0f, 0.4f), d.At + new Vector2(0f, 3f),
                     0.05f, new Color(0.8f, 0.8f, 0.85f, 0.7f), 5);
-                SpriteRenderer reach = Pen.Get(p + "reach", Fx.Ring,
+                SpriteRenderer reach = Pen.Get(key + "reach", Fx.Ring,
                     new Color(1f, 0.6f, 0.95f, 0.35f), 4);
                 reach.transform.position = d.At; reach.transform.localScale = Vector3.one * d.Radius * 2f;
 
@@ -449,17 +449,17 @@ namespace JaldaVia.Extras
                     // Eight beams, 45 degrees apart, turning at 1.3 rad per second.
                     float a = t * 1.3f + k * (float)(Math.PI / 4.0);
                     Vector2 end = d.At + new Vector2((float)Math.Cos(a), (float)Math.Sin(a)) * d.Radius;
-                    Fx.PlaceLine(Pen.Get(p + "beam" + k, Fx.SoftLine, beam[k % beam.Length], 4),
+                    Fx.PlaceLine(Pen.Get(key + "beam" + k, Fx.SoftLine, beam[k % beam.Length], 4),
                         d.At, end, 0.5f);
                 }
 
-                Pen.Dot(p + "ball", d.At, 0.8f, new Color(0.8f, 0.83f, 0.9f, 1f), 9);
+                Pen.Dot(key + "ball", d.At, 0.8f, new Color(0.8f, 0.83f, 0.9f, 1f), 9);
                 for (int k = 0; k < 5; k++)
                 {
                     // Five tiles spaced 72 degrees apart.
                     float a = t * 2.5f + k * 1.2566371f;
                     Vector2 off = new Vector2((float)Math.Cos(a) * 0.27f, (k % 3 - 1) * 0.17f);
-                    Pen.Dot(p + "tile" + k, d.At + off, 0.13f,
+                    Pen.Dot(key + "tile" + k, d.At + off, 0.13f,
                         new Color(1f, 1f, 1f, 0.5f + 0.5f * (float)Math.Sin(a)), 10);
                 }
 
@@ -470,12 +470,12 @@ namespace JaldaVia.Extras
                 var all = PlayerManager.instance.players;
                 for (int k = 0; k < all.Count; k++)
                 {
-                    Player p2 = all[k];
-                    if (p2 == null || !Util.Alive(p2)) continue;
+                    Player player = all[k];
+                    if (player == null || !Util.Alive(player)) continue;
                     // A ball with no owner makes every living player under it dance.
-                    if (d.Owner != null && !Util.IsEnemy(d.Owner, p2)) continue;
-                    if (!Under(p2.transform.position, d.At, d.Radius)) continue;
-                    Mind m = MindOf(p2.playerID);
+                    if (d.Owner != null && !Util.IsEnemy(d.Owner, player)) continue;
+                    if (!Under(player.transform.position, d.At, d.Radius)) continue;
+                    Mind m = MindOf(player.playerID);
                     // Each frame in range keeps the dance going 0.3 s past leaving. Max keeps a
                     // longer dance from being shortened. This runs on each peer without an RPC.
                     m.DanceUntil = Mathf.Max(m.DanceUntil, t + 0.3f);
@@ -1015,13 +1015,13 @@ namespace JaldaVia.Extras
             for (int i = Chairs.Count - 1; i >= 0; i--)
             {
                 Falling f = Chairs[i];
-                string p = "chair" + i + "_";
+                string key = "chair" + i + "_";
                 if (t >= f.Until || f.Owner == null) { Chairs.RemoveAt(i); Pen.Off("chair"); continue; }
 
                 // Grow goes from 0 to 1 over the warning, so the shadow widens from 0.66 to 1.65
                 // and darkens.
                 float grow = Mathf.Clamp01((t - (f.At - ChairWarn)) / ChairWarn);
-                SpriteRenderer shadow = Pen.Get(p + "shadow", Fx.Disc,
+                SpriteRenderer shadow = Pen.Get(key + "shadow", Fx.Disc,
                     new Color(0f, 0f, 0f, 0.25f + 0.3f * grow), order: 4);
                 shadow.transform.position = f.Ground + new Vector2(0f, 0.08f);
                 shadow.transform.localScale = new Vector3(ChairSize * (0.6f + 0.9f * grow),
@@ -1158,7 +1158,7 @@ namespace JaldaVia.Extras
             Vector2 pos = p.transform.position;
             float size = Wild.SizeOf(p);
             float now = Time.time;
-            string p2 = "sheep" + p.playerID + "_";
+            string sheep = "sheep" + p.playerID + "_";
             string note = "note" + p.playerID + "_";
 
             // When there is no entry, m is left null. The dance check below tests for that.
@@ -1168,18 +1168,18 @@ namespace JaldaVia.Extras
                 for (int i = 0; i < 6; i++)
                 {
                     float a = i * (float)(Math.PI / 3.0) + 0.3f;
-                    NoLegacyDot(p2 + "wool" + i, pos
+                    NoLegacyDot(sheep + "wool" + i, pos
                         + new Vector2((float)Math.Cos(a), (float)Math.Sin(a)) * (0.32f * reach),
                         0.6f * reach, new Color(0.97f, 0.97f, 0.95f, 1f), 12);
                 }
-                NoLegacyDot(p2 + "wool6", pos, 0.8f * reach,
+                NoLegacyDot(sheep + "wool6", pos, 0.8f * reach,
                     new Color(1f, 1f, 1f, 1f), 12);
-                NoLegacyDot(p2 + "head", pos + new Vector2(0.42f * reach, 0.12f * reach),
+                NoLegacyDot(sheep + "head", pos + new Vector2(0.42f * reach, 0.12f * reach),
                     0.42f * reach, new Color(0.18f, 0.16f, 0.18f, 1f), 13);
-                NoLegacyDot(p2 + "eye", pos + new Vector2(0.5f * reach, 0.2f * reach),
+                NoLegacyDot(sheep + "eye", pos + new Vector2(0.5f * reach, 0.2f * reach),
                     0.1f * reach, new Color(1f, 1f, 1f, 1f), 14);
             }
-            else Pen.Off(p2);
+            else Pen.Off(sheep);
 
             if (m != null && alive && now < m.DanceUntil)
             {
