@@ -1425,8 +1425,8 @@ namespace JaldaVia.Runtime
             {
                 float t = Dsp.T(i);
                 // Pitch starts at 125 Hz (95 + 30) and settles toward 95 Hz with a 50 ms time
-                // constant. The ±4 Hz vibrato runs at 7 Hz (14π·t). The 44100.0 divisor has to
-                // match the buffer rate.
+                // constant. The ±4 Hz vibrato runs at 7 Hz (14π·t). Dividing by Dsp.Rate keeps
+                // it in step with the buffer rate.
                 x += (95.0 + 30.0 * Math.Exp(-t / 0.05) + 4.0 * Math.Sin(14 * Mathf.PI * t)) / Dsp.Rate;
                 buf[i] += (float)(Math.Sin(2.0 * Math.PI * x) * 0.6 * Math.Exp(-t / 0.30));
             }
