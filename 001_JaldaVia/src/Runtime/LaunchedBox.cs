@@ -195,22 +195,15 @@ namespace JaldaVia.Runtime
                 if (hit && hit.collider != null && hit.collider != _collider && Util.PlayerFromCollider(hit.collider) == null)
                 {
                     Vector2 rest = hit.point + hit.normal * (Size * 0.5f + 0.01f);
-                    // The shooter's copy reports the resting point, parks there and stays
-                    // unlanded until Land is called.
+                    // Every peer parks at its own resting point and stays unlanded until Land is
+                    // called. The shooter's copy reports its resting point.
+                    _awaitingLand = true;
+                    transform.position = rest;
                     if (mine)
                     {
-                        _awaitingLand = true;
-                        transform.position = rest;
                         NetworkingManager.RPC(typeof(Net), "RPCA_BoxLand", OwnerId, Id, rest.x, rest.y);
                         // Terrain payloads run only for the shooter.
                         Payload.OnRayTerrain(Owner, Loadout.Of(Owner), hit.point, hit.normal, _vel.normalized, Damage, new RayTimers(), false);
-                    }
-                    else
-                    {
-                        // Other peers park at their own resting point and wait for the shooter's
-                        // report.
-                        _awaitingLand = true;
-                        transform.position = rest;
                     }
                     return;
                 }
